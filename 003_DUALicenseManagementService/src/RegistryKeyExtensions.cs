@@ -1,0 +1,91 @@
+using Microsoft.Win32;
+using System;
+
+namespace DUALicenseManagementService
+{
+   public static class RegistryKeyExtensions
+   {
+      /// <summary>
+      /// Reads String or Binary values as text. Any other kind, a missing value or an error gives
+      /// an empty string.
+      /// </summary>
+      public static string GetKeyText(this RegistryKey key, string valueName)
+      {
+         var rslt = string.Empty;
+         try
+         {
+            if (key != null && !string.IsNullOrEmpty(valueName))
+            {
+               var valKind = key.GetValueKind(valueName);
+               var val = key.GetValue(valueName);
+               if (val != null)
+               {
+                  if (valKind == RegistryValueKind.String)
+                     return val as string;
+
+                  if (valKind == RegistryValueKind.Binary)
+                     return ((byte[])val).ArrayToString().TrimEnd('\0');
+               }
+            }
+         }
+         catch (Exception ex)
+         {
+            var eid = ex.HResult;
+         }
+         return rslt;
+      }
+
+      /// <summary>
+      /// Same as GetKeyText but without null-argument checks; those cases are caught and return an
+      /// empty string.
+      /// </summary>
+      public static string GetValueAsString(this RegistryKey key, string valueName)
+      {
+         var rslt = string.Empty;
+         try
+         {
+            var valKind = key.GetValueKind(valueName);
+            var val = key.GetValue(valueName);
+
+            if (valKind == RegistryValueKind.String)
+               return val as string;
+
+            if (valKind == RegistryValueKind.Binary)
+               return ((byte[])val).ArrayToString().TrimEnd('\0');
+         }
+         catch (Exception ex)
+         {
+            var eid = ex.HResult;
+         }
+         return rslt;
+      }
+
+      public static void UpdateKeyTextType(this RegistryKey key, string valName, string value)
+      {
+         try
+         {
+            // binary data require this to be written back out as type Binary
+            if (key != null && !string.IsNullOrEmpty(valName) && !string.IsNullOrEmpty(value))
+            {
+               string currentVal = string.Empty;
+               var val = key.GetValue(valName);
+               if (val != null)
+                  currentVal = ((byte[])val).ArrayToString();
+
+               if (currentVal != value)
+               {
+                  // Writes only when the text differs, and stores it as UTF-16 binary to keep the
+                  // value kind.
+                  var newval = value.StringToByteArray();
+                  if (newval != null)
+                     key.SetValue(valName, (object)newval, RegistryValueKind.Binary);
+               }
+            }
+         }
+         catch (Exception ex)
+         {
+            var eid = ex.HResult;
+         }
+      }
+   }
+}

@@ -1,0 +1,88 @@
+using Newtonsoft.Json;
+using System;
+using System.IO;
+using System.IO.Pipes;
+using System.Security.Principal;
+using System.Threading;
+
+namespace OutlookAgentLib
+{
+    // Used to communicate between the client-side DesktopAgent and the service-side DesktopUpdateAgent
+    public class NamedPipeIpc
+    {
+        private const string DuaServicePipeName = "DUA_service";
+        private const int BufferSize = 4096;
+        private const int MaxNumberOfServerInstances = 1;
+
+        public static TimeSpan ClientPipeTimeout { get; set; } = TimeSpan.FromSeconds(30);
+
+        /// <summary>
+        /// Serves one request per connection until cancelled; each loop pass builds a fresh
+        /// single-instance pipe, so clients are handled one at a time.
+        /// </summary>
+        public static void RunServer(Func<IpcOperationRequest, OperationResult> func, CancellationToken cancelToken)
+        {
+            // Allow the client to connect to this pipe
+            var security = new System.IO.Pipes.PipeSecurity();
+            var networkSid = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
+            // This SID is the local-logon group, not the interactive group the variable name
+            // suggests.
+            var interactiveSid = new SecurityIdentifier(WellKnownSidType.LocalSid, null);
+
+            // Disallow connections from the network
+            security.AddAccessRule(new PipeAccessRule(networkSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Deny));
+            // Allow connections from local users
+            security.AddAccessRule(new PipeAccessRule(interactiveSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+
+            while (!cancelToken.IsCancellationRequested)
+            {
+                using (var pipe = new System.IO.Pipes.NamedPipeServerStream(DuaServicePipeName, PipeDirection.InOut, MaxNumberOfServerInstances, PipeTransmissionMode.Message, PipeOptions.WriteThrough | PipeOptions.Asynchronous, BufferSize, BufferSize, security))
+                {
+                    // Cancelling while waiting makes this call throw, which ends the loop through
+                    // the exception instead of the while test.
+                    pipe.WaitForConnectionAsync(cancelToken).GetAwaiter().GetResult();
+
+                    using (var reader = new StreamReader(pipe))
+                    using (var writer = new StreamWriter(pipe))
+                    {
+                        // The protocol is one JSON object per line in each direction, so the
+                        // payload must not contain a raw newline.
+                        var request = JsonConvert.DeserializeObject<IpcOperationRequest>(reader.ReadLine());
+                        var response = func(request);
+                        var jsonResponse = JsonConvert.SerializeObject(response);
+                        writer.WriteLine(jsonResponse);
+                        writer.Flush();
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Every failure, including a connect timeout after ClientPipeTimeout, is returned as a
+        /// failed OperationResult instead of thrown.
+        /// </summary>
+        public static OperationResult RunInServiceContext(IpcOperationRequest request)
+        {
+            try
+            {
+                using (var pipe = new NamedPipeClientStream(DuaServicePipeName))
+                {
+                    pipe.Connect((int)ClientPipeTimeout.TotalMilliseconds);
+                    using (var reader = new StreamReader(pipe))
+                    using (var writer = new StreamWriter(pipe))
+                    {
+                        var jsonRequest = JsonConvert.SerializeObject(request);
+                        writer.WriteLine(jsonRequest);
+                        writer.Flush();
+                        var result = JsonConvert.DeserializeObject<OperationResult>(reader.ReadLine());
+                        return result;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                return OperationResult.Failure(ex);
+            }
+        }
+    }
+}

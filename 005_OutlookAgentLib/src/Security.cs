@@ -1,0 +1,72 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Security;
+
+namespace OutlookAgentLib
+{
+    public class Security
+    {
+        /// <summary>
+        /// Copying stops at the first NUL, so "ab\0cd" becomes "ab"; a null input throws.
+        /// </summary>
+        public static SecureString ConvertToSecureString(string insecure)
+        {
+            SecureString temp = new SecureString();
+
+            string s = insecure;
+            foreach (char c in s)
+            {
+                if (c == 0)
+                    break;
+				
+                temp.AppendChar(c);
+            }
+
+            // Be sure to make the password string immutable
+            temp.MakeReadOnly();
+            return temp;
+        }
+
+        public static string ConvertToInsecureString(SecureString secure)
+        {
+            string myString = string.Empty;
+            // The BSTR holds the plain text in unmanaged memory, so the finally block zeroes it
+            // before freeing, even if the copy fails.
+            IntPtr myIntPtr = Marshal.SecureStringToBSTR(secure);
+            try
+            {
+                myString = Marshal.PtrToStringBSTR(myIntPtr);
+
+            }
+            finally
+            {
+                Marshal.ZeroFreeBSTR(myIntPtr);
+            }
+
+            return myString;
+        }
+    }
+
+    public class RegistryHoldValue
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+        public Microsoft.Win32.RegistryValueKind RegItemType { get; set; }
+
+        public RegistryHoldValue()
+        {
+            this.Name = this.Value = string.Empty;
+            this.RegItemType = Microsoft.Win32.RegistryValueKind.Unknown;
+        }
+    }
+
+    public class Signature : RegistryHoldValue
+    {
+        public SignatureType SigType { get; set; }
+
+        public Signature()
+        {
+            this.SigType = SignatureType.Unknown;
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using OutlookAgentLib;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ObvaTro.DUA.Common.Api.Models;
+
+namespace OutlookAgent
+{
+    public interface IApiRequest
+    {
+        /// <summary>
+        /// TestApiRequest accepts only a HasSwitchJobRequest here and returns one entry per email.
+        /// </summary>
+        Task<List<SwitchAppsOptionsWithPreviousRunsProxy>> GetSwitchAppsOptionsListAsync(string orgId, GetSwitchAppsOptionsRequest requestBody, string duaTokenId);
+        Task SetSwitchAppsResultsAsync(string orgId, SwitchAppsResults switchAppsResults, string duaTokenId);
+    }
+}
