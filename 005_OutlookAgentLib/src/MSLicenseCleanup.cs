@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using OutlookAgent;
 using System;
 using System.Linq;
 using System.Security.Principal;

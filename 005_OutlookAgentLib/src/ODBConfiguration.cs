@@ -1,4 +1,3 @@
-using DesktopUpdateAgentLib;
 using Polly;
 using Polly.Retry;
 using System;

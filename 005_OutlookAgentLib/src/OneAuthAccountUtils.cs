@@ -4,8 +4,6 @@ using System.Linq;
 using System.Threading;
 using Windows.Security.Authentication.Web.Core;
 using Windows.Security.Credentials;
-using Windows.Storage;
-using DesktopUpdateAgentLib;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -54,7 +54,7 @@ namespace OutlookAgentLib
             {
                 if ( string.IsNullOrEmpty( srcProfileName ) )
                 {
-                    return res = ProfileResults.NoData;
+                    return res = ProfileResults.NoProfilesFound;
                 }
 
                 // Transfer signatures 
@@ -65,7 +65,7 @@ namespace OutlookAgentLib
                     {
                         Log.Information( Resource.SignatureSuccess );
                     }
-                    else if ( res == ProfileResults.NoData )
+                    else if ( res == ProfileResults.NoProfilesFound )
                     {
                         Log.Information( Resource.SignatureFail );
                     }
@@ -364,7 +364,7 @@ namespace OutlookAgentLib
         public ProfileResults TransferProfileSignatures( OutlookRegistry otlReg, string previousEmailAddress = "", string previousProfileName = "" )
         {
             // Returns NoData when both old signatures are blank, including when the old MSEMS
-            // section is not found. Returns PostOutlookInitializationProcessingRequired when the
+            // section is not found. Returns PostOutlookLaunchProcessingRequired when the
             // new profile's section is missing, and Success after writing. An exception before the
             // old values are read gives Fail; a later one gives
             // PostOutlookLaunchProcessingRequired.
@@ -395,7 +395,7 @@ namespace OutlookAgentLib
                 if ( !( ( null != newSig && !string.IsNullOrWhiteSpace( newSig.Value ) ) || ( null != replySig && !string.IsNullOrWhiteSpace( replySig.Value ) ) ) )
                 {
                     Log.Verbose( "Signatures update is not required. New message signature: '" + ( newSig?.Value ) + "'. Reply signature: '" + ( replySig?.Value ) + "'" );
-                    return retVal = ProfileResults.NoData; // Nothing to do, signatures are empty
+                    return retVal = ProfileResults.NoProfilesFound; // Nothing to do, signatures are empty
                 }
 
                 bWritable = true;
@@ -404,7 +404,7 @@ namespace OutlookAgentLib
                     if ( null == msEmsKey )
                     {
                         Log.Verbose( "TransferProfileSignatures exits: post processing required" );
-                        return retVal = ProfileResults.PostOutlookInitializationProcessingRequired; // Nothing to do, key does not exist
+                        return retVal = ProfileResults.PostOutlookLaunchProcessingRequired; // Nothing to do, key does not exist
                     }
 
                     // Each signature is passed on whenever the old section was found, even if its

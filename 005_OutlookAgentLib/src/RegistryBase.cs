@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using OutlookAgent;
 using System;
 
 namespace OutlookAgentLib
@@ -20,7 +19,7 @@ namespace OutlookAgentLib
             return RegistryKey.OpenBaseKey(RegistryHive.CurrentUser, RegistryView.Registry64);
         }
 
-        public RegistryKey GetBasePathRegistryKey(string root, bool bWritable = false)
+        public static RegistryKey GetBasePathRegistryKey(string root, bool bWritable = false)
         {
             RegistryKey rKey = null;
 

@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 
 
-namespace DUALicenseManagementService
+namespace OutlookAgentLib
 {
    public static class EnumExtensions
    {

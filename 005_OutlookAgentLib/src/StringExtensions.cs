@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace DUALicenseManagementService
+namespace OutlookAgentLib
 {
    public static class StringExtensions
    {
@@ -51,6 +51,25 @@ namespace DUALicenseManagementService
             return false;
 
          return list.Contains(contains, StringComparer.OrdinalIgnoreCase);
+      }
+
+      /// <summary>
+      /// Deletes each file of the list that exists; one that cannot be deleted is skipped.
+      /// </summary>
+      public static void DeleteFiles(this List<string> paths)
+      {
+         foreach (var path in paths)
+         {
+            try
+            {
+               if (System.IO.File.Exists(path))
+                  System.IO.File.Delete(path);
+            }
+            catch (Exception ex)
+            {
+               Log.Error(ex, "Could not delete {0}", path);
+            }
+         }
       }
 
       //ascii value pairs so convert to unicode for registry:

@@ -1,7 +1,7 @@
 using System;
 using System.Text;
 
-namespace DUALicenseManagementService
+namespace OutlookAgentLib
 {
    public static class ByteArrayExtensions
    {

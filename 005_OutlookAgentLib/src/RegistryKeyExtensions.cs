@@ -1,7 +1,7 @@
 using Microsoft.Win32;
 using System;
 
-namespace DUALicenseManagementService
+namespace OutlookAgentLib
 {
    public static class RegistryKeyExtensions
    {
@@ -86,6 +86,63 @@ namespace DUALicenseManagementService
          {
             var eid = ex.HResult;
          }
+      }
+
+      /// <summary>
+      /// GetKeyText, with surrounding white space trimmed when bTrim is set.
+      /// </summary>
+      public static string GetKeyText(this RegistryKey key, string valueName, bool bTrim)
+      {
+         var text = key.GetKeyText(valueName);
+         return bTrim ? text.Trim() : text;
+      }
+
+      /// <summary>
+      /// Writes the text as the given kind: Binary as UpdateKeyTextType does, any other kind as is,
+      /// and only when it differs from the stored value.
+      /// </summary>
+      public static void UpdateKeyTextType(this RegistryKey key, string valName, string value, RegistryValueKind kind)
+      {
+         if (kind == RegistryValueKind.Binary)
+         {
+            key.UpdateKeyTextType(valName, value);
+            return;
+         }
+
+         try
+         {
+            if (key != null && !string.IsNullOrEmpty(valName) && value != null && key.GetKeyText(valName) != value)
+               key.SetValue(valName, value, kind);
+         }
+         catch (Exception ex)
+         {
+            var eid = ex.HResult;
+         }
+      }
+
+      /// <summary>
+      /// A DWORD value; a missing value, another kind or an error gives 0.
+      /// </summary>
+      public static int GetKeyDword(this RegistryKey key, string valueName)
+      {
+         try
+         {
+            if (key?.GetValue(valueName) is int val)
+               return val;
+         }
+         catch (Exception ex)
+         {
+            var eid = ex.HResult;
+         }
+         return 0;
+      }
+
+      /// <summary>
+      /// Deletes the named value; a missing value is no error.
+      /// </summary>
+      public static void DeleteValueAndName(this RegistryKey key, string valueName)
+      {
+         key.DeleteValue(valueName, false);
       }
    }
 }
