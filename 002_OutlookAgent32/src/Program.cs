@@ -35,7 +35,7 @@ namespace OutlookAgent32
         /// Start with the unhandled-exception failure code, so the handler exits with it if Run's
         /// finally never records a result.
         /// </summary>
-        static int exitCode = AgentLibUtils.ProfileResultsToExitCode(ProfileResults.FailedUnhandledException);
+        static int exitCode = AgentLibUtils.ProfileResultsToExitCode(ProfileResults.Unknown);
         /// <summary>
         /// The exit code comes from the static field set in Run's finally, not from Run's return
         /// value.
@@ -63,9 +63,9 @@ namespace OutlookAgent32
 
         private int Run(string[] args)
         {
-            // Stays InvalidCommandLine on the early return, so the finally block reports and
+            // Stays InvalidProgramArgs on the early return, so the finally block reports and
             // records that value.
-            ProfileResults processingResult = ProfileResults.InvalidCommandLine;
+            ProfileResults processingResult = ProfileResults.InvalidProgramArgs;
 
             try
             {
@@ -85,7 +85,7 @@ namespace OutlookAgent32
                 IProfileRoutines redemption = null;
                 switch (arguments.WorkUnit)
                 {
-                    case ConfigurationStages.ProfileConfiguration:
+                    case ConfigurationStages.Outlook:
                         redemption = new ProfileRoutines(arguments);
                         IRedemptionCommon rr = new RedCommon();
                         processingResult = rr.DoProfileGeneration(arguments);
@@ -98,7 +98,7 @@ namespace OutlookAgent32
 
                         unloadRedemptionDll = true;
                         break;
-                    case ConfigurationStages.UpdateAccountSettings:
+                    case ConfigurationStages.FixProfile:
                         IRedemptionCommon redfix = new RedCommon();
                         // The result is not captured, so this stage reports Success unless it
                         // throws.
@@ -106,7 +106,7 @@ namespace OutlookAgent32
 
                         unloadRedemptionDll = true;
                         break;
-                    case ConfigurationStages.PSTPathTransfer:
+                    case ConfigurationStages.OutlookPostProcessing:
                         IRedemptionCommon pstt = new RedCommon();
                         pstt.TransferPSTsFromOldProfile(arguments);
 
@@ -118,7 +118,7 @@ namespace OutlookAgent32
             {
                 Console.WriteLine("General exception in 32 bit profile generation helper: {0}", ex.Message);
                 Log.Error(ex, "General exception in 32 bit profile generation helper");
-                processingResult = ProfileResults.FailedUnexpected;
+                processingResult = ProfileResults.Fail;
             }
             finally
             {

@@ -15,7 +15,7 @@ namespace OutlookAgent64
 		/// Starts as the unexpected-termination code so that any exit before Run finishes,
 		/// including the unhandled-exception handler, reports that result instead of success.
 		/// </summary>
-		private static int exitCode = AgentLibUtils.ProfileResultsToExitCode(ProfileResults.eCompleteUnexpectedTermination);
+		private static int exitCode = AgentLibUtils.ProfileResultsToExitCode(ProfileResults.Unknown);
 
 		[DllImport("kernel32.dll", EntryPoint="ExitProcess", SetLastError=true)]
 		private static extern void ExitProcess(int uExitCode);
@@ -53,7 +53,7 @@ namespace OutlookAgent64
 
 		private int Run(string[] args)
 		{
-			ProfileResults eCompleteParameterError = ProfileResults.eCompleteParameterError;
+			ProfileResults eCompleteParameterError = ProfileResults.InvalidProgramArgs;
 			try
 			{
 				ProgramArguments programArgument = ProgramArguments.ParseCommandLine(args);
@@ -66,21 +66,21 @@ namespace OutlookAgent64
 				}
 				// From here on the result starts as OK; a work unit matching no case leaves it at
 				// OK.
-				eCompleteParameterError = ProfileResults.eCompleteOK;
+				eCompleteParameterError = ProfileResults.Success;
 				Log.Init(programArgument.LogFilePath);
 				Log.LoggingLevel = programArgument.LogLevel;
 				Log.Information(string.Format("Initializing 64 bit working process. 0x{0:X}", programArgument.WorkUnit));
 				IProfileRoutines profileRoutines = null;
 				switch (programArgument.WorkUnit)
 				{
-					case ConfigurationStages.ProfileGeneration:
+					case ConfigurationStages.Outlook:
 					{
 						profileRoutines = new ProfileRoutines(programArgument);
 						eCompleteParameterError = ((IRedemptionCommon)new RedemptionCommon.RedCommon()).DoProfileGeneration(programArgument);
 						// Settings are carried over only when generation succeeded and a previous
 						// address was given; the transfer's result then replaces the generation
 						// result.
-						if ((eCompleteParameterError == ProfileResults.eCompleteOK) && !string.IsNullOrEmpty(programArgument.PreviousAddress))
+						if ((eCompleteParameterError == ProfileResults.Success) && !string.IsNullOrEmpty(programArgument.PreviousAddress))
 						{
 							eCompleteParameterError = profileRoutines.TransferSettingsFromOldProfile(programArgument.SourceProfileName);
 						}
@@ -89,13 +89,13 @@ namespace OutlookAgent64
 						Program.unloadRedemptionDll = true;
 						break;
 					}
-					case ConfigurationStages.SetProfileAccountName:
+					case ConfigurationStages.FixProfile:
 					{
 						((IRedemptionCommon)new RedemptionCommon.RedCommon()).SetProfileAccountName(programArgument.ProfileName, programArgument.Address);
 						Program.unloadRedemptionDll = true;
 						break;
 					}
-					case ConfigurationStages.TransferPSTs:
+					case ConfigurationStages.OutlookPostProcessing:
 					{
 						((IRedemptionCommon)new RedemptionCommon.RedCommon()).TransferPSTsFromOldProfile(programArgument);
 						Program.unloadRedemptionDll = true;
@@ -108,7 +108,7 @@ namespace OutlookAgent64
 			{
 				Console.WriteLine("General exception in 64 bit profile generation helper: {0}", exception.Message);
 				Log.Error(exception, "General exception in 64 bit profile generation helper", new object[0]);
-				eCompleteParameterError = ProfileResults.eCompleteFatalError;
+				eCompleteParameterError = ProfileResults.Fail;
 			}
 			finally
 			{

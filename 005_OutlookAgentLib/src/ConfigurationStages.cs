@@ -6,23 +6,23 @@ using System.ServiceProcess;
 namespace OutlookAgentLib
 {
     /// <summary>
-    /// Stages can be combined to track which steps were run or completed. Unknown is 0, so it means
+    /// Stages can be combined to track which steps were run or completed. ParseArgs is 0, so it means
     /// no stage.
     /// </summary>
     [Flags]
     public enum ConfigurationStages
     {
-        Unknown,
+        ParseArgs,
         Outlook = 1 << 0,
         ProcessOutlookSignatures = 1 << 1,
-        OneDrive = 1 << 2,
-        Teams = 1 << 3,
+        ODBProfile = 1 << 2,
+        TeamsProfile = 1 << 3,
         Complete = 1 << 4,
-        SendResults = 1 << 5,
-        License = 1 << 6,
-        ProcessOutlookPSTs = 1 << 7,
-        PreProcessing = 1 << 8,
-        PostProcessing = 1 << 9,
+        Completed = 1 << 5,
+        LicenseCleanup = 1 << 6,
+        OutlookPostProcessing = 1 << 7,
+        PreProcessingScript = 1 << 8,
+        PostProcessingScript = 1 << 9,
         FixProfile = 1 << 10,
     }
 }

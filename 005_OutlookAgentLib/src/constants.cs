@@ -165,22 +165,22 @@ namespace OutlookAgentLib
     public enum OutlookState : byte
     {
         /// <summary>
-        /// The Description text is the user-facing label, and None shows as empty.
+        /// The Description text is the user-facing label, and NotStarted shows as empty.
         /// </summary>
         [Description("")]
-        None = 0,
+        NotStarted = 0,
 
         [Description("Waiting")]
-        Waiting = 1,
+        Warning = 1,
 
         [Description("Completed")]
-        Complete = 2,
+        Success = 2,
 
         [Description("Failed")]
         Error = 3,
 
         [Description("Disabled")]
-        Disabled = 4,
+        NotConfigured = 4,
 
         [Description("Skipped")]
         Skipped = 7,
