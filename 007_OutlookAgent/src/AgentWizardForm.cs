@@ -602,7 +602,7 @@ namespace OutlookAgent
         /// <param name="btn"></param>
         /// <returns></returns>
         private ButtonStates GetButtonState(Button btn) {
-            ButtonStates state = ButtonStates.Success;
+            ButtonStates state = ButtonStates.Complete;
             string text = btn.Text;
             if (text.CompareIgnoreCase(Resources.BtnTextCancel))
             {
@@ -612,7 +612,7 @@ namespace OutlookAgent
                 state = ButtonStates.Close;
             } else if (text.CompareIgnoreCase(Resources.BtnTextComplete))
             {
-                state = ButtonStates.Success;
+                state = ButtonStates.Complete;
             } else if (text.CompareIgnoreCase(Resources.BtnTextContinue))
             {
                 state = ButtonStates.Continue;
@@ -818,7 +818,7 @@ namespace OutlookAgent
             ProcessReturnedSuccess = result.Result == OperationOutcome.Success;
             // "RebootRequired" is matched exactly against the error text. It leaves the step as a
             // Warning and skips ProcessODBComplete, so OneDriveSuccess is not changed.
-            if (result.Result == OperationOutcome.Error && result.ErrorMessage == "RebootRequired")
+            if (result.Result == OperationOutcome.Failure && result.ErrorMessage == "RebootRequired")
             {
                 RebootRequired = true;
                 SetTopPanelText(OutlookState.Warning, Resources.RebootRequiredForOneDrive);
@@ -913,7 +913,7 @@ namespace OutlookAgent
             SetPreScriptStatus(outlookPreScriptStatus, GetStatusDescription(outlookPreScriptStatus, ConfigurationStages.PreProcessingScript));
 
             OutlookState outlookAppStatus = w(DoOutlookApp, OutlookSuccess);
-            SetOutlookStatus(outlookAppStatus, GetStatusDescription(outlookAppStatus, ConfigurationStages.OutlookProfile));
+            SetOutlookStatus(outlookAppStatus, GetStatusDescription(outlookAppStatus, ConfigurationStages.Outlook));
 
             OutlookState teamsAppStatus = w(DoTeamsApp, TeamSuccess);
             SetTeamsStatus(teamsAppStatus, GetStatusDescription(teamsAppStatus, ConfigurationStages.TeamsProfile));
@@ -956,7 +956,7 @@ namespace OutlookAgent
                 case OutlookState.Success:
                     switch (stage)
                     {
-                        case ConfigurationStages.OutlookProfile:
+                        case ConfigurationStages.Outlook:
                         case ConfigurationStages.TeamsProfile:
                         case ConfigurationStages.ODBProfile:
                         case ConfigurationStages.LicenseCleanup:
@@ -1600,7 +1600,7 @@ namespace OutlookAgent
                 // already been written. In any other stage it is treated as 0.
                 if (m_ProfileProcess.ExitCode < 0) // In windows terminating with unhadled exception
                 {
-                    if (m_ConfigStage == ConfigurationStages.OutlookProfile)
+                    if (m_ConfigStage == ConfigurationStages.Outlook)
                     {
                         ProfileProcessExitCode = 10; // That's means MAPI Profile configured at this stage correctly!
                     }
@@ -1624,7 +1624,7 @@ namespace OutlookAgent
                 // Code 10 from the Outlook stage is the only path that sets
                 // OutlookPostProcessingRequired. That flag later makes DoOutlookPostProcessing run
                 // the helper again.
-                if ((m_ConfigStage == ConfigurationStages.OutlookProfile) && (ProfileProcessExitCode == 10))
+                if ((m_ConfigStage == ConfigurationStages.Outlook) && (ProfileProcessExitCode == 10))
                 {
                     // Outlook profile post processing is required
                     Log.Verbose("Setting OutlookPostProcessingRequired flag to true");
@@ -1819,7 +1819,7 @@ namespace OutlookAgent
 
                 if (IsOutlookPending())
                 {
-                    m_ConfigStage = ConfigurationStages.OutlookProfile;
+                    m_ConfigStage = ConfigurationStages.Outlook;
                     PrepareToStartOutlookConfig();
                     OperationResult? result = null;
                     Log.Information(Resources.StartingOutlookConfigurationLog);
@@ -1882,7 +1882,7 @@ namespace OutlookAgent
                     }
                     // A pending reboot ends the workflow as a success. The finally block then
                     // offers the restart, and later steps run after reboot via autostart.
-                    if (result.Result == OperationOutcome.Error && result.ErrorMessage == "RebootRequired")
+                    if (result.Result == OperationOutcome.Failure && result.ErrorMessage == "RebootRequired")
                     {
                         success = true;
                         return;
@@ -1984,7 +1984,7 @@ namespace OutlookAgent
         private void StartOutlookAndTreatProfileWhenReady()
         {
             this.OutlookOps.LaunchOutlookWithProfile(this.ProfileName);
-            m_ConfigStage = ConfigurationStages.OutlookProfile;
+            m_ConfigStage = ConfigurationStages.Outlook;
             SetActiveStep(lblOutlook, picOutlookStatus, 2);
             SetTopPanelText(OutlookState.Warning,Resources.SignInToOutlook);
             this.SetSafe(() => FlashWindow.FlashWindowEx(this));
@@ -2043,7 +2043,7 @@ namespace OutlookAgent
                 StartPreProcessingScript();
                 switch (PreProcessingExecutionMode)
                 {
-                    case PowershellExecutionType.Service:
+                    case PowershellExecutionType.LocalSystem:
                         // Service mode needs the local service to answer over IPC. Otherwise the
                         // step fails with "ServiceIsNotRunning" as its reported message.
                         if (IpcWrapper.IsValid().Result == OperationOutcome.Success)
@@ -2056,7 +2056,7 @@ namespace OutlookAgent
                             PreScriptMessage = "ServiceIsNotRunning";
                         }
                         break;
-                    case PowershellExecutionType.User:
+                    case PowershellExecutionType.LoggedInUser:
                         result = (OperationResult)ScriptRoutines.RunPreOrPostPowerShellScript(PowerShellPreOrPost.Pre, m_ProgramArgs);
                         break;
                     default:
@@ -2064,7 +2064,7 @@ namespace OutlookAgent
                         break;
                 }
 
-                if (result.Result == OperationOutcome.Error)
+                if (result.Result == OperationOutcome.Failure)
                 {
                     PreProcessingState = OutlookState.Error;
                     if (!String.IsNullOrWhiteSpace(result.ErrorMessage))
@@ -2132,7 +2132,7 @@ namespace OutlookAgent
                     StartPostProcessingScript();
                     switch (PostProcessingExecutionMode)
                     {
-                        case PowershellExecutionType.Service:
+                        case PowershellExecutionType.LocalSystem:
                             if (IpcWrapper.IsValid().Result == OperationOutcome.Success)
                             {
                                 result = IpcWrapper.RunPreOrPostPowerShellScript(PowerShellPreOrPost.Post, m_ProgramArgs);
@@ -2143,7 +2143,7 @@ namespace OutlookAgent
                                 PostScriptMessage = "ServiceIsNotRunning";
                             }
                             break;
-                        case PowershellExecutionType.User:
+                        case PowershellExecutionType.LoggedInUser:
                             result = (OperationResult)ScriptRoutines.RunPreOrPostPowerShellScript(PowerShellPreOrPost.Post, m_ProgramArgs);
                             break;
                         default:
@@ -2151,7 +2151,7 @@ namespace OutlookAgent
                             break;
                     }
 
-                    if (result.Result == OperationOutcome.Error)
+                    if (result.Result == OperationOutcome.Failure)
                     {
                         PostProcessingState = OutlookState.Error;
                         if (!String.IsNullOrWhiteSpace(result.ErrorMessage))
@@ -2327,7 +2327,7 @@ namespace OutlookAgent
         }
 
         /// <summary>
-        /// On load, if the last reboot was at or before the stored reboot decision time, the user
+        /// On load, if a reboot decision is stored and the last reboot was at or before it, the user
         /// must reboot first and the form closes. After an autostart reboot, only the account saved
         /// in "SelectedAccount" is used.
         /// </summary>
@@ -2337,7 +2337,7 @@ namespace OutlookAgent
             // becomes NotStarted here.
             this.SetSafe(() => lblProgressSubtitle.Text = Resources.AppSubTitleDesktop);
 
-            if (RebootInventory.GetLastRebootTime().ToUniversalTime() <= RebootInventory.GetRebootDecisionTime())
+            if (RebootInventory.GetRebootDecisionTime() != DateTime.MinValue && RebootInventory.GetLastRebootTime().ToUniversalTime() <= RebootInventory.GetRebootDecisionTime())
             {
                 MessageBox.Show(Owner, Resources.AskToRebootBeforeLaunch, Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title,
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -2969,7 +2969,7 @@ namespace OutlookAgent
                         if (m_ProgramArgs.MigrateSignatures)
                         {
                             ProfileResults signatureMigration = ProfileRoutines.PostProcessProfileSignatures(m_ProgramArgs.SourceProfileName);
-                            if (signatureMigration == ProfileResults.ErrorReadingValue)
+                            if (signatureMigration == ProfileResults.Fail)
                             {
                                 profileProcessingEncountedAnError = true;
                             }
@@ -3180,7 +3180,7 @@ namespace OutlookAgent
                 ProcessReturnedSuccess = false;
                 switch (m_ConfigStage)
                 {
-                    case ConfigurationStages.OutlookProfile:
+                    case ConfigurationStages.Outlook:
                         ProcessOutlookComplete(result);
                         break;
                     case ConfigurationStages.TeamsProfile:

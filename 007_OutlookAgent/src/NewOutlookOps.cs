@@ -14,7 +14,7 @@ namespace OutlookAgent
   /// Operations for the new Outlook (olk.exe, package Microsoft.OutlookForWindows). Classic Outlook
   /// is handled by OutlookOps.
   /// </summary>
-  public class NewOutlookOps : OutlookAgentLib.INewOutlookOps
+  public class NewOutlookOps : INewOutlookOps
   {
     /*
      * Outlook executable filename used to terminate all instances 

@@ -8,7 +8,7 @@ namespace OutlookAgent
   /// <summary>
   /// Operations for classic Outlook (OUTLOOK.EXE, driven through COM interop).
   /// </summary>
-  public class OutlookOps : OutlookAgentLib.IOutlookOps
+  public class OutlookOps : IOutlookOps
   {
     public void CloseOutlook()
     {

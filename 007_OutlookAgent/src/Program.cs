@@ -47,8 +47,8 @@ namespace OutlookAgent
         Log.Information($"Version {FileVersionInfo.GetVersionInfo(Assembly.GetExecutingAssembly().Location).FileVersion} main agent started. ");
         Log.Information("Current date (MM/dd/yyyy): " + currentDate);
         Log.Verbose(settings.LogLevel + " logs.");
-        // Major version 6 and up is Vista or later, where SetProcessDPIAware exists.
-        if (Environment.OSVersion.Version.Major >= 6)
+        // Major version 6 and up is Vista or later, where SetProcessDPIAware exists; other systems have no user32.
+        if (Environment.OSVersion.Platform == PlatformID.Win32NT && Environment.OSVersion.Version.Major >= 6)
         {
           SetProcessDPIAware();
         }

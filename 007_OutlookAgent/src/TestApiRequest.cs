@@ -50,8 +50,8 @@ namespace OutlookAgent
                     DuaPowershellBeforeStop = false,
                     DuaPowershellExecuteAfter = true,
                     DuaPowershellAfterStop = false,
-                    DuaPowershellBeforeExecutionType = PowershellExecutionType.Raw,
-                    DuaPowershellAfterExecutionType = PowershellExecutionType.Raw
+                    DuaPowershellBeforeExecutionType = PowershellExecutionType.LoggedInUser,
+                    DuaPowershellAfterExecutionType = PowershellExecutionType.LoggedInUser
                 });
             }
 
