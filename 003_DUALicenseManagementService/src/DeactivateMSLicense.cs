@@ -37,7 +37,7 @@ namespace DUALicenseManagementService
             string fileFilter = "*.olf";
 
             string appdatapath = Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData);
-            m_pathToMonitor = System.IO.Path.Combine(appdatapath, @"Contoso\DUA");
+            m_pathToMonitor = System.IO.Path.Combine(appdatapath, "Contoso", "DUA");
 
             if (!Directory.Exists(m_pathToMonitor))
             {
@@ -50,7 +50,7 @@ namespace DUALicenseManagementService
             // A new watcher is created on every run. This is fine because the activity pauses
             // itself after the first run, so it runs once.
             m_fsWatcher = new FileSystemWatcher(m_pathToMonitor, fileFilter);
-            m_fsWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.LastAccess | NotifyFilters.FileName | NotifyFilters.DirectoryName;
+            m_fsWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.DirectoryName;
             m_fsWatcher.EnableRaisingEvents = true;
             // The handler is attached only after raising events is turned on, so a change in that
             // short window raises no event.

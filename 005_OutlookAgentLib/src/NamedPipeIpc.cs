@@ -33,14 +33,17 @@ namespace OutlookAgentLib
             security.AddAccessRule(new PipeAccessRule(networkSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Deny));
             // Allow connections from local users
             security.AddAccessRule(new PipeAccessRule(interactiveSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+            // Mono's pipes are Unix sockets in the temp folder, with no message mode (the protocol is
+            // lines anyway) and no PipeSecurity.
+            var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
 
             while (!cancelToken.IsCancellationRequested)
             {
-                using (var pipe = new System.IO.Pipes.NamedPipeServerStream(DuaServicePipeName, PipeDirection.InOut, MaxNumberOfServerInstances, PipeTransmissionMode.Message, PipeOptions.WriteThrough | PipeOptions.Asynchronous, BufferSize, BufferSize, security))
+                using (var pipe = new System.IO.Pipes.NamedPipeServerStream(DuaServicePipeName, PipeDirection.InOut, MaxNumberOfServerInstances, PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, BufferSize, BufferSize, onWindows ? security : null))
                 {
                     // Cancelling while waiting makes this call throw, which ends the loop through
                     // the exception instead of the while test.
-                    pipe.WaitForConnectionAsync(cancelToken).GetAwaiter().GetResult();
+                    pipe.WaitForConnectionAsync(cancelToken).Wait(cancelToken);
 
                     using (var reader = new StreamReader(pipe))
                     using (var writer = new StreamWriter(pipe))

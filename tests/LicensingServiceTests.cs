@@ -1,0 +1,70 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using DUALicenseManagementService;
+using OutlookAgentLib;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The licensing service's two jobs: licence cleanup requests (.olf files) and the agent's pipe.
+    /// </summary>
+    public class LicensingServiceTests
+    {
+        [Fact]
+        public void GoodSidRunsTheCleanupScriptOnceAndABadSidIsRefused()
+        {
+            var folder = LicenseRoutines.LicenseRequestFolder;
+            Directory.CreateDirectory(folder);
+            var record = Path.GetTempFileName();
+            Environment.SetEnvironmentVariable("CSCRIPT_LOG", record);
+            var stubs = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "CScript"));
+            Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            var sid = "S-1-5-21-1-2-3-" + Environment.TickCount;
+            var good = Path.Combine(folder, sid + ".olf");
+            var bad = Path.Combine(folder, "bad" + Environment.TickCount + ".olf");
+
+            using (var activity = new DeactivateMSLicense(1))
+            {
+                activity.StartActivity();
+                for (var i = 0; i < 100 && !activity.IsPaused; i++)
+                    Thread.Sleep(50);
+                File.WriteAllText(bad, "S-1-5-21-1 & reboot");
+                File.WriteAllText(good, sid);
+                for (var i = 0; i < 100 && new FileInfo(record).Length == 0; i++)
+                    Thread.Sleep(50);
+                Thread.Sleep(1000);
+                activity.StopActivity();
+            }
+            File.Delete(good);
+            File.Delete(bad);
+
+            Assert.Equal(new[] { Path.Combine(folder, "reset.vbs") + " " + sid }, File.ReadAllLines(record));
+        }
+
+        [Fact]
+        public void RequestCrossesThePipeAndCancelStopsTheServer()
+        {
+            using (var cancel = new CancellationTokenSource())
+            {
+                var server = new Thread(() =>
+                {
+                    try { NamedPipeIpc.RunServer(IpcWrapper.ProcessRequest, cancel.Token); }
+                    catch (Exception) { }
+                }) { IsBackground = true };
+                server.Start();
+
+                var call = Task.Run(() => NamedPipeIpc.RunInServiceContext(new IpcOperationRequest { Operation = "Format" }));
+                Assert.True(call.Wait(TimeSpan.FromSeconds(10)));
+                // Lets the server wait for its next client, so the cancel reaches a pending wait.
+                Thread.Sleep(500);
+                cancel.Cancel();
+
+                Assert.Equal("Unknown IPC operation: Format", call.Result.ErrorMessage);
+                Assert.True(server.Join(TimeSpan.FromSeconds(2)));
+            }
+        }
+    }
+}
