@@ -2337,7 +2337,8 @@ namespace OutlookAgent
             // becomes NotStarted here.
             this.SetSafe(() => lblProgressSubtitle.Text = Resources.AppSubTitleDesktop);
 
-            if (RebootInventory.GetRebootDecisionTime() != DateTime.MinValue && RebootInventory.GetLastRebootTime().ToUniversalTime() <= RebootInventory.GetRebootDecisionTime())
+            var rebootDecisionTime = RebootInventory.GetRebootDecisionTime();
+            if (rebootDecisionTime != DateTime.MinValue && RebootInventory.GetLastRebootTime().ToUniversalTime() <= rebootDecisionTime)
             {
                 MessageBox.Show(Owner, Resources.AskToRebootBeforeLaunch, Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title,
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
