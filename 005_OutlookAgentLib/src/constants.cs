@@ -43,7 +43,7 @@ namespace OutlookAgentLib
         public const string ProfileRootSection = @"0a0d020000000000c000000000000046";       
         public const string ProfileAccountSection = @"9375cff0413111d3B88a00104b2a6676";       
         public const string AgentMessageSubject = @"E7169F0E-3F32-4A29-8111-BB5C7291B17E";
-        public const string LicenseServiceName = @"OnDemand Desktop Update Agent Licensing";
+        public const string LicenseServiceName = @"DUALicenseManagementService";
         public const string ClickToRunConfiguration = @"SOFTWARE\Microsoft\Office\ClickToRun\Configuration";
     }
 
