@@ -46,7 +46,7 @@ namespace Tests
         [Fact]
         public void OutlookStageGeneratesTheProfile()
         {
-            var (exitCode, output) = RunHelper("OutlookAgent32.exe", ProfileArgs("gen" + Suffix, "gen@target.example", ConfigurationStages.Outlook));
+            var (exitCode, output) = RunHelper("OutlookAgent32.exe", ProfileArgs("gen" + Suffix, "gen@target.example", ConfigurationStages.OutlookProfile));
 
             Assert.Equal(0, exitCode);
             Assert.Contains("processingResult:Success", output);
@@ -56,7 +56,7 @@ namespace Tests
         [Fact]
         public void FixProfileStageRenamesTheAccount()
         {
-            RunHelper("OutlookAgent64.exe", ProfileArgs("fix" + Suffix, "fix@target.example", ConfigurationStages.Outlook));
+            RunHelper("OutlookAgent64.exe", ProfileArgs("fix" + Suffix, "fix@target.example", ConfigurationStages.OutlookProfile));
 
             var (exitCode, output) = RunHelper("OutlookAgent64.exe", ProfileArgs("fix" + Suffix, "fix@target.example", ConfigurationStages.FixProfile));
 
@@ -68,8 +68,8 @@ namespace Tests
         [Fact]
         public void PstTransferStageMovesTheOldProfilesStores()
         {
-            RunHelper("OutlookAgent32.exe", ProfileArgs("pstold" + Suffix, "pst@source.example", ConfigurationStages.Outlook));
-            RunHelper("OutlookAgent32.exe", ProfileArgs("pstnew" + Suffix, "pst@target.example", ConfigurationStages.Outlook));
+            RunHelper("OutlookAgent32.exe", ProfileArgs("pstold" + Suffix, "pst@source.example", ConfigurationStages.OutlookProfile));
+            RunHelper("OutlookAgent32.exe", ProfileArgs("pstnew" + Suffix, "pst@target.example", ConfigurationStages.OutlookProfile));
             var session = RedemptionLoader.new_RDOSession();
             session.Logon("pstold" + Suffix, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
             session.Stores.AddPSTStore("/tmp/Old.pst", rdoStoreType.olStoreDefault, "Old");

@@ -65,7 +65,7 @@ namespace Tests
             args.AadAuthority = "https://login.microsoftonline.com/tenant";
             args.ExchangeEndpoint = "https://mail.target.example/EWS/Exchange.asmx";
             wizard.ProfileName = profile;
-            typeof(AgentWizardForm).GetField("m_ConfigStage", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wizard, ConfigurationStages.Outlook);
+            typeof(AgentWizardForm).GetField("m_ConfigStage", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(wizard, ConfigurationStages.OutlookProfile);
 
             Call("StartBitAgentWithArgs", true, ConfigurationStages.ParseArgs);
             Call("WaitForBitAgentToExit");

@@ -85,7 +85,7 @@ namespace OutlookAgent32
                 IProfileRoutines redemption = null;
                 switch (arguments.WorkUnit)
                 {
-                    case ConfigurationStages.Outlook:
+                    case ConfigurationStages.OutlookProfile:
                         redemption = new ProfileRoutines(arguments);
                         IRedemptionCommon rr = new RedCommon();
                         processingResult = rr.DoProfileGeneration(arguments);

@@ -73,7 +73,7 @@ namespace OutlookAgent64
 				IProfileRoutines profileRoutines = null;
 				switch (programArgument.WorkUnit)
 				{
-					case ConfigurationStages.Outlook:
+					case ConfigurationStages.OutlookProfile:
 					{
 						profileRoutines = new ProfileRoutines(programArgument);
 						eCompleteParameterError = ((IRedemptionCommon)new RedemptionCommon.RedCommon()).DoProfileGeneration(programArgument);

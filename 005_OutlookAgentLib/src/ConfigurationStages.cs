@@ -13,7 +13,7 @@ namespace OutlookAgentLib
     public enum ConfigurationStages
     {
         ParseArgs,
-        Outlook = 1 << 0,
+        OutlookProfile = 1 << 0,
         ProcessOutlookSignatures = 1 << 1,
         ODBProfile = 1 << 2,
         TeamsProfile = 1 << 3,

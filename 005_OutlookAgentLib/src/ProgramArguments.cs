@@ -48,7 +48,7 @@ namespace OutlookAgentLib
 		/// <summary>
 		/// Used when no -workunit switch is given.
 		/// </summary>
-		private ConfigurationStages _workUnit = ConfigurationStages.Outlook;
+		private ConfigurationStages _workUnit = ConfigurationStages.OutlookProfile;
 
         public string ProfileName
 		{

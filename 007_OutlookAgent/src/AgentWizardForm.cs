@@ -913,7 +913,7 @@ namespace OutlookAgent
             SetPreScriptStatus(outlookPreScriptStatus, GetStatusDescription(outlookPreScriptStatus, ConfigurationStages.PreProcessingScript));
 
             OutlookState outlookAppStatus = w(DoOutlookApp, OutlookSuccess);
-            SetOutlookStatus(outlookAppStatus, GetStatusDescription(outlookAppStatus, ConfigurationStages.Outlook));
+            SetOutlookStatus(outlookAppStatus, GetStatusDescription(outlookAppStatus, ConfigurationStages.OutlookProfile));
 
             OutlookState teamsAppStatus = w(DoTeamsApp, TeamSuccess);
             SetTeamsStatus(teamsAppStatus, GetStatusDescription(teamsAppStatus, ConfigurationStages.TeamsProfile));
@@ -956,7 +956,7 @@ namespace OutlookAgent
                 case OutlookState.Success:
                     switch (stage)
                     {
-                        case ConfigurationStages.Outlook:
+                        case ConfigurationStages.OutlookProfile:
                         case ConfigurationStages.TeamsProfile:
                         case ConfigurationStages.ODBProfile:
                         case ConfigurationStages.LicenseCleanup:
@@ -1600,7 +1600,7 @@ namespace OutlookAgent
                 // already been written. In any other stage it is treated as 0.
                 if (m_ProfileProcess.ExitCode < 0) // In windows terminating with unhadled exception
                 {
-                    if (m_ConfigStage == ConfigurationStages.Outlook)
+                    if (m_ConfigStage == ConfigurationStages.OutlookProfile)
                     {
                         ProfileProcessExitCode = 10; // That's means MAPI Profile configured at this stage correctly!
                     }
@@ -1624,7 +1624,7 @@ namespace OutlookAgent
                 // Code 10 from the Outlook stage is the only path that sets
                 // OutlookPostProcessingRequired. That flag later makes DoOutlookPostProcessing run
                 // the helper again.
-                if ((m_ConfigStage == ConfigurationStages.Outlook) && (ProfileProcessExitCode == 10))
+                if ((m_ConfigStage == ConfigurationStages.OutlookProfile) && (ProfileProcessExitCode == 10))
                 {
                     // Outlook profile post processing is required
                     Log.Verbose("Setting OutlookPostProcessingRequired flag to true");
@@ -1819,7 +1819,7 @@ namespace OutlookAgent
 
                 if (IsOutlookPending())
                 {
-                    m_ConfigStage = ConfigurationStages.Outlook;
+                    m_ConfigStage = ConfigurationStages.OutlookProfile;
                     PrepareToStartOutlookConfig();
                     OperationResult? result = null;
                     Log.Information(Resources.StartingOutlookConfigurationLog);
@@ -1984,7 +1984,7 @@ namespace OutlookAgent
         private void StartOutlookAndTreatProfileWhenReady()
         {
             this.OutlookOps.LaunchOutlookWithProfile(this.ProfileName);
-            m_ConfigStage = ConfigurationStages.Outlook;
+            m_ConfigStage = ConfigurationStages.OutlookProfile;
             SetActiveStep(lblOutlook, picOutlookStatus, 2);
             SetTopPanelText(OutlookState.Warning,Resources.SignInToOutlook);
             this.SetSafe(() => FlashWindow.FlashWindowEx(this));
@@ -3181,7 +3181,7 @@ namespace OutlookAgent
                 ProcessReturnedSuccess = false;
                 switch (m_ConfigStage)
                 {
-                    case ConfigurationStages.Outlook:
+                    case ConfigurationStages.OutlookProfile:
                         ProcessOutlookComplete(result);
                         break;
                     case ConfigurationStages.TeamsProfile:
