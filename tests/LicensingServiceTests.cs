@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DUALicenseManagementService;
@@ -45,7 +46,7 @@ namespace Tests
         }
 
         [Fact]
-        public void RequestCrossesThePipeAndCancelStopsTheServer()
+        public void RequestsOneAfterAnotherCrossThePipeAndCancelStopsTheServer()
         {
             using (var cancel = new CancellationTokenSource())
             {
@@ -56,13 +57,14 @@ namespace Tests
                 }) { IsBackground = true };
                 server.Start();
 
-                var call = Task.Run(() => NamedPipeIpc.RunInServiceContext(new IpcOperationRequest { Operation = "Format" }));
-                Assert.True(call.Wait(TimeSpan.FromSeconds(10)));
+                // The agent sends its requests back to back (IsValid, then the script).
+                var call = Task.Run(() => Enumerable.Range(0, 20).Select(_ => NamedPipeIpc.RunInServiceContext(new IpcOperationRequest { Operation = "Format" })).ToList());
+                Assert.True(call.Wait(TimeSpan.FromSeconds(30)));
                 // Lets the server wait for its next client, so the cancel reaches a pending wait.
                 Thread.Sleep(500);
                 cancel.Cancel();
 
-                Assert.Equal("Unknown IPC operation: Format", call.Result.ErrorMessage);
+                Assert.All(call.Result, result => Assert.Equal("Unknown IPC operation: Format", result.ErrorMessage));
                 Assert.True(server.Join(TimeSpan.FromSeconds(2)));
             }
         }

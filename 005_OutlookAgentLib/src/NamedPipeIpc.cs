@@ -34,16 +34,21 @@ namespace OutlookAgentLib
             // Allow connections from local users
             security.AddAccessRule(new PipeAccessRule(interactiveSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
             // Mono's pipes are Unix sockets in the temp folder, with no message mode (the protocol is
-            // lines anyway) and no PipeSecurity.
+            // lines anyway) and no PipeSecurity. Their listening socket closes with the last pipe
+            // instance and resets a client that connected meanwhile, so there the next instance is
+            // made as soon as a client is connected.
             var onWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            Func<NamedPipeServerStream> newPipe = () => new NamedPipeServerStream(DuaServicePipeName, PipeDirection.InOut, onWindows ? MaxNumberOfServerInstances : 2, onWindows ? PipeTransmissionMode.Message : PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, BufferSize, BufferSize, onWindows ? security : null);
+            NamedPipeServerStream next = null;
 
             while (!cancelToken.IsCancellationRequested)
             {
-                using (var pipe = new System.IO.Pipes.NamedPipeServerStream(DuaServicePipeName, PipeDirection.InOut, MaxNumberOfServerInstances, PipeTransmissionMode.Byte, PipeOptions.WriteThrough | PipeOptions.Asynchronous, BufferSize, BufferSize, onWindows ? security : null))
+                using (var pipe = next ?? newPipe())
                 {
                     // Cancelling while waiting makes this call throw, which ends the loop through
                     // the exception instead of the while test.
                     pipe.WaitForConnectionAsync(cancelToken).Wait(cancelToken);
+                    next = onWindows ? null : newPipe();
 
                     using (var reader = new StreamReader(pipe))
                     using (var writer = new StreamWriter(pipe))
