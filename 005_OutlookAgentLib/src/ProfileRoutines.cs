@@ -34,7 +34,7 @@ namespace OutlookAgentLib
         }
 
         /// <summary>
-        /// Returns Success when there is no previous address and NoData when the source profile
+        /// Returns Success when there is no previous address and NoProfilesFound when the source profile
         /// name is empty. Otherwise returns the signature result, which is replaced by
         /// PostOutlookLaunchProcessingRequired when the source profile has PST paths. Returns Fail
         /// on any exception.
@@ -334,7 +334,7 @@ namespace OutlookAgentLib
         }
 
         /// <summary>
-        /// Returns Success, not NoData, when there is no previous address or source profile.
+        /// Returns Success, not NoProfilesFound, when there is no previous address or source profile.
         /// Otherwise returns the same results as TransferProfileSignatures.
         /// </summary>
         public ProfileResults PostProcessProfileSignatures( string srcProfileName )
@@ -363,7 +363,7 @@ namespace OutlookAgentLib
         /// <returns></returns>
         public ProfileResults TransferProfileSignatures( OutlookRegistry otlReg, string previousEmailAddress = "", string previousProfileName = "" )
         {
-            // Returns NoData when both old signatures are blank, including when the old MSEMS
+            // Returns NoProfilesFound when both old signatures are blank, including when the old MSEMS
             // section is not found. Returns PostOutlookLaunchProcessingRequired when the
             // new profile's section is missing, and Success after writing. An exception before the
             // old values are read gives Fail; a later one gives
