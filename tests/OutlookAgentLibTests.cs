@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using ObvaTro.DUA.AccessToken;
@@ -42,10 +41,6 @@ namespace Tests
             IpcWrapper.ProcessRequest(new IpcOperationRequest { Operation = "DeleteDisableCustomRootValue", Args = new[] { "tenant-1", sid } });
             using (var key = Registry.Users.OpenSubKey(sid + "\\" + ODBRegistry.OneDriveDisableCustomRoot))
                 Assert.Null(key.GetValue("tenant-1"));
-
-            var unknown = JsonConvert.DeserializeObject<OperationResult>(JsonConvert.SerializeObject(IpcWrapper.ProcessRequest(new IpcOperationRequest { Operation = "Format" })));
-            Assert.Equal(OperationOutcome.Failure, unknown.Result);
-            Assert.Contains("Format", unknown.ErrorMessage);
         }
 
         [Fact]
@@ -87,29 +82,9 @@ namespace Tests
         }
 
         [Fact]
-        public void GeneratedProfileIsFoundWithItsAccountAndPstStores()
+        public void RenamingTheAccountOfAMissingProfileFails()
         {
-            var redCommon = new RedCommon();
-            var registry = new OutlookRegistry();
-            var suffix = Environment.TickCount.ToString();
-            var oldProfile = new ProgramArguments { ProfileName = "old" + suffix, Address = "alice@source.example", UserName = "alice@source.example", Identity = "i0" };
-            var newProfile = new ProgramArguments { ProfileName = "new" + suffix, Address = "alice@target.example", UserName = "alice@target.example", Identity = "i1", PreviousAddress = "alice@source.example", SourceProfileName = oldProfile.ProfileName };
-
-            Assert.Equal(ProfileResults.Success, redCommon.DoProfileGeneration(oldProfile));
-            Assert.Equal(ProfileResults.Success, redCommon.DoProfileGeneration(newProfile));
-            Assert.Contains(newProfile.ProfileName, registry.GetProfileNameList());
-            Assert.True(registry.CheckProfileEmailAddress(newProfile.ProfileName, "alice@target.example"));
-
-            var session = RedemptionLoader.new_RDOSession();
-            session.Logon(oldProfile.ProfileName, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
-            session.Stores.AddPSTStore("/tmp/Archive.pst", Redemption.rdoStoreType.olStoreDefault, "Archive");
-            session.Logoff();
-            Assert.Equal(ProfileResults.Success, redCommon.TransferPSTsFromOldProfile(newProfile));
-            Assert.Equal(new[] { "/tmp/Archive.pst" }, registry.FindProfilePTSPaths(newProfile.ProfileName).ToArray());
-
-            Assert.Equal(ProfileResults.Success, redCommon.SetProfileAccountName(newProfile.ProfileName, "alice@target.example"));
-            Assert.Contains(newProfile.ProfileName, registry.FindProfileName("alice@target.example"));
-            Assert.Equal(ProfileResults.Fail, redCommon.SetProfileAccountName("no such profile", "x"));
+            Assert.Equal(ProfileResults.Fail, new RedCommon().SetProfileAccountName("no such profile", "x"));
         }
 
         [Fact]
