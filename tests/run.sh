@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds the solution and runs the tests under Mono and Xvfb inside a network namespace of the backend and
 # sign-in stand-ins (stubs/dua-env.sh), with a scratch HOME so that Mono's registry and certificate
-# store of the tests stay apart from the user's.
+# store of the tests stay apart from the user's. They run from their output folder, as the programs do.
 set -uo pipefail
 cd "$(dirname "$0")/.."
 dotnet build DUA.slnx || exit 1
@@ -10,8 +10,9 @@ export DUA_NETNS=dua-test DUA_STATE=$(mktemp -d)
 testhome=$(mktemp -d)
 stubs/dua-env.sh up || exit 1
 HOME=$testhome cert-sync --quiet --user "$DUA_STATE/pki/ca.pem" >/dev/null
-stubs/dua-env.sh exec env HOME="$testhome" PATH="$PWD/tools:$PWD/stubs/CScript:$PATH" MONO_IOMAP=all xvfb-run -a \
-  mono "$xunit" tests/bin/Debug/net48/Tests.dll
+root=$PWD
+(cd tests/bin/Debug/net48 && "$root/stubs/dua-env.sh" exec env HOME="$testhome" PATH="$root/tools:$root/stubs/CScript:$PATH" \
+  MONO_IOMAP=all xvfb-run -a mono "$xunit" Tests.dll)
 rc=$?
 stubs/dua-env.sh down
 exit $rc
