@@ -7,7 +7,8 @@
 #   stubs/seed-apps.sh teams ADDRESS        classic Teams signed in as ADDRESS (Teams.exe: stubs/Teams)
 #   stubs/seed-apps.sh new-teams ADDRESS    new Teams (package MSTeams), the chat app in use
 #   stubs/seed-apps.sh new-outlook ADDRESS  new Outlook (package Microsoft.OutlookForWindows), in use
-#   stubs/seed-apps.sh onedrive ADDRESS     OneDrive (stubs/OneDrive) with ADDRESS's business account
+#   stubs/seed-apps.sh onedrive ADDRESS     OneDrive (stubs/OneDrive) with ADDRESS's business account,
+#                                           Desktop, Documents and Pictures in its sync folder
 # Packaged apps are started through the shell (stubs/explorer). On Mono the Windows folder is empty,
 # so the agent starts "explorer.exe" from its working folder: new-teams links the shell stand-in
 # into the wizard's output folder.
@@ -79,6 +80,17 @@ case $what in
     echo "$address" > "$folder/Notes.txt"
     key software/microsoft/onedrive OneDriveTrigger string "$root/stubs/OneDrive/OneDrive.exe"
     key software/microsoft/onedrive/accounts/business1 UserEmail string "$address" cid string "$oid" UserFolder string "$folder"
+    # Desktop, Documents and Pictures inside the sync folder, as its folder backup leaves them: in
+    # user-dirs.dirs (where stubs/shell32 keeps known folders) and, for Documents and Pictures,
+    # under the client's own value names in User Shell Folders.
+    mkdir -p "$appdata" && touch "$appdata/user-dirs.dirs"
+    sed -i '/^XDG_\(DESKTOP\|DOCUMENTS\|PICTURES\)_DIR=/d' "$appdata/user-dirs.dirs"
+    for name in Desktop Documents Pictures; do
+      mkdir -p "$folder/$name"
+      echo "XDG_${name^^}_DIR=\"\$HOME/${folder#"$HOME/"}/$name\"" >> "$appdata/user-dirs.dirs"
+    done
+    key "software/microsoft/windows/currentversion/explorer/user shell folders" \
+      "{F42EE2D3-909F-4907-8871-4C22FC0BF756}" string "$folder/Documents" "{0DDD015D-B06C-45D5-8C4C-F59713854639}" string "$folder/Pictures"
     ;;
   *) echo "usage: $0 teams|new-teams|new-outlook|onedrive ADDRESS" >&2; exit 1 ;;
 esac
