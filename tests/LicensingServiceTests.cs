@@ -12,6 +12,7 @@ namespace Tests
     /// <summary>
     /// The licensing service's two jobs: licence cleanup requests (.olf files) and the agent's pipe.
     /// </summary>
+    [Collection("The agent's pipe")]
     public class LicensingServiceTests
     {
         [Fact]
