@@ -51,12 +51,7 @@ namespace Tests
         {
             using (var cancel = new CancellationTokenSource())
             {
-                var server = new Thread(() =>
-                {
-                    try { NamedPipeIpc.RunServer(IpcWrapper.ProcessRequest, cancel.Token); }
-                    catch (Exception) { }
-                }) { IsBackground = true };
-                server.Start();
+                var server = ServeThePipe(cancel.Token);
 
                 // The agent sends its requests back to back (IsValid, then the script).
                 var call = Task.Run(() => Enumerable.Range(0, 20).Select(_ => NamedPipeIpc.RunInServiceContext(new IpcOperationRequest { Operation = "Format" })).ToList());
@@ -68,6 +63,18 @@ namespace Tests
                 Assert.All(call.Result, result => Assert.Equal("Unknown IPC operation: Format", result.ErrorMessage));
                 Assert.True(server.Join(TimeSpan.FromSeconds(2)));
             }
+        }
+
+        /// <summary>The service's pipe server on a background thread, as the service runs it, until cancelled.</summary>
+        internal static Thread ServeThePipe(CancellationToken cancel)
+        {
+            var server = new Thread(() =>
+            {
+                try { NamedPipeIpc.RunServer(IpcWrapper.ProcessRequest, cancel); }
+                catch (Exception) { }
+            }) { IsBackground = true };
+            server.Start();
+            return server;
         }
     }
 }
