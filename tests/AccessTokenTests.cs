@@ -22,6 +22,10 @@ namespace Tests
             Assert.Equal("tenant", dat.TenantIdName);
             Assert.Equal(expires, dat.ExpirationDate.Value.ToUniversalTime());
             Assert.True(Guid.TryParse(dat.TokenId, out _));
+
+            // The key is sized in UTF-8 bytes: shorter and longer than 32 bytes.
+            foreach (var passphrase in new[] { "pässwörd", new string('é', 20) })
+                Assert.Equal("org-1", handler.DeserializeToken(passphrase, handler.GenerateToken(passphrase, "org-1", "http://127.0.0.1:5080")).OrganizationId);
         }
 
         [Fact]

@@ -57,11 +57,12 @@ namespace ObvaTro.DUA.AccessToken
 
         private byte[] GetKeyBytes(string passphrase)
         {
-            int nLength = passphrase.Length;
+            // The key is 32 bytes of UTF-8, so the length is counted in bytes, not characters.
+            int nLength = Encoding.UTF8.GetByteCount(passphrase);
 
             if (nLength < 32)
             {
-                return Encoding.UTF8.GetBytes(passphrase.PadLeft(32));
+                return Encoding.UTF8.GetBytes(passphrase.PadLeft(passphrase.Length + 32 - nLength));
             }
 
             if (nLength == 32)
@@ -69,7 +70,9 @@ namespace ObvaTro.DUA.AccessToken
                 return Encoding.UTF8.GetBytes(passphrase);
             }
 
-            return Encoding.UTF8.GetBytes(passphrase.Substring(0, 32));
+            byte[] key = new byte[32];
+            Array.Copy(Encoding.UTF8.GetBytes(passphrase), key, 32);
+            return key;
         }
 
         private string Encrypt(string passphrase, string plainText)
