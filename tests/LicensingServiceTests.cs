@@ -1,5 +1,7 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -52,6 +54,9 @@ namespace Tests
             using (var cancel = new CancellationTokenSource())
             {
                 var server = ServeThePipe(cancel.Token);
+                // A client that leaves without sending a line does not stop the server.
+                using (var silent = new NamedPipeClientStream("DUA_service"))
+                    silent.Connect(30000);
 
                 // The agent sends its requests back to back (IsValid, then the script).
                 var call = Task.Run(() => Enumerable.Range(0, 20).Select(_ => NamedPipeIpc.RunInServiceContext(new IpcOperationRequest { Operation = "Format" })).ToList());
@@ -63,6 +68,15 @@ namespace Tests
                 Assert.All(call.Result, result => Assert.Equal("Unknown IPC operation: Format", result.ErrorMessage));
                 Assert.True(server.Join(TimeSpan.FromSeconds(2)));
             }
+        }
+
+        [Fact]
+        public void VerboseAndCriticalTraceEventsReachTheEventLog()
+        {
+            var listener = new EventLogListener(DUA_LMS.DUAServiceName);
+
+            listener.TraceEvent(null, DUA_LMS.DUAServiceName, TraceEventType.Verbose, 0, "verbose line");
+            listener.TraceEvent(null, DUA_LMS.DUAServiceName, TraceEventType.Critical, 0, "critical line");
         }
 
         /// <summary>The service's pipe server on a background thread, as the service runs it, until cancelled.</summary>

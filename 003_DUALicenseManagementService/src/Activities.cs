@@ -38,15 +38,21 @@ namespace DUALicenseManagementService
                // The token must be assigned before StartActivity, since an activity may read
                // CancelToken as soon as its timer fires.
                act.CancelToken = cancelTokenSource.Token;
-               act.StartActivity();
-               sb.AppendLine(string.Format("{0}", act.Name));
+               try
+               {
+                  act.StartActivity();
+                  sb.AppendLine(string.Format("{0}", act.Name));
+               }
+               catch (Exception ex)
+               {
+                  // One activity that fails to start does not keep the later ones from starting.
+                  Log.Error(ex, "Exception starting activity '{0}'", act.Name);
+               }
             }
             Log.Info(sb.ToString());
          }
          catch (Exception ex)
          {
-            // One activity throwing here stops the loop, so later activities are never started,
-            // but the service keeps running.
             Log.Error(ex, "Exception in StartActivities()");
          }
       }

@@ -61,7 +61,9 @@ namespace DUALicenseManagementService
          }
          catch (Exception ex)
          {
+            // Rethrown so that a start that runs no activities is reported as failed.
             Log.Error(ex, "Exception in OnStart()");
+            throw;
          }
       }
 
@@ -145,9 +147,10 @@ namespace DUALicenseManagementService
          {
             ManagedInstallerClass.InstallHelper(new string[] { "/u", Assembly.GetExecutingAssembly().Location });
          }
-         catch (InstallException invInstallEx)
+         catch (Exception invInstallEx) when (invInstallEx is InstallException || invInstallEx is InvalidOperationException)
          {
-            var win32Ex = invInstallEx.InnerException as Win32Exception;
+            // InstallHelper wraps the installer's error in an InvalidOperationException.
+            var win32Ex = invInstallEx.GetBaseException() as Win32Exception;
             if (win32Ex != null)
             {
                // Error 1060 means the service is not installed, so uninstalling it does nothing.

@@ -94,6 +94,7 @@ namespace DUALicenseManagementService
             if (m_fsWatcher != null)
             {
                m_fsWatcher.Changed -= new FileSystemEventHandler(M_fsWatcher_Changed);
+               m_fsWatcher.Dispose();
             }
             m_fsWatcher = null;
             m_pathToMonitor = string.Empty;
@@ -208,13 +209,15 @@ namespace DUALicenseManagementService
                LoadUserProfile = true
             };
 
-            var process = Process.Start(processInfo);
-            // Blocks the watcher callback until the script ends, so requests are handled one at a
-            // time on this thread.
-            process.WaitForExit();
-            var exitCode = process.ExitCode;
+            using (var process = Process.Start(processInfo))
+            {
+               // Blocks the watcher callback until the script ends, so requests are handled one at
+               // a time on this thread.
+               process.WaitForExit();
+               var exitCode = process.ExitCode;
 
-            Log.Info("OLicenseCleanup script exited with code {0}", exitCode);
+               Log.Info("OLicenseCleanup script exited with code {0}", exitCode);
+            }
 
          }
          catch (Exception ex)

@@ -71,8 +71,9 @@ namespace DUALicenseManagementService
          EventLogEntryType type = EventLogEntryType.Information;
 
          // Only Error, Warning and Information share names with EventLogEntryType. Other names
-         // fail to parse and set type to 0 through the out parameter.
-         Enum.TryParse(eventType.ToString(), out type);
+         // fail to parse, and their entries are written as Information.
+         if (!Enum.TryParse(eventType.ToString(), out type))
+            type = EventLogEntryType.Information;
 
          // Every entry is written with event id 0.
          log.WriteEntry(msg.ToString(),

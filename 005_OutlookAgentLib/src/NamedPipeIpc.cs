@@ -50,16 +50,25 @@ namespace OutlookAgentLib
                     pipe.WaitForConnectionAsync(cancelToken).Wait(cancelToken);
                     next = onWindows ? null : newPipe();
 
-                    using (var reader = new StreamReader(pipe))
-                    using (var writer = new StreamWriter(pipe))
+                    try
                     {
-                        // The protocol is one JSON object per line in each direction, so the
-                        // payload must not contain a raw newline.
-                        var request = JsonConvert.DeserializeObject<IpcOperationRequest>(reader.ReadLine());
-                        var response = func(request);
-                        var jsonResponse = JsonConvert.SerializeObject(response);
-                        writer.WriteLine(jsonResponse);
-                        writer.Flush();
+                        using (var reader = new StreamReader(pipe))
+                        using (var writer = new StreamWriter(pipe))
+                        {
+                            // The protocol is one JSON object per line in each direction, so the
+                            // payload must not contain a raw newline.
+                            var request = JsonConvert.DeserializeObject<IpcOperationRequest>(reader.ReadLine());
+                            var response = func(request);
+                            var jsonResponse = JsonConvert.SerializeObject(response);
+                            writer.WriteLine(jsonResponse);
+                            writer.Flush();
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        // A client that sends no line or a malformed one, or a failing handler,
+                        // ends only this connection; the next client is still served.
+                        Log.Error(ex, "Exception serving a pipe client");
                     }
                 }
             }
