@@ -5,6 +5,7 @@ using Newtonsoft.Json;
 using ObvaTro.DUA.AccessToken;
 using OutlookAgentLib;
 using OutlookAgentLib.PSHelpers;
+using Redemption;
 using RedemptionCommon;
 using Xunit;
 
@@ -82,9 +83,20 @@ namespace Tests
         }
 
         [Fact]
-        public void RenamingTheAccountOfAMissingProfileFails()
+        public void RenamingTheAccountOfAMissingProfileOrMovingPstsToItFails()
         {
             Assert.Equal(ProfileResults.Fail, new RedCommon().SetProfileAccountName("no such profile", "x"));
+
+            var source = "pstsource" + Environment.TickCount;
+            var address = source + "@source.example";
+            Assert.Equal(ProfileResults.Success, new RedCommon().DoProfileGeneration(new ProgramArguments { ProfileName = source, Address = address, UserName = address, Identity = "id" }));
+            var session = RedemptionLoader.new_RDOSession();
+            session.Logon(source, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
+            session.Stores.AddPSTStore("/tmp/Source.pst", rdoStoreType.olStoreDefault, "Source");
+            session.Logoff();
+
+            var pa = new ProgramArguments { ProfileName = "no such profile", PreviousAddress = address, SourceProfileName = source };
+            Assert.Equal(ProfileResults.Fail, new RedCommon().TransferPSTsFromOldProfile(pa));
         }
 
         [Fact]
@@ -104,6 +116,10 @@ namespace Tests
             Assert.Equal(4, failed.ResultCode);
             Assert.Contains("Error: no mailbox", failed.Log);
             Assert.Contains("Message: done", failed.Log);
+
+            var throwing = Path.Combine(dir, "throwing.ps1");
+            File.WriteAllText(throwing, "throw 'no mailbox'");
+            Assert.Equal(2, new ScriptRoutines().RunPowerShellScriptPSDirect(throwing, TimeSpan.FromMinutes(2)).ResultCode);
         }
     }
 }

@@ -318,12 +318,13 @@ namespace OutlookAgentLib
             // folders.
             if (KnownFolderGuidsMatch.TryGetValue(guid.ToString(), out var valueName))
             {
-                var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyName);
-
-                var path = subKey?.GetValue(valueName) as string;
-                if (!string.IsNullOrWhiteSpace(path))
+                using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyName))
                 {
-                    return path;
+                    var path = subKey?.GetValue(valueName) as string;
+                    if (!string.IsNullOrWhiteSpace(path))
+                    {
+                        return path;
+                    }
                 }
             }
 
@@ -367,14 +368,15 @@ namespace OutlookAgentLib
                 
                 if (KnownFolderGuidsMatch.TryGetValue(guid.ToString(), out var valueName))
                 {
-                    var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyName, writable:true);
-
-                    // The mirrored registry value is overwritten only if it already holds a path,
-                    // so no new value is created.
-                    if (!string.IsNullOrWhiteSpace(subKey?.GetValue(valueName) as string))
+                    using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyName, writable:true))
                     {
-                        Log.Information($"Setting {subKeyName}\\{valueName} to '{newPath}'");
-                        subKey.SetValue(valueName, newPath);
+                        // The mirrored registry value is overwritten only if it already holds a
+                        // path, so no new value is created.
+                        if (!string.IsNullOrWhiteSpace(subKey?.GetValue(valueName) as string))
+                        {
+                            Log.Information($"Setting {subKeyName}\\{valueName} to '{newPath}'");
+                            subKey.SetValue(valueName, newPath);
+                        }
                     }
                 }
             }

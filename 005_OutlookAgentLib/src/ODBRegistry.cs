@@ -124,17 +124,19 @@ namespace OutlookAgentLib
 
                 foreach (var kn in cuRK.GetSubKeyNames())
                 {
-                    var curSubKey = cuRK.OpenSubKey(kn);
-                    // Matches on the key's default value, compared case-insensitively. Only the
-                    // first matching subkey is backed up and deleted.
-                    if (String.Equals((string)curSubKey.GetValue(""), folderName, StringComparison.OrdinalIgnoreCase))
+                    using (var curSubKey = cuRK.OpenSubKey(kn))
                     {
-                        // RegistryKey.ToString() yields the full key name including the hive,
-                        // which is the form reg.exe export expects.
-                        NameSpaceBackupFilePath = BackupRegistryKey(cuRK + "\\" + kn);
-                        Log.Information("Deleting registry key " + curSubKey.Name);
-                        cuRK.DeleteSubKey(kn);
-                        return true;
+                        // Matches on the key's default value, compared case-insensitively. Only
+                        // the first matching subkey is backed up and deleted.
+                        if (String.Equals((string)curSubKey.GetValue(""), folderName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            // RegistryKey.ToString() yields the full key name including the hive,
+                            // which is the form reg.exe export expects.
+                            NameSpaceBackupFilePath = BackupRegistryKey(cuRK + "\\" + kn);
+                            Log.Information("Deleting registry key " + curSubKey.Name);
+                            cuRK.DeleteSubKey(kn);
+                            return true;
+                        }
                     }
                 }
                 return false;
@@ -218,16 +220,16 @@ namespace OutlookAgentLib
                 return null;
             // FindOneDriveBusinessAccount returns the full key name, so the hive prefix is trimmed
             // before reopening under Registry.CurrentUser.
-            return Registry.CurrentUser.OpenSubKey(TrimKeyName(accountKeyName))
-                .GetValue("UserFolder") as string;
+            using (var accountKey = Registry.CurrentUser.OpenSubKey(TrimKeyName(accountKeyName)))
+                return accountKey.GetValue("UserFolder") as string;
         }
 
         public string GetUserFolderValue(string accountKeyName)
         {
             if(accountKeyName == null)
                 return null;
-            return Registry.CurrentUser.OpenSubKey(TrimKeyName(accountKeyName))
-                .GetValue("UserFolder") as string;
+            using (var accountKey = Registry.CurrentUser.OpenSubKey(TrimKeyName(accountKeyName)))
+                return accountKey.GetValue("UserFolder") as string;
         }
 
         private static string TrimKeyName(string keyName)
@@ -252,7 +254,8 @@ namespace OutlookAgentLib
                 var keyPath = userSID + "\\" + OneDriveRoot;
                 // The policy root is only written when it already exists; the null-conditional
                 // skips it otherwise.
-                Registry.Users.OpenSubKey(keyPath, true)?.SetValue("DisableCustomRoot", 1, RegistryValueKind.DWord);
+                using (var rootKey = Registry.Users.OpenSubKey(keyPath, true))
+                    rootKey?.SetValue("DisableCustomRoot", 1, RegistryValueKind.DWord);
 
                 // Tenant specific key - we'll create if not present
                 var tenantKey = userSID + "\\" + OneDriveDisableCustomRoot;
@@ -263,7 +266,8 @@ namespace OutlookAgentLib
                     tenantSubKey = Registry.Users.CreateSubKey(tenantKey);
                 if (tenantSubKey == null)
                     return OperationResult.Failure("Registry key not found and could not be created. '" + tenantKey + "'");
-                tenantSubKey.SetValue(tenantId, 1, RegistryValueKind.DWord);
+                using (tenantSubKey)
+                    tenantSubKey.SetValue(tenantId, 1, RegistryValueKind.DWord);
             }
             catch (Exception e)
             {
@@ -282,10 +286,12 @@ namespace OutlookAgentLib
                 var keyPath = userSID + "\\" + OneDriveRoot;
                 // Both deletions tolerate a missing key or value, so calling this twice, or before
                 // any set, still succeeds.
-                Registry.Users.OpenSubKey(keyPath, true)?.DeleteValue("DisableCustomRoot", throwOnMissingValue: false);
+                using (var rootKey = Registry.Users.OpenSubKey(keyPath, true))
+                    rootKey?.DeleteValue("DisableCustomRoot", throwOnMissingValue: false);
 
                 var tenantKey = userSID + "\\" + OneDriveDisableCustomRoot;
-                Registry.Users.OpenSubKey(tenantKey, true)?.DeleteValue(tenantId, throwOnMissingValue: false);
+                using (var tenantSubKey = Registry.Users.OpenSubKey(tenantKey, true))
+                    tenantSubKey?.DeleteValue(tenantId, throwOnMissingValue: false);
             }
             catch (Exception e)
             {

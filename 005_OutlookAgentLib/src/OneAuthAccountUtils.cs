@@ -147,10 +147,18 @@ namespace OutlookAgentLib
         private static bool IsConfigFileUpdated(string configPath)
         {
             var proxy = new FileProxy();
-            var json = proxy.ReadAllText(configPath);
-            var cfg = JObject.Parse(json);
+            try
+            {
+                var json = proxy.ReadAllText(configPath);
+                var cfg = JObject.Parse(json);
 
-            return JsonConfigPropertiesToCheckReadiness.Any(p => cfg.ContainsKey(p));
+                return JsonConfigPropertiesToCheckReadiness.Any(p => cfg.ContainsKey(p));
+            }
+            catch (Exception ex) when (ex is System.IO.IOException || ex is JsonReaderException)
+            {
+                // The app may be rewriting the file, or have it briefly absent: not updated yet.
+                return false;
+            }
         }
 
         public static string CreateAccountConfig(ProgramArguments programArgs)

@@ -141,21 +141,22 @@ namespace OutlookAgentLib
             try
             {
                 // Reads the 64-bit view of HKLM, so a 32-bit process still sees the native Office
-                // keys.
+                // keys. They are opened read-only, as a user without administrator rights may read
+                // them.
                 using (RegistryKey localKey = GetBaseLocalMachineKey())
                 {
                     // Zero means newest first: 16.0, then 15.0, then 14.0; null if none exist.
                     if (installedVersion == 0)
                     {
-                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook", true);
+                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook");
                         if (rKey != null)
                             return rKey;
 
-                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook", true);
+                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook");
                         if (rKey != null)
                             return rKey;
 
-                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook", true);
+                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook");
                         if (rKey != null)
                             return rKey;
 
@@ -168,13 +169,13 @@ namespace OutlookAgentLib
                         switch (installedVersion)
                         {
                             case 14:
-                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook", true);
+                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook");
                                 break;
                             case 15:
-                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook", true);
+                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook");
                                 break;
                             case 16:
-                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook", true);
+                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook");
                                 break;
                         }
                     }
@@ -280,9 +281,11 @@ namespace OutlookAgentLib
 
             try
             {
-                // If no profile store exists the path is empty, which opens HKCU itself rather
-                // than returning null.
-                rKey = Registry.CurrentUser.OpenSubKey(GetOutlookProfilePath(), bWritable);
+                // If no profile store exists the path is empty, and null is returned rather than
+                // HKCU itself.
+                string profilePath = GetOutlookProfilePath();
+                if (!string.IsNullOrEmpty(profilePath))
+                    rKey = Registry.CurrentUser.OpenSubKey(profilePath, bWritable);
             }
             catch (Exception ex)
             {
@@ -323,8 +326,8 @@ namespace OutlookAgentLib
                                 return (sTempPath = "Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles");
                         }
 
-                        // Nothing found leaves the path empty; callers that open this path then
-                        // open HKCU itself.
+                        // Nothing found leaves the path empty; GetOutlookProfilePathRegistryKey
+                        // then returns null.
                         break;
                     case OutlookVersion.O2010:
                         sTempPath = "Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles";
@@ -808,7 +811,7 @@ namespace OutlookAgentLib
             {
                 // Opened read-only, unlike the writable probe inside GetOutlookProfilePath, so the
                 // key can be missing here even though that probe found it.
-                using (var key = Registry.CurrentUser.OpenSubKey(GetOutlookProfilePath()))
+                using (var key = GetOutlookProfilePathRegistryKey(false))
                 {
                     // The null checks keep a missing key or profile empty instead of throwing.
                     foreach (var p in key?.GetSubKeyNames() ?? Enumerable.Empty<string>())

@@ -82,8 +82,10 @@ namespace OutlookAgentLib
         public static string GetProcessOwner( int processId )
         {
             var query = "Select * From Win32_Process Where ProcessID = " + processId;
-            var searcher = new ManagementObjectSearcher( query );
-            foreach ( ManagementObject disposableProcess in searcher.Get() )
+            using ( var searcher = new ManagementObjectSearcher( query ) )
+            using ( var processes = searcher.Get() )
+            foreach ( ManagementObject disposableProcess in processes )
+            using ( disposableProcess )
             {
                 // GetOwner fills this array in place with the user at index 0 and the domain at
                 // index 1, hence the reversed join below.
@@ -122,9 +124,11 @@ namespace OutlookAgentLib
                     WorkingDirectory = string.IsNullOrWhiteSpace( workingDirectory ) ? "" : workingDirectory
                 };
 
-                var proc = Process.Start( info );
-                // Waits at most 10 s (10000 ms), then returns without stopping the child.
-                proc.WaitForExit( Convert.ToInt32( TimeSpan.FromSeconds( 10 ).TotalMilliseconds ) );
+                using ( var proc = Process.Start( info ) )
+                {
+                    // Waits at most 10 s (10000 ms), then returns without stopping the child.
+                    proc.WaitForExit( Convert.ToInt32( TimeSpan.FromSeconds( 10 ).TotalMilliseconds ) );
+                }
                 orc = true;                
             }
             catch ( Exception exc )
@@ -178,22 +182,24 @@ namespace OutlookAgentLib
                     CreateNoWindow = true
                 };
                 Log.Information( "Running cmd.exe " + arguments );
-                var proc = Process.Start( info );
-                // Handlers are attached before the asynchronous reads start so no line is lost.
-                // Reading both redirected streams keeps cmd.exe from blocking on a full pipe.
-                proc.OutputDataReceived += CmdPrompt_OutputDataReceived;
-                proc.ErrorDataReceived += CmdPrompt_ErrorDataReceived;
-                proc.BeginOutputReadLine();
-                proc.BeginErrorReadLine();
-                // True only when cmd.exe exits within CmdWaitTimeout (120 s); the exit code is not
-                // consulted.
-                if ( proc.WaitForExit( Convert.ToInt32( CmdWaitTimeout.TotalMilliseconds ) ) == true )
+                using ( var proc = Process.Start( info ) )
                 {
-                    orc = true;
-                }
-                else
-                {
-                    Log.Error( "Failed to run " + arguments.Substring( 3 ) );
+                    // Handlers are attached before the asynchronous reads start so no line is lost.
+                    // Reading both redirected streams keeps cmd.exe from blocking on a full pipe.
+                    proc.OutputDataReceived += CmdPrompt_OutputDataReceived;
+                    proc.ErrorDataReceived += CmdPrompt_ErrorDataReceived;
+                    proc.BeginOutputReadLine();
+                    proc.BeginErrorReadLine();
+                    // True only when cmd.exe exits within CmdWaitTimeout (120 s); the exit code is
+                    // not consulted.
+                    if ( proc.WaitForExit( Convert.ToInt32( CmdWaitTimeout.TotalMilliseconds ) ) == true )
+                    {
+                        orc = true;
+                    }
+                    else
+                    {
+                        Log.Error( "Failed to run " + arguments.Substring( 3 ) );
+                    }
                 }
             }
             catch ( Exception exc )
@@ -282,6 +288,12 @@ namespace OutlookAgentLib
                             // A failure on one process is logged and the loop continues with the
                             // rest.
                             Log.Error( exc, "Exception in FindAllAppsRunningAsUser while obtaining process info" );
+                        }
+                        finally
+                        {
+                            // Only the processes handed back stay open.
+                            if ( !plist.Contains( proc ) )
+                                proc.Dispose();
                         }
                     }
                     Log.Verbose( string.Format( "Found {0} process(es) of executable {1} running as user {2}", plist.Count, exeName, userName) );

@@ -315,9 +315,9 @@ namespace OutlookAgentLib
 
                     if ( !string.IsNullOrEmpty( exchangeSubkeyName ) && currentValue != null )
                     {
-                        // Writes only when both byte 0 and byte 1 differ; a value that matches in
-                        // either byte is left unchanged.
-                        if ( currentValue[ 0 ] != moveToValue[ 0 ] && currentValue[ 1 ] != moveToValue[ 1 ] )
+                        // Writes when byte 0 or byte 1 differs; a value that matches in both is
+                        // left unchanged.
+                        if ( currentValue[ 0 ] != moveToValue[ 0 ] || currentValue[ 1 ] != moveToValue[ 1 ] )
                         {
                             using ( RegistryKey msEmsKey = pkitEntryKey.OpenSubKey( exchangeSubkeyName, true ) )
                             {

@@ -35,9 +35,9 @@ namespace OutlookAgentLib
 			using (RegistryKey current = RegistryBase.GetBaseCurrentUserKey())
 			using (RegistryKey SoftwareEntry = current.CreateSubKey(AutostartRegKey, true))
 			{
-				// At next logon Windows runs "<exe path> -autostart", and ParseCommandLine turns
-				// that into RebootAutostart = true.
-				SoftwareEntry.SetValue(AutostartKeyname, $"{executablePath} -autostart", RegistryValueKind.String);
+				// At next logon Windows runs "<exe path> -autostart", the path quoted so that spaces
+				// in it stay, and ParseCommandLine turns that into RebootAutostart = true.
+				SoftwareEntry.SetValue(AutostartKeyname, $"\"{executablePath}\" -autostart", RegistryValueKind.String);
 				Log.Information("Autostart entry added.");
 			}
 		}
@@ -150,8 +150,9 @@ namespace OutlookAgentLib
 			// needs administrator or LocalSystem rights.
 			if (!MoveFileEx(existingName, newName, MOVEFILE_DELAY_UNTIL_REBOOT))
 			{
-				Log.Error($"MoveFileEx error: '{GetLastError()}'");
-				return OperationResult.Failure($"MoveFileEx error: '{GetLastError()}'");
+				var error = Marshal.GetLastWin32Error();
+				Log.Error($"MoveFileEx error: '{error}'");
+				return OperationResult.Failure($"MoveFileEx error: '{error}'");
 			}
 
 			Log.Information("Directory will be renamed after reboot: " + existingName + " => " + newName);

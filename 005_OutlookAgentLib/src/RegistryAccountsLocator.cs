@@ -43,12 +43,11 @@ namespace OutlookAgentLib
 				{
 					foreach (var idName in idNames)
 					{
-						// These subkeys are never disposed; each one found stays open until it is
-						// finalized.
-						var id = root.OpenSubKey(idName);
-
-						if (id?.GetValueAsString("EmailAddress") is string email && email.Contains("@"))
-							accounts.Add(email);
+						using (var id = root.OpenSubKey(idName))
+						{
+							if (id?.GetValueAsString("EmailAddress") is string email && email.Contains("@"))
+								accounts.Add(email);
+						}
 					}
 				}
 			}

@@ -39,7 +39,7 @@ namespace OutlookAgentLib
 
         /// <summary>
         /// An empty value is still written, as long as it converts to bytes; the write is skipped
-        /// when the decoded stored value already equals i_Val.
+        /// when a stored value already decodes to i_Val.
         /// </summary>
         public void SetKeyTextTypeAllowEmpty(RegistryKey i_RegKey, string i_Key, string i_Val)
         {
@@ -53,8 +53,8 @@ namespace OutlookAgentLib
                     if (value != null)
                         curVal = ((byte[])value).ArrayToString();
 
-                    //If the values are different write the right one.
-                    if (curVal != i_Val)
+                    //If the values are different, or none is stored, write the right one.
+                    if (value == null || curVal != i_Val)
                     {
                         var t_Val = i_Val.StringToByteArray();
 

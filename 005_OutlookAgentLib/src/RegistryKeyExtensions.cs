@@ -69,8 +69,9 @@ namespace OutlookAgentLib
             {
                string currentVal = string.Empty;
                var val = key.GetValue(valName);
-               if (val != null)
-                  currentVal = ((byte[])val).ArrayToString();
+               // A value stored as another kind is rewritten as Binary.
+               if (val is byte[] bytes)
+                  currentVal = bytes.ArrayToString();
 
                if (currentVal != value)
                {

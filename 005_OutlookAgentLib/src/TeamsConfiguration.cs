@@ -115,9 +115,10 @@ namespace OutlookAgentLib
                         return ProfileResults.TeamsStopFailed;
                     }
 
-                    // No timeout and the cancellation token is never checked, so this waits as
-                    // long as a Teams process stays alive for this user.
+                    // Waits as long as a Teams process stays alive for this user, or until the run
+                    // is cancelled.
                     while (isRunning) {
+                        cancel.ThrowIfCancellationRequested();
                         Log.Information(@"Waiting for 'Teams' to exit");
                         Thread.Sleep(5000); // wait 5 seconds
                         isRunning = IsTeamsRunningAsUser(userName);     // Teams may take +5 seconds to shutdown
@@ -133,12 +134,17 @@ namespace OutlookAgentLib
                     // Backup must finish before deletes so the catch below can restore what was
                     // removed.
                     teamsBackedUp = DoTeamZipBackup(rootFolderForTeams, pathZipBackup, deleteList);
+                    // Nothing is deleted without a backup to restore it from.
+                    if (!teamsBackedUp)
+                        return ProfileResults.Fail;
                     DoTeamDeletes(rootFolderForTeams, deleteList);
                 }
-                // These rewrites run even when no delete list was found.
-                UpdateTeamsDesktopConfigJSON(rootFolderForTeams, programArgs);
-                UpdateTeamsStorageJSON(rootFolderForTeams, programArgs);
-                UpdateTeamsHooksJSON(rootFolderForTeams);
+                // These rewrites run even when no delete list was found; a failed one restores the
+                // backup through the catch below.
+                if (!UpdateTeamsDesktopConfigJSON(rootFolderForTeams, programArgs) ||
+                    !UpdateTeamsStorageJSON(rootFolderForTeams, programArgs) ||
+                    !UpdateTeamsHooksJSON(rootFolderForTeams))
+                    throw new IOException("Unable to update the Teams configuration files");
                 // Remove registry items
                 TeamsRegistry tm = new TeamsRegistry();
                 tm.RemoveStartupRegEntries();

@@ -225,14 +225,14 @@ namespace OutlookAgentLib.PSHelpers
             catch (Exception exc)
             {
                 Log.Error(exc, "General exception in RunPowerShellScriptPSDirect()");
-                // Result is usually still null when an exception is thrown, so in that case this
-                // method returns null rather than a code-2 result.
-                if (result != null)
-                {                    
-                    result.ResultCode = 2;
-                    sb.AppendFormat("General exception in RunPowerShellScriptPSDirect() {0}{1}", exc.ToString(), Environment.NewLine);
-                    result.Log = sb.ToString();
-                }
+                // Result is usually still null when an exception is thrown, so a new one carries
+                // code 2 and the log.
+                if (result == null)
+                    result = new PSOutput();
+
+                result.ResultCode = 2;
+                sb.AppendFormat("General exception in RunPowerShellScriptPSDirect() {0}{1}", exc.ToString(), Environment.NewLine);
+                result.Log = sb.ToString();
             }
             finally
             {
@@ -336,9 +336,9 @@ namespace OutlookAgentLib.PSHelpers
             }
             catch (Exception exc)
             {
-                // Errors are logged and swallowed, so the caller sees the same empty result as for
-                // a missing script.
+                // Rethrown, so the caller reports code 6 rather than code 5 for a missing script.
                 Log.Error(exc, String.Format("General exception in {0}() {1}", MethodBase.GetCurrentMethod().Name, 0), new object[] { executionOrder });
+                throw;
             }
             return String.Empty;
         }

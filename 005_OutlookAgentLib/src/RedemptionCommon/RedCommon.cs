@@ -48,6 +48,7 @@ namespace RedemptionCommon
             ProfMan.ProfSect rdoMessageStoreProvider = null;
             ProfMan.ProfSect rdoAllStoreProvider = null;
             ProfMan.ProfSect rdoMessageStoreProfSect = null;
+            ProfMan.Service rdoService = null;
             String msgStoreProviderUID = String.Empty;
             String allStoreProviderUID = String.Empty;
 
@@ -65,7 +66,7 @@ namespace RedemptionCommon
                 OutlookAgentLib.Log.Information("Adding Profile name '{0}'", pa.ProfileName);
                 rdoEditProfile = rdoProfiles.Add(pa.ProfileName, false, false, 0);
                 OutlookAgentLib.Log.Information("Adding MSEMS");
-                ProfMan.Service rdoService = rdoEditProfile.Services.Add("MSEMS", "Microsoft Exchange", false, 0);
+                rdoService = rdoEditProfile.Services.Add("MSEMS", "Microsoft Exchange", false, 0);
 
                 OutlookAgentLib.Log.Verbose("Get key name of message store provider");
                 rdoMessageStoreProfSect = rdoEditProfile.GlobalProfSect;
@@ -116,6 +117,10 @@ namespace RedemptionCommon
             catch (Exception e)
             {
                 OutlookAgentLib.Log.Error(e, "Exception constructing profile");
+                // A profile added before the failure is removed, so the fallback can copy to its
+                // name.
+                if (rdoEditProfile != null)
+                    new OutlookAgentLib.OutlookRegistry().DeleteProfile(pa.ProfileName);
             }
             finally
             {
@@ -124,6 +129,7 @@ namespace RedemptionCommon
                 SafeReleaseComObject(rdoMessageStoreProvider);
                 SafeReleaseComObject(rdoAllStoreProvider);
                 SafeReleaseComObject(rdoMessageStoreProfSect);
+                SafeReleaseComObject(rdoService);
                 SafeReleaseComObject(rdoEditProfile);
                 SafeReleaseComObject(rdoProfiles);
             }
@@ -248,7 +254,10 @@ namespace RedemptionCommon
                     }
 
                     OutlookAgentLib.Log.Information(OutlookAgentLib.Resource.CopyingProfile);
-                    CopyProfile(tempProfileName, pa);
+                    if (!CopyProfile(tempProfileName, pa))
+                    {
+                        return OutlookAgentLib.ProfileResults.Fail;
+                    }
 
                     otlReg.DeletedProfileOperations(tempProfileName, true);
 
@@ -470,9 +479,9 @@ namespace RedemptionCommon
                     }
                     catch (Exception e)
                     {
-                        // A failure here is only logged as a warning, and fRetVal keeps the value
-                        // it already had.
+                        // The PSTs were not attached, so the transfer fails.
                         OutlookAgentLib.Log.Warning($"{OutlookAgentLib.Resource.ExceptionIn}: '{e.Message}'");
+                        fRetVal = OutlookAgentLib.ProfileResults.Fail;
                     }
                 }
             }
@@ -703,6 +712,9 @@ namespace RedemptionCommon
             catch (Exception e)
             {
                 OutlookAgentLib.Log.Error($"{OutlookAgentLib.Resource.ExceptionIn} ModifyProfileName {e.Message}");
+                // Rethrown so that DoProfileGeneration does not report an unrepaired profile as a
+                // success.
+                throw;
             }
         }
 
