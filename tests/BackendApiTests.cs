@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ObvaTro.DUA.AccessToken;
 using ObvaTro.DUA.Common.Api.Models;
+using ObvaTro.DUA.RestAPI.Client;
 using ObvaTro.DUA.RestAPI.Client.Exceptions;
 using OutlookAgent;
 using Xunit;
@@ -47,6 +48,20 @@ namespace Tests
 
             var again = (await api.GetSwitchAppsOptionsListAsync(token.OrganizationId, request, token.TokenId)).Single();
             Assert.Equal("Completed", again.PreviousRuns.Single(r => r.Hostname == hostname).OutlookStatus);
+        }
+
+        [Fact]
+        public async Task TheVersionAndACallAlongsideItReachTheirOwnAddresses()
+        {
+            var token = InstalledToken();
+            var client = new OdmDuaApiClient(token.DuaEndpoint).WithAadAuth(token.ApplicationId, token.ApplicationSecret, token.TenantIdName);
+            var request = new GetSwitchAppsOptionsRequest { UserEmails = new List<string> { KnownEmail } };
+
+            var version = client.GetVersion();
+            var options = client.GetSwitchAppsOptionsList(token.OrganizationId, request, token.TokenId);
+
+            Assert.False(string.IsNullOrEmpty(await version));
+            Assert.Equal(KnownEmail, (await options).Single().SourceEmail);
         }
 
         [Fact]

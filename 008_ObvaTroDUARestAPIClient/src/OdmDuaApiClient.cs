@@ -43,20 +43,10 @@ namespace ObvaTro.DUA.RestAPI.Client
 
         public async Task<string> GetVersion()
         {
-            // The base URI is swapped for the duration of this call only, so other calls on the
-            // same instance see the unversioned root if they run concurrently.
-            var tmpBaseUri = _baseUri;
-            try
-            {
-                _baseUri = new System.Uri(_baseUri.OriginalString.Replace("/v2.0", string.Empty));
-                return await InvokeAsync<object, string>(HttpMethod.Get.Method, "GetVersion");
-            } 
-            finally
-            {
-                // Restored in finally so a failed call still leaves the versioned base in place
-                // for later calls.
-                _baseUri = tmpBaseUri;
-            }
+            // GetVersion is served at the unversioned root. Its address is made for this call
+            // alone, so other calls on the same instance keep the versioned base.
+            var versionUri = new System.Uri(new System.Uri(_baseUri.OriginalString.Replace("/v2.0", string.Empty)), "GetVersion");
+            return await InvokeAsync<object, string>(HttpMethod.Get.Method, versionUri.AbsoluteUri);
         }
 
         public async Task<List<SwitchAppsOptionsWithPreviousRuns>> GetSwitchAppsOptionsList(string orgId, GetSwitchAppsOptionsRequest requestBody, string duaTokenId)

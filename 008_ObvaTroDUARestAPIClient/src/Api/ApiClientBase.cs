@@ -69,7 +69,7 @@ namespace ObvaTro.DUA.RestAPI.Client.Api
                     .HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                     .Or<IOException>()
                     .Or<HttpRequestException>()
-                    .WaitAndRetryAsync(RETRY_COUNT, increasingBackoffDelay)
+                    .WaitAndRetryAsync(RETRY_COUNT, increasingBackoffDelay, (failed, delay) => failed.Result?.Dispose())
                     .ExecuteAsync(async () => await client.SendAsync(await request.Clone())))
                 {
                     // Reached after retries run out; the last failed response becomes an
@@ -110,7 +110,7 @@ namespace ObvaTro.DUA.RestAPI.Client.Api
                     .HandleResult<HttpResponseMessage>(message => !message.IsSuccessStatusCode)
                     .Or<IOException>()
                     .Or<HttpRequestException>()
-                    .WaitAndRetryAsync(RETRY_COUNT, increasingBackoffDelay)
+                    .WaitAndRetryAsync(RETRY_COUNT, increasingBackoffDelay, (failed, delay) => failed.Result?.Dispose())
                     .ExecuteAsync(async () => await client.SendAsync(await request.Clone())))
                 {
                     if (!response.IsSuccessStatusCode)
