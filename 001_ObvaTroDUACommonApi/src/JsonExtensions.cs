@@ -26,8 +26,8 @@ namespace ObvaTro.DUA.Common.Api
             {
                 // The parsed document is only used to report success; any parse exception becomes
                 // false with its message.
-                var doc = JsonDocument.Parse(text);
-                return doc != null;
+                using (var doc = JsonDocument.Parse(text))
+                    return doc != null;
             }
             catch (Exception ex)
             {

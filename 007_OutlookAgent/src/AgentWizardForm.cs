@@ -2343,6 +2343,7 @@ namespace OutlookAgent
                 MessageBox.Show(Owner, Resources.AskToRebootBeforeLaunch, Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title,
                                 MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Close();
+                return;
             }
 
             // Gather the email addresses

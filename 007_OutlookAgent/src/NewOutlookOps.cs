@@ -142,7 +142,8 @@ namespace OutlookAgent
       };
       Log.Information($"Starting New Outlook {command} {arguments}");
       // True only means cmd.exe started, not that Outlook itself launched.
-      return null != Process.Start(si);
+      using (var process = Process.Start(si))
+        return null != process;
     }
 
     public bool? IsActive()
