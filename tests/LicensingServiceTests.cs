@@ -32,12 +32,14 @@ namespace Tests
 
             using (var activity = new DeactivateMSLicense(1))
             {
+                // The activity's timer and, on Mono, the watcher's events run on thread-pool
+                // tasks, which the other tests running meanwhile can hold up for seconds.
                 activity.StartActivity();
-                for (var i = 0; i < 100 && !activity.IsPaused; i++)
+                for (var i = 0; i < 400 && !activity.IsPaused; i++)
                     Thread.Sleep(50);
                 File.WriteAllText(bad, "S-1-5-21-1 & reboot");
                 File.WriteAllText(good, sid);
-                for (var i = 0; i < 100 && new FileInfo(record).Length == 0; i++)
+                for (var i = 0; i < 400 && new FileInfo(record).Length == 0; i++)
                     Thread.Sleep(50);
                 Thread.Sleep(1000);
                 activity.StopActivity();
