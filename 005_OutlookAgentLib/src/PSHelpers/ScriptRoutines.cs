@@ -340,7 +340,6 @@ namespace OutlookAgentLib.PSHelpers
                 Log.Error(exc, String.Format("General exception in {0}() {1}", MethodBase.GetCurrentMethod().Name, 0), new object[] { executionOrder });
                 throw;
             }
-            return String.Empty;
         }
         #endregion
     }
