@@ -54,7 +54,7 @@ case $what in
     mkdir -p "$teams"
     printf '{"userUpn":"%s","userOid":"%s","userTid":"%s"}\n' "$address" "$oid" "$tid" > "$teams/desktop-config.json"
     printf '{"cachedUpnDomain":"%s","userUpn":"%s","homeUserUpn":"%s"}\n' "${address#*@}" "$address" "$address" > "$teams/storage.json"
-    tail -n +2 "$root/005_OutlookAgentLib/src/TeamsFilesAndFoldersToRemove.csv" | tr -d '\r' | while IFS=, read -r name folder; do
+    tail -n +2 "$root/OutlookAgentLib/TeamsFilesAndFoldersToRemove.csv" | tr -d '\r' | while IFS=, read -r name folder; do
       if [[ $folder == *1* ]]; then mkdir -p "$teams/$name" && echo "$address" > "$teams/$name/data"; else echo "$address" > "$teams/$name"; fi
     done
     ;;
@@ -65,7 +65,7 @@ case $what in
     mkdir -p "$localappdata/Packages/MSTeams_8wekyb3d8bbwe/LocalCache" "$localappdata/Publishers/8wekyb3d8bbwe/TeamsSharedConfig"
     echo "$address" > "$localappdata/Packages/MSTeams_8wekyb3d8bbwe/LocalCache/user"
     printf '{"userUpn":"%s"}\n' "$address" > "$localappdata/Publishers/8wekyb3d8bbwe/TeamsSharedConfig/tma_settings.json"
-    ln -sf "$root/stubs/explorer/explorer.exe" "$root/007_OutlookAgent/bin/Debug/net48/explorer.exe"
+    ln -sf "$root/stubs/explorer/explorer.exe" "$root/OutlookAgent/bin/Debug/net48/explorer.exe"
     ;;
   new-outlook)
     package Microsoft.OutlookForWindows_1.2024.0.0_x64__8wekyb3d8bbwe

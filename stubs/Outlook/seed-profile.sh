@@ -8,7 +8,7 @@ set -euo pipefail
 address=${1:?usage: $0 ADDRESS [PROFILE]}
 profile=${2:-outlook}
 root=$(cd "$(dirname "$0")/../.." && pwd)
-helper="$root/007_OutlookAgent/bin/Debug/net48/OutlookAgent32.exe"
+helper="$root/OutlookAgent/bin/Debug/net48/OutlookAgent32.exe"
 
 value() { # registry-folder name type data
   mkdir -p "$1"
