@@ -5,13 +5,14 @@ using ObvaTro.DUA.RestAPI.Client.Extensions;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Threading.Tasks;
+using static ObvaTro.DUA.Common.Api.RestAPIConstants;
 
 namespace ObvaTro.DUA.RestAPI.Client
 {
     public class OdmDuaApiClient : Api.ApiClientBase
     {
         public OdmDuaApiClient(IHttpClientFactory httpClientFactory, string baseUrl, Dictionary<string, string> additionalHeaders = null, ILogger logger = null)
-            : base(httpClientFactory, baseUrl, "OdmDuaApi", additionalHeaders, logger)
+            : base(httpClientFactory, baseUrl, API_NAME, additionalHeaders, logger)
         {
         }
 
@@ -45,28 +46,28 @@ namespace ObvaTro.DUA.RestAPI.Client
         {
             // GetVersion is served at the unversioned root. Its address is made for this call
             // alone, so other calls on the same instance keep the versioned base.
-            var versionUri = new System.Uri(new System.Uri(_baseUri.OriginalString.Replace("/v2.0", string.Empty)), "GetVersion");
+            var versionUri = new System.Uri(new System.Uri(_baseUri.OriginalString.Replace("/v2.0", string.Empty)), GET_VERSION);
             return await InvokeAsync<object, string>(HttpMethod.Get.Method, versionUri.AbsoluteUri);
         }
 
         public async Task<List<SwitchAppsOptionsWithPreviousRuns>> GetSwitchAppsOptionsList(string orgId, GetSwitchAppsOptionsRequest requestBody, string duaTokenId)
         {
-            return await InvokeAsync<object, List<SwitchAppsOptionsWithPreviousRuns>>(HttpMethod.Post.Method, "GetSwitchAppsOptions", requestBody, GetAdditionalHeaders(orgId, duaTokenId));
+            return await InvokeAsync<object, List<SwitchAppsOptionsWithPreviousRuns>>(HttpMethod.Post.Method, GET_SWITCH_APPS_OPTIONS_ROUTE, requestBody, GetAdditionalHeaders(orgId, duaTokenId));
         }
 
         public async Task SetSwitchAppsResults(string orgId, SwitchAppsResults switchAppsResults, string duaTokenId)
         {
-            await InvokeAsync<SwitchAppsResults>(HttpMethod.Post.Method, "SetSwitchAppsResults", switchAppsResults, GetAdditionalHeaders(orgId, duaTokenId));
+            await InvokeAsync<SwitchAppsResults>(HttpMethod.Post.Method, SET_SWITCH_APPS_RESULTS_ROUTE, switchAppsResults, GetAdditionalHeaders(orgId, duaTokenId));
         }
 
         public async Task SetInstallationResults(string orgId, InstallationResults agentInstallationResults, string duaTokenId)
         {
-            await InvokeAsync<InstallationResults>(HttpMethod.Post.Method, "SetInstallationResults", agentInstallationResults, GetAdditionalHeaders(orgId, duaTokenId));
+            await InvokeAsync<InstallationResults>(HttpMethod.Post.Method, SET_INSTALLATION_RESULTS_ROUTE, agentInstallationResults, GetAdditionalHeaders(orgId, duaTokenId));
         }
 
         public async Task<HasSwitchJobResult> HasSwitchJobResult(string orgId, HasSwitchJobRequest requestBody, string duaTokenId)
         {
-            return await InvokeAsync<object, HasSwitchJobResult>(HttpMethod.Post.Method, "HasSwitchJob", requestBody, GetAdditionalHeaders(orgId, duaTokenId));
+            return await InvokeAsync<object, HasSwitchJobResult>(HttpMethod.Post.Method, HAS_SWITCH_JOB_ROUTE, requestBody, GetAdditionalHeaders(orgId, duaTokenId));
         }
 
         /// <summary>
@@ -77,8 +78,8 @@ namespace ObvaTro.DUA.RestAPI.Client
         {
             return new Dictionary<string, string>
             {
-                { "dua-orgId", orgId },
-                { "dua-tokenId", duaTokenId }
+                { DUA_ORG_ID_HEADER, orgId },
+                { DUA_TOKEN_ID_HEADER, duaTokenId }
             };
         }
     }
