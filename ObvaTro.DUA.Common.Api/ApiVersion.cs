@@ -1,7 +1,7 @@
 namespace ObvaTro.DUA.Common.Api
 {
     /// <summary>
-    /// Selects the data representation format used when reading or writing records.
+    /// Versions of the backend REST API.
     /// </summary>
     public enum ApiVersion
     {
