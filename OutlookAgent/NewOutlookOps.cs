@@ -31,12 +31,12 @@ namespace OutlookAgent
       {
         // See what accounts do we need to keep during this migration.
         CloseOutlook();
-        // Signs out all accounts except two specified ones (the email address itself and UPN).
-        var accountsToKeep = new[] {programArgs.PreviousAddress, programArgs.PreviousUserName};
-        OneAuthAccountUtils.SignOutNewOutlook(accountsToKeep);
+        // Signs out the two previous accounts (the email address itself and UPN).
+        var accountsToSignOut = new[] {programArgs.PreviousAddress, programArgs.PreviousUserName};
+        OneAuthAccountUtils.SignOutNewOutlook(accountsToSignOut);
         // Except is deferred: the difference is computed when StartOutlook enumerates it, after
         // the caches are cleared, and it also drops duplicate names.
-        var accountsToRemove = OneAuthAccountUtils.FindAccountsNewOutlook().Except(accountsToKeep);
+        var accountsToKeep = OneAuthAccountUtils.FindAccountsNewOutlook().Except(accountsToSignOut);
 
         var oneAccountsDir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Microsoft\OneAuth\accounts";
         var sourceFile = Path.Combine(oneAccountsDir, programArgs.SourceUserObjectId);
@@ -84,7 +84,7 @@ namespace OutlookAgent
         // the target config. It is released when the using block exits.
         using (new FileLock(Path.Combine(oneAccountsDir, programArgs.SourceUserObjectId)))
         {
-          var outlookStarted = StartOutlook(programArgs, accountsToRemove);
+          var outlookStarted = StartOutlook(programArgs, accountsToKeep);
           if (!outlookStarted)
           {
             Log.Error("Failed to start New Outlook");
