@@ -148,8 +148,7 @@ namespace OutlookAgent
 
     public bool? IsActive()
     {
-      var val = GetRegistryUseNewOutlookValue();
-      return val;
+      return GetRegistryUseNewOutlookValue();
     }
 
     /// <summary>
@@ -219,8 +218,7 @@ namespace OutlookAgent
       {
         import["accounts"].Add(JToken.FromObject(account));
       }
-      var result = JsonConvert.SerializeObject(import, Formatting.Indented);
-      return result;
+      return JsonConvert.SerializeObject(import, Formatting.Indented);
     }
   }
 }

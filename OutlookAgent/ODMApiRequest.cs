@@ -41,14 +41,12 @@ namespace OutlookAgent
     {
       // If the request faults, t.Result throws an AggregateException wrapping the original error,
       // and the await rethrows it.
-      var switchAppsOptionsRuns = await OdmApiClient.GetSwitchAppsOptionsList(orgId, requestBody, duaTokenId)
+      return await OdmApiClient.GetSwitchAppsOptionsList(orgId, requestBody, duaTokenId)
         .ContinueWith(t =>
       {
         // Each item is converted one to one, keeping the server's order.
         return t.Result.Select(s => SwitchAppsOptionsWithPreviousRunsProxy.Convert(s)).ToList();
       });
-
-      return switchAppsOptionsRuns;
     }
 
     /// <summary>

@@ -69,8 +69,7 @@ namespace OutlookAgent
           {
             return "";
           }
-          var path = string.Empty;
-          path = key.GetValue(@"Path") as string;
+          var path = key.GetValue(@"Path") as string;
           if (!string.IsNullOrEmpty(path))
           {
             // The App Paths value is a folder. A backslash is added only if missing, e.g.
