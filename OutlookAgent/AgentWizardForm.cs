@@ -26,7 +26,7 @@ namespace OutlookAgent
 #pragma warning disable S1192 // String literals should not be duplicated
     public class AgentWizardForm : Form
     {
-        AutoResetEvent hEvent = new AutoResetEvent(false);
+        AutoResetEvent odbConfigCheckDone = new AutoResetEvent(false);
         private int ODBWaitTimeoutSeconds = 90;
 
         private int ThreadExitTimeout = 30;
@@ -893,7 +893,7 @@ namespace OutlookAgent
         {
             // For an app step: if it will run, NotStarted; if not but it already succeeded,
             // Success; otherwise NotConfigured, which greys the row.
-            System.Func<bool, OutlookState, OutlookState> w = (doIt, status) =>
+            System.Func<bool, OutlookState, OutlookState> appStepStatus = (doIt, status) =>
             {
                 return doIt
                     ? OutlookState.NotStarted
@@ -912,16 +912,16 @@ namespace OutlookAgent
 
             SetPreScriptStatus(outlookPreScriptStatus, GetStatusDescription(outlookPreScriptStatus, ConfigurationStages.PreProcessingScript));
 
-            OutlookState outlookAppStatus = w(DoOutlookApp, OutlookSuccess);
+            OutlookState outlookAppStatus = appStepStatus(DoOutlookApp, OutlookSuccess);
             SetOutlookStatus(outlookAppStatus, GetStatusDescription(outlookAppStatus, ConfigurationStages.OutlookProfile));
 
-            OutlookState teamsAppStatus = w(DoTeamsApp, TeamSuccess);
+            OutlookState teamsAppStatus = appStepStatus(DoTeamsApp, TeamSuccess);
             SetTeamsStatus(teamsAppStatus, GetStatusDescription(teamsAppStatus, ConfigurationStages.TeamsProfile));
 
-            OutlookState odbAppStatus = w(DoODBApp, OneDriveSuccess);
+            OutlookState odbAppStatus = appStepStatus(DoODBApp, OneDriveSuccess);
             SetOneDriveStatus(odbAppStatus, GetStatusDescription(odbAppStatus, ConfigurationStages.ODBProfile));
 
-            OutlookState licenseStatus = w(DoLicense, LicenseSuccess);
+            OutlookState licenseStatus = appStepStatus(DoLicense, LicenseSuccess);
             SetLicenseStatus(licenseStatus, GetStatusDescription(licenseStatus, ConfigurationStages.LicenseCleanup));
 
             OutlookState outlookPostScriptStatus = RunPostProcessingScript ? OutlookState.NotStarted : OutlookState.NotConfigured;
@@ -1140,8 +1140,8 @@ namespace OutlookAgent
 
             try
             {
-                string[] line = File.ReadAllLines(Log.LogFilePath);
-                var indexedLines = line.Select((str, ix) => new { line = str, index = ix });
+                string[] lines = File.ReadAllLines(Log.LogFilePath);
+                var indexedLines = lines.Select((str, ix) => new { line = str, index = ix });
 
                 // The last match is used so that only the current attempt's section is searched,
                 // not sections from earlier attempts.
@@ -1198,8 +1198,8 @@ namespace OutlookAgent
                 // Profile created successfully, results messaging
                 // Need to wait for complete
                 Log.Information(string.Format(Resources.WaitingForCompleteFormat, ODBWaitTimeoutSeconds));
-                StartOBDConfigWait();
-                hEvent.WaitOne(ODBWaitTimeoutSeconds * 1000);
+                StartODBConfigWait();
+                odbConfigCheckDone.WaitOne(ODBWaitTimeoutSeconds * 1000);
                 if (!bODBRegistryUpdateComplete)
                 {
                     SetTopPanelText(OutlookState.Warning, Resources.PleaseLoginOneDrive);
@@ -1644,12 +1644,12 @@ namespace OutlookAgent
         #region ODB Registry Wait Timer
 
         /// <summary>
-        /// Starts a one-shot 5-second check for the OneDrive registry. hEvent is reset first, so a
+        /// Starts a one-shot 5-second check for the OneDrive registry. odbConfigCheckDone is reset first, so a
         /// signal left from the previous wait does not release ProcessODBComplete at once.
         /// </summary>
-        private void StartOBDConfigWait()
+        private void StartODBConfigWait()
         {
-            hEvent.Reset();
+            odbConfigCheckDone.Reset();
             if (odbConfigCheckTimer == null)
             {
                 odbConfigCheckTimer = new System.Timers.Timer();
@@ -1674,7 +1674,7 @@ namespace OutlookAgent
             if (ODBConfiguration.IsODBConfiguredForThisCID(m_ProgramArgs.TargetUserObjectId))
             {
                 bODBRegistryUpdateComplete = true;
-                hEvent.Set();
+                odbConfigCheckDone.Set();
                 odbConfigCheckTimer.Close();
             }
             else
@@ -1684,7 +1684,7 @@ namespace OutlookAgent
         }
 
         /// <summary>
-        /// Stops the timer on the UI thread, marshalled through lblProgressIcon, and sets hEvent so
+        /// Stops the timer on the UI thread, marshalled through lblProgressIcon, and sets odbConfigCheckDone so
         /// no waiter stays blocked. With BeginInvoke the cleanup may happen after the caller has
         /// moved on.
         /// </summary>
@@ -1701,7 +1701,7 @@ namespace OutlookAgent
                 odbConfigCheckTimer.Elapsed -= OdbConfigCheckTimer_Elapsed;
                 odbConfigCheckTimer.Close();
             }
-            hEvent.Set();
+            odbConfigCheckDone.Set();
         }
 
         #endregion
@@ -2619,7 +2619,7 @@ namespace OutlookAgent
         /// </summary>
         private bool IsOneDriveConfiguredForSourceAccount(ODBRegistry odbRegistry)
         {
-            Func<string, bool> judgeAndLog = (name) =>
+            Func<string, bool> logMatchedIdentity = (name) =>
             {
                 Log.Verbose($"OneDrive is configured for '{name}'");
                 return true;
@@ -2627,14 +2627,14 @@ namespace OutlookAgent
 
             if (odbRegistry.IsODBConfiguredForThisEmail(m_ProgramArgs.PreviousAddress))
             {
-                return judgeAndLog(m_ProgramArgs.PreviousAddress);
+                return logMatchedIdentity(m_ProgramArgs.PreviousAddress);
             }
             if (odbRegistry.IsODBConfiguredForThisEmail(m_ProgramArgs.PreviousUserName))
             {
-                return judgeAndLog(m_ProgramArgs.PreviousUserName);
+                return logMatchedIdentity(m_ProgramArgs.PreviousUserName);
             }
 
-            return odbRegistry.IsODBConfiguredForThisCID(m_ProgramArgs.SourceUserObjectId) && judgeAndLog(m_ProgramArgs.SourceUserObjectId);
+            return odbRegistry.IsODBConfiguredForThisCID(m_ProgramArgs.SourceUserObjectId) && logMatchedIdentity(m_ProgramArgs.SourceUserObjectId);
         }
 
         /// <summary>
