@@ -340,7 +340,7 @@ namespace OutlookAgent
 
             if (!string.IsNullOrEmpty(Properties.Settings.Default.APIEndpoint) && string.IsNullOrEmpty(m_ProgramArgs.APIEndpoint))
             {
-                m_ProgramArgs.APIEndpoint = Properties.Settings.Default.APIEndpoint.ToString();
+                m_ProgramArgs.APIEndpoint = Properties.Settings.Default.APIEndpoint;
             }
 
             // Bootstrap the product
@@ -2483,8 +2483,6 @@ namespace OutlookAgent
                 Log.Verbose("No tasks were configured for this profile.");
             }
 
-            var anyStepConfigured = false;
-
             if (!DoOutlookApp)
             {
                 OutlookSuccess = OutlookState.NotStarted;
@@ -2604,12 +2602,10 @@ namespace OutlookAgent
                 }
             }
             // Previously run values can mark steps as already completed
-            var previousRun = GetPreviousRun(message);
-            ConsiderPreviousRun(previousRun);
+            ConsiderPreviousRun(GetPreviousRun(message));
             ShowStatuses();
 
-            anyStepConfigured = DoOutlookApp || DoODBApp || DoTeamsApp || DoLicense;
-            return anyStepConfigured;
+            return DoOutlookApp || DoODBApp || DoTeamsApp || DoLicense;
         }
 
         /// <summary>
@@ -3019,8 +3015,7 @@ namespace OutlookAgent
             RebootInventory.CleanupAutostart();
             if (RebootInv.GetOneDriveAutostartValue() == null)
             {
-                string OneDriveAutostartValue = DuaAppReg.GetStringValue("OneDriveAutostart");
-                RebootInv.SetOneDriveAutostartValue(OneDriveAutostartValue);
+                RebootInv.SetOneDriveAutostartValue(DuaAppReg.GetStringValue("OneDriveAutostart"));
             }
             DuaAppReg.DeleteValue("OneDriveAutostart");
             DuaAppReg.DeleteValue("RebootDecisionTime");
