@@ -91,7 +91,7 @@ namespace OutlookAgent
         private bool _configureoutlook = false;
         private bool _configureteams = false;
         private bool _configureodb = false;
-        internal ConfigurationStages m_ConfigStage = 0;
+        internal ConfigurationStages m_ConfigStage = ConfigurationStages.ParseArgs;
         private LinkLabelLinkClickedEventHandler LinkClickHandlerOverride = null;
 
         /// <summary>
@@ -1071,7 +1071,7 @@ namespace OutlookAgent
 
                 // Exit code 10 is the helper's way of saying post-processing is still needed. It
                 // is logged and not treated as an error.
-                if (ProfileProcessExitCode == 10)
+                if (ProfileProcessExitCode == (int)ExitCodes.PostOutlookLaunchProcessingRequired)
                 {
                     // On purpose!
                     Log.Information(Resources.PostProcessSig);
@@ -1602,11 +1602,11 @@ namespace OutlookAgent
                 {
                     if (m_ConfigStage == ConfigurationStages.OutlookProfile)
                     {
-                        ProfileProcessExitCode = 10; // That's means MAPI Profile configured at this stage correctly!
+                        ProfileProcessExitCode = (int)ExitCodes.PostOutlookLaunchProcessingRequired; // That's means MAPI Profile configured at this stage correctly!
                     }
                     else
                     {
-                        ProfileProcessExitCode = 0;
+                        ProfileProcessExitCode = (int)ExitCodes.Success;
                     }
                 }
                 else
@@ -1624,7 +1624,7 @@ namespace OutlookAgent
                 // Code 10 from the Outlook stage is the only path that sets
                 // OutlookPostProcessingRequired. That flag later makes DoOutlookPostProcessing run
                 // the helper again.
-                if ((m_ConfigStage == ConfigurationStages.OutlookProfile) && (ProfileProcessExitCode == 10))
+                if ((m_ConfigStage == ConfigurationStages.OutlookProfile) && (ProfileProcessExitCode == (int)ExitCodes.PostOutlookLaunchProcessingRequired))
                 {
                     // Outlook profile post processing is required
                     Log.Verbose("Setting OutlookPostProcessingRequired flag to true");
@@ -2978,7 +2978,7 @@ namespace OutlookAgent
                     }
                     if (!msemsSectionReady)
                     {
-                        ProfileProcessExitCode = 1; // general error
+                        ProfileProcessExitCode = (int)ExitCodes.Fail; // general error
                         profileProcessingEncountedAnError = true;
                         Log.Information(Resources.SignatureFail);
                     } 
