@@ -2393,7 +2393,7 @@ namespace OutlookAgent
         /// </summary>
         private List<string> GatherRegistryAccounts()
         {
-            //1. Find Ol Profiles of any version
+            // Find Ol Profiles of any version
             var accounts = new List<string>();
 
             accounts.AddRange(OutlookOps.FindAccounts());
