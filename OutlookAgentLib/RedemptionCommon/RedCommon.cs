@@ -52,11 +52,11 @@ namespace RedemptionCommon
             String msgStoreProviderUID = String.Empty;
             String allStoreProviderUID = String.Empty;
 
-            const int oneThousand25Token = 0x6641001F;
-            const int oneThousand26Token = 0x3D16001F;
-            const int oneThousand27Token = 0x6658001F;
-            const int oneThousandDOTToken = 0x3001001F;      // PR_DISPLAY_NAME
-            const int oneThousand29Token = 0x3D150102;
+            const int smtpAddressTag = 0x6641001F;
+            const int userNameTag = 0x3D16001F;
+            const int altUserNameTag = 0x6658001F;
+            const int displayNameTag = 0x3001001F;      // PR_DISPLAY_NAME
+            const int emsmdbSectionUidTag = 0x3D150102;
 
             try
             {
@@ -72,19 +72,19 @@ namespace RedemptionCommon
                 rdoMessageStoreProfSect = rdoEditProfile.GlobalProfSect;
                 // This UID, read from the global section, picks which provider of the new service
                 // gets the address and user name written below.
-                msgStoreProviderUID = rdoMessageStoreProfSect[oneThousand29Token];
+                msgStoreProviderUID = rdoMessageStoreProfSect[emsmdbSectionUidTag];
                 // ProfMan collections are 1-based, so the loop runs from 1 to Count inclusive.
-                for (int jl = 1; jl <= rdoService.Providers.Count; jl++)
+                for (int providerIndex = 1; providerIndex <= rdoService.Providers.Count; providerIndex++)
                 {
-                    ProfMan.Provider rdoProvider = rdoService.Providers[jl];
+                    ProfMan.Provider rdoProvider = rdoService.Providers[providerIndex];
                     if (rdoProvider.UID == msgStoreProviderUID)
                     {
                         OutlookAgentLib.Log.Verbose("Modifying 'all stores provider' SMTP: " + pa.Address + " UserName: " + pa.UserName);
                         rdoAllStoreProvider = rdoProvider.ProfSect;
-                        rdoAllStoreProvider[oneThousandDOTToken] = pa.Address;
-                        rdoAllStoreProvider[oneThousand25Token] = "SMTP:" + pa.Address;
-                        rdoAllStoreProvider[oneThousand26Token] = pa.UserName;
-                        rdoAllStoreProvider[oneThousand27Token] = pa.UserName;
+                        rdoAllStoreProvider[displayNameTag] = pa.Address;
+                        rdoAllStoreProvider[smtpAddressTag] = "SMTP:" + pa.Address;
+                        rdoAllStoreProvider[userNameTag] = pa.UserName;
+                        rdoAllStoreProvider[altUserNameTag] = pa.UserName;
                         // The UID for the second loop is read only here. If no provider matched
                         // above, it stays empty and the second loop is expected to find nothing.
                         allStoreProviderUID = rdoService.ProfSect[0x3D000102];
@@ -95,17 +95,17 @@ namespace RedemptionCommon
 
                 // This pass must run after the first one, because it depends on the UID captured
                 // there.
-                for (int jl = 1; jl <= rdoService.Providers.Count; jl++)
+                for (int providerIndex = 1; providerIndex <= rdoService.Providers.Count; providerIndex++)
                 {
-                    ProfMan.Provider rdoProvider = rdoService.Providers[jl];
+                    ProfMan.Provider rdoProvider = rdoService.Providers[providerIndex];
                     if (rdoProvider.UID == allStoreProviderUID)
                     {
                         OutlookAgentLib.Log.Verbose("Modifying 'Message Store Section' SMTP: " + pa.Address);
                         rdoMessageStoreProvider = rdoProvider.ProfSect;
                         // Writes the same address as the first section, once with the "SMTP:"
                         // prefix and once without it as the display name.
-                        rdoMessageStoreProvider[oneThousand25Token] = "SMTP:" + pa.Address;
-                        rdoMessageStoreProvider[oneThousandDOTToken] = pa.Address;
+                        rdoMessageStoreProvider[smtpAddressTag] = "SMTP:" + pa.Address;
+                        rdoMessageStoreProvider[displayNameTag] = pa.Address;
                         break;
                     }
                 }
@@ -160,19 +160,19 @@ namespace RedemptionCommon
                 
                 // Lists every profile name before searching, so the log shows what was available
                 // if no match turns up.
-                for (int jl = 1; jl <= rdoProfiles.Count; jl++)
+                for (int profileIndex = 1; profileIndex <= rdoProfiles.Count; profileIndex++)
                 {
-                    OutlookAgentLib.Log.Information(string.Format("\t{0}: {1}", OutlookAgentLib.Resource.Name, rdoProfiles[jl].Name));
+                    OutlookAgentLib.Log.Information(string.Format("\t{0}: {1}", OutlookAgentLib.Resource.Name, rdoProfiles[profileIndex].Name));
                 }
 
-                for (int jl = 1; jl <= rdoProfiles.Count; jl++)
+                for (int profileIndex = 1; profileIndex <= rdoProfiles.Count; profileIndex++)
                 {
                     // CompareTo is case-sensitive, so the temporary name must match exactly. The
                     // first match wins and the loop stops there.
-                    if (rdoProfiles[jl].Name.CompareTo(i_TemporaryProfileName) == 0)
+                    if (rdoProfiles[profileIndex].Name.CompareTo(i_TemporaryProfileName) == 0)
                     {
-                        rdoCopyOfProfile = rdoProfiles[jl].Copy(pa.ProfileName);
-                        intProfileNumber = jl;
+                        rdoCopyOfProfile = rdoProfiles[profileIndex].Copy(pa.ProfileName);
+                        intProfileNumber = profileIndex;
                         fRetVal = true;
                         break;
                     }
@@ -350,7 +350,7 @@ namespace RedemptionCommon
                 rdoSession.Logon(profileName, Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing);
                 rdoAccounts = rdoSession.Accounts;
 
-                for (int oo = 1; oo <= rdoAccounts.Count; oo++)
+                for (int accountIndex = 1; accountIndex <= rdoAccounts.Count; accountIndex++)
                 {
                     RDOAccount rdoAccount = null;
 
@@ -358,7 +358,7 @@ namespace RedemptionCommon
                     {
                         // Redemption items are 1-based. Each account is released in the inner
                         // finally, even when Save throws.
-                        rdoAccount = rdoAccounts.Item(oo);
+                        rdoAccount = rdoAccounts.Item(accountIndex);
 
                         if (string.Equals(rdoAccount.Name, "Microsoft Exchange", StringComparison.InvariantCultureIgnoreCase))
                         {
@@ -603,13 +603,13 @@ namespace RedemptionCommon
                     {
                         using (RegistryKey regKey1 = regKey.OpenSubKey(subKeyName))
                         {
-                            var uniqueMsgStoreUID03102 = regKey1.GetValue("001e6750");
-                            if (null != uniqueMsgStoreUID03102)
+                            var mailboxMark = regKey1.GetValue("001e6750");
+                            if (null != mailboxMark)
                             {
-                                Object eADOnMicrosoftSMTPAddress03640 = regKey1.GetValue("001f6641");
-                                if (null != eADOnMicrosoftSMTPAddress03640)
+                                Object smtpAddressValue = regKey1.GetValue("001f6641");
+                                if (null != smtpAddressValue)
                                 {
-                                    m_OnMicrosoftSMTPAddress = OutlookAgentLib.ByteArrayExtensions.ArrayToString((byte[])eADOnMicrosoftSMTPAddress03640);
+                                    m_OnMicrosoftSMTPAddress = OutlookAgentLib.ByteArrayExtensions.ArrayToString((byte[])smtpAddressValue);
 
                                     if (m_OnMicrosoftSMTPAddress.StartsWith("SMTP:"))
                                     {
@@ -653,20 +653,20 @@ namespace RedemptionCommon
                         // values.
                         using (RegistryKey regKey1 = regKey.OpenSubKey(subKeyName, true))
                         {
-                            var deliveryMailNickname = regKey1.GetValue("001f3006");
-                            if (null != deliveryMailNickname)
+                            var sectionValue = regKey1.GetValue("001f3006");
+                            if (null != sectionValue)
                             {
-                                var characterSet = OutlookAgentLib.ByteArrayExtensions.ArrayToString((byte[])deliveryMailNickname);
+                                var providerDisplayName = OutlookAgentLib.ByteArrayExtensions.ArrayToString((byte[])sectionValue);
 
-                                if (!string.IsNullOrEmpty(characterSet))
+                                if (!string.IsNullOrEmpty(providerDisplayName))
                                 {
                                     
-                                    if (characterSet.CompareTo("Microsoft Exchange Message Store") == 0) //provider
+                                    if (providerDisplayName.CompareTo("Microsoft Exchange Message Store") == 0) //provider
                                     {
-                                        var binaryItem00366 = regKey1.GetValue("00036688");
+                                        var existingControlItem = regKey1.GetValue("00036688");
                                         // An existing 00036688 value is kept as it is. It is only
                                         // created when missing.
-                                        if (null == binaryItem00366)
+                                        if (null == existingControlItem)
                                         {
                                             regKey1.SetValue("00036688", controlItem, RegistryValueKind.Binary);
                                         }
@@ -675,17 +675,17 @@ namespace RedemptionCommon
                                         OutlookAgentLib.RegistryKeyExtensions.UpdateKeyTextType(regKey1, "001f6641", m_OnMicrosoftSMTPAddress);
                                     }
 
-                                    if (characterSet.CompareTo("Microsoft Exchange Transport") == 0) //provider
+                                    if (providerDisplayName.CompareTo("Microsoft Exchange Transport") == 0) //provider
                                     {
                                         OutlookAgentLib.RegistryKeyExtensions.UpdateKeyTextType(regKey1, "001f6641", m_OnMicrosoftSMTPAddress);
                                     }
                                 }
                             }
 
-                            deliveryMailNickname = regKey1.GetValue("001e6750");
+                            sectionValue = regKey1.GetValue("001e6750");
                             // This block is skipped while m_OnMicrosoftAddress is empty, so the
                             // stored addresses are not overwritten with nothing.
-                            if (null != deliveryMailNickname && !string.IsNullOrEmpty(m_OnMicrosoftAddress))
+                            if (null != sectionValue && !string.IsNullOrEmpty(m_OnMicrosoftAddress))
                             {
                                 OutlookAgentLib.RegistryKeyExtensions.UpdateKeyTextType(regKey1, "001f3001", m_OnMicrosoftAddress);   // PR_DISPLAY_NAME
                                 OutlookAgentLib.RegistryKeyExtensions.UpdateKeyTextType(regKey1, "001f6607", m_OnMicrosoftAddress);
