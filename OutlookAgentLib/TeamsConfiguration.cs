@@ -44,9 +44,9 @@ namespace OutlookAgentLib
             try {
                 // Constructed before any path check so the registry test below runs even when the
                 // executable is missing.
-                TeamsRegistry tm = new TeamsRegistry();
+                TeamsRegistry teamsRegistry = new TeamsRegistry();
                 bool checkDesktopConfig = false;
-                bool usingPersonalVersion = tm.IsTeamsRegistryConfigured();
+                bool registryConfigured = teamsRegistry.IsTeamsRegistryConfigured();
 
                 // Teams config files are in <APPDATA-Roaming>\Microsoft\Teams
                 path = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\" + @"Microsoft\Teams";
@@ -75,7 +75,7 @@ namespace OutlookAgentLib
 
                 // Registry configuration alone is enough to report true; the desktop-config.json
                 // check only adds a second way to succeed.
-                bRet = usingPersonalVersion | checkDesktopConfig;
+                bRet = registryConfigured | checkDesktopConfig;
             }
             catch (Exception ex) {
                 Log.Error(ex, "Exception in IsTeamsInstalledAndConfigured");
@@ -146,8 +146,8 @@ namespace OutlookAgentLib
                     !UpdateTeamsHooksJSON(rootFolderForTeams))
                     throw new IOException("Unable to update the Teams configuration files");
                 // Remove registry items
-                TeamsRegistry tm = new TeamsRegistry();
-                tm.RemoveStartupRegEntries();
+                TeamsRegistry teamsRegistry = new TeamsRegistry();
+                teamsRegistry.RemoveStartupRegEntries();
 
                 Log.Information(@"Starting up 'Microsoft Teams'");
                 if (!ProcessRoutines.SpawnProcess(pathToTeams, "", "")) {
@@ -199,7 +199,7 @@ namespace OutlookAgentLib
                         catch (Exception ex) {
                             // A failure on one entry is logged and the loop continues with the
                             // rest, so the method still returns true.
-                            Log.Error(ex, @"Exception processing {0}: '{1}", val._fileOrFolder, val.Name);
+                            Log.Error(ex, @"Exception processing {0}: '{1}", val.FileOrFolder, val.Name);
                         }
                     }
                     else {
@@ -637,7 +637,7 @@ namespace OutlookAgentLib
                 string folderVal = insertRow.Field<string>("IsFolder");
                 entry = new TeamsFileAndFolderDetail {
                     Name = string.IsNullOrWhiteSpace(fname) ? "" : fname,
-                    _fileOrFolder = string.IsNullOrWhiteSpace(folderVal) || !folderVal.Contains("1") ? FileOrFolder.File : FileOrFolder.Folder
+                    FileOrFolder = string.IsNullOrWhiteSpace(folderVal) || !folderVal.Contains("1") ? FileOrFolder.File : FileOrFolder.Folder
                 };
             }
             catch (Exception ex) {

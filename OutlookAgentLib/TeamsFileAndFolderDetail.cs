@@ -11,14 +11,14 @@ namespace OutlookAgentLib
         /// <summary>
         ///     Item is either a File or Folder
         /// </summary>
-        public FileOrFolder _fileOrFolder { get; set; } = FileOrFolder.Unknown;
+        public FileOrFolder FileOrFolder { get; set; } = FileOrFolder.Unknown;
 
         /// <summary>
         /// Both properties are false while the kind is Unknown, so an item built without a kind is
         /// neither deleted nor backed up.
         /// </summary>
-        public bool IsFolder => this._fileOrFolder == FileOrFolder.Folder;
-        public bool IsFile => this._fileOrFolder == FileOrFolder.File;
+        public bool IsFolder => this.FileOrFolder == FileOrFolder.Folder;
+        public bool IsFile => this.FileOrFolder == FileOrFolder.File;
         /// <summary>
         ///     Single name (not full path) for file or folder item
         /// </summary>

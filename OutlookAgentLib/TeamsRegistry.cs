@@ -20,16 +20,16 @@ namespace OutlookAgentLib
             bool bSkip = false;
             try
             {
-				using (RegistryKey hklm = RegistryBase.GetBasePathRegistryKey(TeamsRegistryRootPath, false))
+				using (RegistryKey teamsKey = RegistryBase.GetBasePathRegistryKey(TeamsRegistryRootPath, false))
                 {
-                    if (hklm == null)
+                    if (teamsKey == null)
                     {
                         Log.Verbose(KeyCheckMessage, TeamsRegistryRootPath);
                         return bSkip;
                     }
 
-                    string upn = hklm.GetKeyText("HomeUserUpn", true);
-                    int loggedin = hklm.GetKeyDword("LoggedInOnce");
+                    string upn = teamsKey.GetKeyText("HomeUserUpn", true);
+                    int loggedin = teamsKey.GetKeyDword("LoggedInOnce");
 
                     if (!String.IsNullOrWhiteSpace(upn) && 0 < loggedin)
                     {
@@ -69,9 +69,9 @@ namespace OutlookAgentLib
             bool bSkip = false;
             try
             {
-				using (RegistryKey hklm = RegistryBase.GetBasePathRegistryKey(TeamsRegistryRootPath, true))
+				using (RegistryKey teamsKey = RegistryBase.GetBasePathRegistryKey(TeamsRegistryRootPath, true))
                 {
-                    if (hklm == null)
+                    if (teamsKey == null)
                     {
                         Log.Verbose(KeyCheckMessage, TeamsRegistryRootPath);
                         return bSkip;
@@ -79,8 +79,8 @@ namespace OutlookAgentLib
 
                     // LoggedInOnce is kept. With HomeUserUpn gone, IsTeamsRegistryConfigured
                     // returns false afterwards.
-                    hklm.DeleteValueAndName("HomeUserUpn");
-                    hklm.DeleteValueAndName("webAccountId");
+                    teamsKey.DeleteValueAndName("HomeUserUpn");
+                    teamsKey.DeleteValueAndName("webAccountId");
 
                 }
             }
@@ -100,9 +100,9 @@ namespace OutlookAgentLib
         {
             List<string> result = new List<string>();
 
-            using (RegistryKey hklm = RegistryBase.GetBasePathRegistryKey(TeamsRegistryRootPath, false))
+            using (RegistryKey teamsKey = RegistryBase.GetBasePathRegistryKey(TeamsRegistryRootPath, false))
             {
-                string account = hklm?.GetKeyText("HomeUserUpn", true);
+                string account = teamsKey?.GetKeyText("HomeUserUpn", true);
 
                 if (!string.IsNullOrWhiteSpace(account))
                 {
