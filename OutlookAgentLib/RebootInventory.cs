@@ -133,8 +133,8 @@ namespace OutlookAgentLib
 		public static void InitiateSystemRestart()
 		{
 			System.Diagnostics.Process reboot = new System.Diagnostics.Process();
-			var assemblylocation = Environment.GetFolderPath(Environment.SpecialFolder.System);
-			var cmdexe = Path.Combine(assemblylocation, "cmd.exe");
+			var systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
+			var cmdexe = Path.Combine(systemFolder, "cmd.exe");
 
 			reboot.StartInfo.FileName = cmdexe;
 			reboot.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;

@@ -11,7 +11,6 @@ namespace OutlookAgentLib
       /// </summary>
       public static string GetKeyText(this RegistryKey key, string valueName)
       {
-         var rslt = string.Empty;
          try
          {
             if (key != null && !string.IsNullOrEmpty(valueName))
@@ -32,7 +31,7 @@ namespace OutlookAgentLib
          {
             var eid = ex.HResult;
          }
-         return rslt;
+         return string.Empty;
       }
 
       /// <summary>
@@ -41,7 +40,6 @@ namespace OutlookAgentLib
       /// </summary>
       public static string GetValueAsString(this RegistryKey key, string valueName)
       {
-         var rslt = string.Empty;
          try
          {
             var valKind = key.GetValueKind(valueName);
@@ -57,7 +55,7 @@ namespace OutlookAgentLib
          {
             var eid = ex.HResult;
          }
-         return rslt;
+         return string.Empty;
       }
 
       public static void UpdateKeyTextType(this RegistryKey key, string valName, string value)
@@ -79,7 +77,7 @@ namespace OutlookAgentLib
                   // value kind.
                   var newval = value.StringToByteArray();
                   if (newval != null)
-                     key.SetValue(valName, (object)newval, RegistryValueKind.Binary);
+                     key.SetValue(valName, newval, RegistryValueKind.Binary);
                }
             }
          }

@@ -11,20 +11,19 @@ namespace OutlookAgentLib
         /// </summary>
         public static SecureString ConvertToSecureString(string insecure)
         {
-            SecureString temp = new SecureString();
+            SecureString secureString = new SecureString();
 
-            string s = insecure;
-            foreach (char c in s)
+            foreach (char c in insecure)
             {
                 if (c == 0)
                     break;
 				
-                temp.AppendChar(c);
+                secureString.AppendChar(c);
             }
 
             // Be sure to make the password string immutable
-            temp.MakeReadOnly();
-            return temp;
+            secureString.MakeReadOnly();
+            return secureString;
         }
 
         public static string ConvertToInsecureString(SecureString secure)
