@@ -53,7 +53,7 @@ namespace OutlookAgent64
 
 		private int Run(string[] args)
 		{
-			ProfileResults eCompleteParameterError = ProfileResults.InvalidProgramArgs;
+			ProfileResults processingResult = ProfileResults.InvalidProgramArgs;
 			try
 			{
 				ProgramArguments programArgument = ProgramArguments.ParseCommandLine(args);
@@ -61,12 +61,11 @@ namespace OutlookAgent64
 				{
 					Console.Error.WriteLine(Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>().Title);
 					Console.Error.WriteLine("The command line is not valid.");
-					int num = AgentLibUtils.ProfileResultsToExitCode(eCompleteParameterError);
-					return num;
+					return AgentLibUtils.ProfileResultsToExitCode(processingResult);
 				}
 				// From here on the result starts as OK; a work unit matching no case leaves it at
 				// OK.
-				eCompleteParameterError = ProfileResults.Success;
+				processingResult = ProfileResults.Success;
 				Log.Init(programArgument.LogFilePath);
 				Log.LoggingLevel = programArgument.LogLevel;
 				Log.Information(string.Format("Initializing 64 bit working process. 0x{0:X}", programArgument.WorkUnit));
@@ -76,13 +75,13 @@ namespace OutlookAgent64
 					case ConfigurationStages.OutlookProfile:
 					{
 						profileRoutines = new ProfileRoutines(programArgument);
-						eCompleteParameterError = ((IRedemptionCommon)new RedemptionCommon.RedCommon()).DoProfileGeneration(programArgument);
+						processingResult = new RedemptionCommon.RedCommon().DoProfileGeneration(programArgument);
 						// Settings are carried over only when generation succeeded and a previous
 						// address was given; the transfer's result then replaces the generation
 						// result.
-						if ((eCompleteParameterError == ProfileResults.Success) && !string.IsNullOrEmpty(programArgument.PreviousAddress))
+						if ((processingResult == ProfileResults.Success) && !string.IsNullOrEmpty(programArgument.PreviousAddress))
 						{
-							eCompleteParameterError = profileRoutines.TransferSettingsFromOldProfile(programArgument.SourceProfileName);
+							processingResult = profileRoutines.TransferSettingsFromOldProfile(programArgument.SourceProfileName);
 						}
 						// Set after every Redemption stage so Main unloads the library only when a
 						// stage has used it.
@@ -91,38 +90,37 @@ namespace OutlookAgent64
 					}
 					case ConfigurationStages.FixProfile:
 					{
-						((IRedemptionCommon)new RedemptionCommon.RedCommon()).SetProfileAccountName(programArgument.ProfileName, programArgument.Address);
+						new RedemptionCommon.RedCommon().SetProfileAccountName(programArgument.ProfileName, programArgument.Address);
 						Program.unloadRedemptionDll = true;
 						break;
 					}
 					case ConfigurationStages.OutlookPostProcessing:
 					{
-						((IRedemptionCommon)new RedemptionCommon.RedCommon()).TransferPSTsFromOldProfile(programArgument);
+						new RedemptionCommon.RedCommon().TransferPSTsFromOldProfile(programArgument);
 						Program.unloadRedemptionDll = true;
 						break;
 					}
 				}
-				return AgentLibUtils.ProfileResultsToExitCode(eCompleteParameterError);
+				return AgentLibUtils.ProfileResultsToExitCode(processingResult);
 			}
 			catch (Exception exception)
 			{
 				Console.WriteLine("General exception in 64 bit profile generation helper: {0}", exception.Message);
-				Log.Error(exception, "General exception in 64 bit profile generation helper", new object[0]);
-				eCompleteParameterError = ProfileResults.Fail;
+				Log.Error(exception, "General exception in 64 bit profile generation helper");
+				processingResult = ProfileResults.Fail;
 			}
 			finally
 			{
-				Log.Information("64 bit agent exit " + eCompleteParameterError.ToString());
+				Log.Information("64 bit agent exit " + processingResult.ToString());
 				// Written to standard output so a parent process can read the result even if it
 				// does not check the exit code.
-				Console.WriteLine("processingResult:{0}", eCompleteParameterError);
+				Console.WriteLine("processingResult:{0}", processingResult);
 				Console.Out.Flush();
 				// Runs on every path, including the invalid-command-line return, so the process
 				// exit code always matches the final result.
-				Program.exitCode = AgentLibUtils.ProfileResultsToExitCode(eCompleteParameterError);
+				Program.exitCode = AgentLibUtils.ProfileResultsToExitCode(processingResult);
 			}
-			int num1 = AgentLibUtils.ProfileResultsToExitCode(eCompleteParameterError);
-			return num1;
+			return AgentLibUtils.ProfileResultsToExitCode(processingResult);
 		}
 	}
 }
