@@ -44,8 +44,7 @@ namespace OutlookAgent32
         {
             AppDomain.CurrentDomain.UnhandledException += UnhandledException;
 
-            Program p = new Program();
-            p.Run(args);
+            new Program().Run(args);
             try
             {
                 // Cleanup runs only after a stage used Redemption. An unrecognised WorkUnit skips
@@ -82,33 +81,30 @@ namespace OutlookAgent32
                 Log.Init(arguments.LogFilePath);
                 Log.LoggingLevel = arguments.LogLevel;
                 Log.Information(String.Format("Initializing 32 bit working process. 0x{0:X}", arguments.WorkUnit));
-                IProfileRoutines redemption = null;
+                IProfileRoutines profileRoutines = null;
                 switch (arguments.WorkUnit)
                 {
                     case ConfigurationStages.OutlookProfile:
-                        redemption = new ProfileRoutines(arguments);
-                        IRedemptionCommon rr = new RedCommon();
-                        processingResult = rr.DoProfileGeneration(arguments);
+                        profileRoutines = new ProfileRoutines(arguments);
+                        processingResult = new RedCommon().DoProfileGeneration(arguments);
 
                         // Settings are transferred only after the profile was generated
                         // successfully and a previous address is given. The transfer result
                         // replaces Success.
                         if (processingResult == ProfileResults.Success && !String.IsNullOrEmpty(arguments.PreviousAddress))
-                            processingResult = redemption.TransferSettingsFromOldProfile(arguments.SourceProfileName);
+                            processingResult = profileRoutines.TransferSettingsFromOldProfile(arguments.SourceProfileName);
 
                         unloadRedemptionDll = true;
                         break;
                     case ConfigurationStages.FixProfile:
-                        IRedemptionCommon redfix = new RedCommon();
                         // The result is not captured, so this stage reports Success unless it
                         // throws.
-                        redfix.SetProfileAccountName(arguments.ProfileName, arguments.Address);
+                        new RedCommon().SetProfileAccountName(arguments.ProfileName, arguments.Address);
 
                         unloadRedemptionDll = true;
                         break;
                     case ConfigurationStages.OutlookPostProcessing:
-                        IRedemptionCommon pstt = new RedCommon();
-                        pstt.TransferPSTsFromOldProfile(arguments);
+                        new RedCommon().TransferPSTsFromOldProfile(arguments);
 
                         unloadRedemptionDll = true;
                         break;
