@@ -16,18 +16,18 @@ namespace DUALicenseManagementService
             TraceListener eventLogListener = new EventLogListener(DUA_LMS.DUAServiceName);
             Trace.Listeners.Add(eventLogListener);
 
-            using (DUA_LMS livelyNotificationSvc = new DUA_LMS())
+            using (DUA_LMS service = new DUA_LMS())
             {
                 // False when the service control manager starts the process; a user launch runs in
                 // console mode instead.
                 if (Environment.UserInteractive)
                 {
-                    livelyNotificationSvc.RunAsConsole(args);
+                    service.RunAsConsole(args);
                 }
                 else
                 {
 
-                    ServiceBase[] servicesToRun = new DUA_LMS[] { livelyNotificationSvc };
+                    ServiceBase[] servicesToRun = new DUA_LMS[] { service };
                     ServiceBase.Run(servicesToRun);
                 }
             }
