@@ -75,7 +75,6 @@ namespace DUALicenseManagementService
          try
          {
             string newFile = e.FullPath;
-            string changedDir = Path.GetDirectoryName(e.FullPath);
             Log.Info("Found new .olf file: {0}. Processing", newFile);
             ProcessLicenseChange(newFile);
          }
@@ -214,9 +213,8 @@ namespace DUALicenseManagementService
                // Blocks the watcher callback until the script ends, so requests are handled one at
                // a time on this thread.
                process.WaitForExit();
-               var exitCode = process.ExitCode;
 
-               Log.Info("OLicenseCleanup script exited with code {0}", exitCode);
+               Log.Info("OLicenseCleanup script exited with code {0}", process.ExitCode);
             }
 
          }
