@@ -46,8 +46,7 @@ namespace OutlookAgentLib
             pszPath = "";
             // Returns the shell HRESULT unchanged; zero means success. On failure the out path is
             // not meaningful.
-            int result = SHGetKnownFolderPath(ref folderId, KF_FLAG_DONT_UNEXPAND, System.IntPtr.Zero, out pszPath);
-            return result;
+            return SHGetKnownFolderPath(ref folderId, KF_FLAG_DONT_UNEXPAND, System.IntPtr.Zero, out pszPath);
         }
 
         /// <include file="DirectoryProxy.doc.xml" path='docs/member[@name="DirectoryProxy.SetKnownFolderPath"]/SetKnownFolderPath/*' />
@@ -56,8 +55,7 @@ namespace OutlookAgentLib
         {
             // The path is stored as given, so an unexpanded form survives for later reads with the
             // same flag.
-            int result = SHSetKnownFolderPath(ref folderId, KF_FLAG_DONT_UNEXPAND, System.IntPtr.Zero, path);
-            return result;
+            return SHSetKnownFolderPath(ref folderId, KF_FLAG_DONT_UNEXPAND, System.IntPtr.Zero, path);
         }
 
         /// <include file="DirectoryProxy.doc.xml" path='docs/member[@name="DirectoryProxy.ClearDirectory"]/ClearDirectory/*' />

@@ -91,8 +91,7 @@ namespace OutlookAgentLib
                         var jsonRequest = JsonConvert.SerializeObject(request);
                         writer.WriteLine(jsonRequest);
                         writer.Flush();
-                        var result = JsonConvert.DeserializeObject<OperationResult>(reader.ReadLine());
-                        return result;
+                        return JsonConvert.DeserializeObject<OperationResult>(reader.ReadLine());
                     }
                 }
             }

@@ -633,8 +633,7 @@ namespace OutlookAgentLib
 
         public IEnumerable<string> FindAccounts()
         {
-            var accounts = new ODBRegistry().FindAccounts();
-            return accounts;
+            return new ODBRegistry().FindAccounts();
         }
 
         /// <summary>
