@@ -168,7 +168,7 @@ namespace OutlookAgentLib
 
                 if (string.IsNullOrWhiteSpace(accountKeyNamme))
                 {
-                    return OperationResult.Failure("RegistryAccountNotFound");
+                    return OperationResult.Failure(ODBConfigurationErrors.ErrorRegistryAccountNotFound);
                 }
 
                 var userFolder = OneDriveRegistry.GetUserFolderValue(accountKeyNamme);
@@ -183,7 +183,7 @@ namespace OutlookAgentLib
                 // existence check applies only on a first run.
                 if (!programArgs.RebootAutostart && !DirectoryProxy.Exists(userFolder))
                 {
-                    return OperationResult.Failure("DirectoryNotFound");
+                    return OperationResult.Failure(ODBConfigurationErrors.ErrorDirectoryNotFound);
                 }
 
                 if (programArgs.OneDriveLocalFolderLocation == OneDriveLocalFolderLocation.PreserveExisting)
@@ -244,7 +244,7 @@ namespace OutlookAgentLib
             {
                 OneDriveRegistry.UndoUnlinkAccount();
                 Log.Warning($"Failed to unlink source OneDrive account.");
-                return OperationResult.Failure("UnlinkAccountFailed");
+                return OperationResult.Failure(ODBConfigurationErrors.ErrorUnlinkingAccount);
             }
 
             // On the run after reboot, the rename was queued earlier; success depends only on
@@ -260,7 +260,7 @@ namespace OutlookAgentLib
 
                 Log.Error($"Directory was not renamed during reboot as expected.");
                 OneDriveRegistry.UndoUnlinkAccount();
-                return OperationResult.Failure("NotRenamed");
+                return OperationResult.Failure(ODBConfigurationErrors.ErrorNotRenamed);
             }
             var newUserFolderPath = MakeTargetTenantFolderName(userFolderPath, programArgs.TargetTenantName);
 
@@ -275,7 +275,7 @@ namespace OutlookAgentLib
             {
                 // On a deferred rename the folders are repointed now, ahead of the move at reboot.
                 // The account is still restored, since the folder has not moved yet.
-                if (result.ErrorMessage == "RebootRequired")
+                if (result.ErrorMessage == ODBConfigurationErrors.ErrorRebootRequired)
                 {
                     PrepareToReboot(programArgs.PreviousAddress);
                     SetKnownFolder(new Guid(KnownFolderGuidDesktop), desktopPath, userFolderPath, newUserFolderPath);
@@ -306,8 +306,8 @@ namespace OutlookAgentLib
         /// </summary>
         public static Dictionary<string, string> KnownFolderGuidsMatch { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
         {
-            { KnownFolderGuidDocuments, "{F42EE2D3-909F-4907-8871-4C22FC0BF756}" },
-            { KnownFolderGuidsPictures, "{0DDD015D-B06C-45D5-8C4C-F59713854639}" }
+            { KnownFolderGuidDocuments, OneDriveKnownFolderGuidDocuments },
+            { KnownFolderGuidsPictures, OneDriveKnownFolderGuidsPictures }
         };
 
         private string GetKnownFolder(Guid guid)
@@ -409,7 +409,7 @@ namespace OutlookAgentLib
             if (DirectoryProxy.Exists(newUserFolder))
             {
                 Log.Warning($"Directory already exists, cannot rename '{userFolder}' to '{newUserFolder}'");
-                return OperationResult.Failure("AlreadyExists");
+                return OperationResult.Failure(ODBConfigurationErrors.ErrorAlreadyExists);
             }
 
             try
@@ -436,7 +436,7 @@ namespace OutlookAgentLib
                     return MoveAfterReboot(userFolder, newUserFolder);
                 }
 
-                return OperationResult.Failure("Cancelled");
+                return OperationResult.Failure(ODBConfigurationErrors.ErrorCancelled);
             }
             catch (IOException ioEx)
             {
@@ -467,7 +467,7 @@ namespace OutlookAgentLib
             if(rebootRequiredRes.Result == OperationOutcome.Success)
             {
                 DuaAppReg.SetStringValue("NewDirectory", newUserFolder);
-                return OperationResult.Failure("RebootRequired");
+                return OperationResult.Failure(ODBConfigurationErrors.ErrorRebootRequired);
             }
             else
             {
