@@ -28,11 +28,11 @@ namespace OutlookAgentLib
                         return result;
                     }
 
-                    using (RegistryKey key = localKey.OpenSubKey("SOFTWARE\\Microsoft\\Office\\ClickToRun\\Configuration"))
+                    using (RegistryKey key = localKey.OpenSubKey(Constants.ClickToRunConfiguration))
                     {
                         if (key == null)
                         {
-                            Log.Information("Error opening HKLM-{0}", "SOFTWARE\\Microsoft\\Office\\ClickToRun\\Configuration");
+                            Log.Information("Error opening HKLM-{0}", Constants.ClickToRunConfiguration);
                             return result;
                         }
 

@@ -48,7 +48,7 @@ namespace OutlookAgentLib
 
             // The order of probes matters: a name present under both 16.0 and 15.0 reports O2016,
             // because later probes run only while bExist is false.
-            using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook\\Profiles", true))
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constants.Outlook2016Profiles, true))
             {
                 if (key != null)
                 {
@@ -62,7 +62,7 @@ namespace OutlookAgentLib
             // bExist false and falls through.
             if (!bExist)
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook\\Profiles", true))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constants.Outlook2013Profiles, true))
                 {
                     if (key != null)
                     {
@@ -75,7 +75,7 @@ namespace OutlookAgentLib
 
             if (!bExist)
             {
-                using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles", true))
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constants.Outlook2010Profiles, true))
                 {
                     if (key != null)
                     {
@@ -106,13 +106,13 @@ namespace OutlookAgentLib
                     // Later checks overwrite earlier ones, so a key path matching more than one
                     // pattern takes the last match, with 16.0 taking priority.
                     if (profilesKey.Name.Contains("\\Windows NT\\"))
-                        subKey = "Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles";
+                        subKey = Constants.Outlook2010Profiles;
 
                     if (profilesKey.Name.Contains("\\15.0\\"))
-                        subKey = "Software\\Microsoft\\Office\\15.0\\Outlook";
+                        subKey = Constants.Outlook2013;
 
                     if (profilesKey.Name.Contains("\\16.0\\"))
-                        subKey = "Software\\Microsoft\\Office\\16.0\\Outlook";
+                        subKey = Constants.Outlook2016;
 
                     // For the Windows Messaging Subsystem case the value is written on the
                     // Profiles key itself; for 15.0 and 16.0 it goes on the parent Outlook key.
@@ -148,15 +148,15 @@ namespace OutlookAgentLib
                     // Zero means newest first: 16.0, then 15.0, then 14.0; null if none exist.
                     if (installedVersion == 0)
                     {
-                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook");
+                        rKey = localKey.OpenSubKey(Constants.Outlook2016);
                         if (rKey != null)
                             return rKey;
 
-                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook");
+                        rKey = localKey.OpenSubKey(Constants.Outlook2013);
                         if (rKey != null)
                             return rKey;
 
-                        rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook");
+                        rKey = localKey.OpenSubKey(Constants.Outlook2010);
                         if (rKey != null)
                             return rKey;
 
@@ -169,13 +169,13 @@ namespace OutlookAgentLib
                         switch (installedVersion)
                         {
                             case 14:
-                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\14.0\\Outlook");
+                                rKey = localKey.OpenSubKey(Constants.Outlook2010);
                                 break;
                             case 15:
-                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook");
+                                rKey = localKey.OpenSubKey(Constants.Outlook2013);
                                 break;
                             case 16:
-                                rKey = localKey.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook");
+                                rKey = localKey.OpenSubKey(Constants.Outlook2016);
                                 break;
                         }
                     }
@@ -310,33 +310,33 @@ namespace OutlookAgentLib
                     // Only the existence of the key is tested; the key is opened writable, so a
                     // key the user cannot write counts as missing and is skipped.
                     case OutlookVersion.Unknown: //Determine based solely on existing registry MAPI profile keys.
-                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook\\Profiles", true))
+                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constants.Outlook2016Profiles, true))
                         {
                             if (key != null)
-                                return (sTempPath = "Software\\Microsoft\\Office\\16.0\\Outlook\\Profiles");
+                                return (sTempPath = Constants.Outlook2016Profiles);
                         }
-                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook\\Profiles", true))
+                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constants.Outlook2013Profiles, true))
                         {
                             if (key != null)
-                                return (sTempPath = "Software\\Microsoft\\Office\\15.0\\Outlook\\Profiles");
+                                return (sTempPath = Constants.Outlook2013Profiles);
                         }
-                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles", true))
+                        using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Constants.Outlook2010Profiles, true))
                         {
                             if (key != null)
-                                return (sTempPath = "Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles");
+                                return (sTempPath = Constants.Outlook2010Profiles);
                         }
 
                         // Nothing found leaves the path empty; GetOutlookProfilePathRegistryKey
                         // then returns null.
                         break;
                     case OutlookVersion.O2010:
-                        sTempPath = "Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Profiles";
+                        sTempPath = Constants.Outlook2010Profiles;
                         break;
                     case OutlookVersion.O2013:
-                        sTempPath = "Software\\Microsoft\\Office\\15.0\\Outlook\\Profiles";
+                        sTempPath = Constants.Outlook2013Profiles;
                         break;
                     case OutlookVersion.O2016:
-                        sTempPath = "Software\\Microsoft\\Office\\16.0\\Outlook\\Profiles";
+                        sTempPath = Constants.Outlook2016Profiles;
                         break;
                 }
             }
@@ -415,15 +415,15 @@ namespace OutlookAgentLib
             {
                 // Same order as the profile store probe, so the deleted list matches the store
                 // picked by GetOutlookProfilePath when both sets of keys exist.
-                rKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\16.0\\Outlook\\Deleted Profiles", true);
+                rKey = Registry.CurrentUser.OpenSubKey(Constants.Outlook2016DeletedProfiles, true);
                 if (rKey != null)
                     return rKey;
 
-                rKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Office\\15.0\\Outlook\\Deleted Profiles", true);
+                rKey = Registry.CurrentUser.OpenSubKey(Constants.Outlook2013DeletedProfiles, true);
                 if (rKey != null)
                     return rKey;
 
-                rKey = Registry.CurrentUser.OpenSubKey("Software\\Microsoft\\Windows NT\\CurrentVersion\\Windows Messaging Subsystem\\Deleted Profiles", true);
+                rKey = Registry.CurrentUser.OpenSubKey(Constants.Outlook2010DeletedProfiles, true);
                 if (rKey != null)
                     return rKey;
             }
@@ -612,7 +612,7 @@ namespace OutlookAgentLib
                         return false;
 
                     //Open the path that tells us where the MAPIUID is stored.
-                    using (RegistryKey pstUIDKey = profile.OpenSubKey("0a0d020000000000c000000000000046"))
+                    using (RegistryKey pstUIDKey = profile.OpenSubKey(Constants.ProfileRootSection))
                     {
                         if (pstUIDKey == null)
                             return false;
@@ -702,7 +702,7 @@ namespace OutlookAgentLib
             {
                 // CurVer holds a ProgID such as "Outlook.Application.16", of which only the
                 // trailing number is kept.
-                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey("Outlook.Application\\CurVer"))
+                using (RegistryKey key = Registry.ClassesRoot.OpenSubKey(Constants.OutlookCurrentVersion))
                 {
                     if (key == null)
                         return installedVersion;
@@ -816,7 +816,7 @@ namespace OutlookAgentLib
                     // The null checks keep a missing key or profile empty instead of throwing.
                     foreach (var p in key?.GetSubKeyNames() ?? Enumerable.Empty<string>())
                     {
-                        using (var profileKey = key?.OpenSubKey(p + "\\9375CFF0413111d3B88A00104B2A6676"))
+                        using (var profileKey = key?.OpenSubKey(p + "\\" + Constants.ServicesKey))
                         {
                             foreach (var i in profileKey?.GetSubKeyNames() ?? Enumerable.Empty<string>())
                             {
