@@ -25,14 +25,12 @@ namespace OutlookAgentLib
             // Allow the client to connect to this pipe
             var security = new System.IO.Pipes.PipeSecurity();
             var networkSid = new SecurityIdentifier(WellKnownSidType.NetworkSid, null);
-            // This SID is the local-logon group, not the interactive group the variable name
-            // suggests.
-            var interactiveSid = new SecurityIdentifier(WellKnownSidType.LocalSid, null);
+            var localSid = new SecurityIdentifier(WellKnownSidType.LocalSid, null);
 
             // Disallow connections from the network
             security.AddAccessRule(new PipeAccessRule(networkSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Deny));
             // Allow connections from local users
-            security.AddAccessRule(new PipeAccessRule(interactiveSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
+            security.AddAccessRule(new PipeAccessRule(localSid, PipeAccessRights.ReadWrite, System.Security.AccessControl.AccessControlType.Allow));
             // Mono's pipes are Unix sockets in the temp folder, with no message mode (the protocol is
             // lines anyway) and no PipeSecurity. Their listening socket closes with the last pipe
             // instance and resets a client that connected meanwhile, so there the next instance is
