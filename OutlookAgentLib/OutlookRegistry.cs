@@ -638,12 +638,12 @@ namespace OutlookAgentLib
                             var value = key.GetValue("001f3d16");
                             if (value != null)
                             {
-                                var a_pstPath = ((byte[])value).ArrayToString();
+                                var a_address = ((byte[])value).ArrayToString();
 
-                                if (!string.IsNullOrEmpty(a_pstPath))
+                                if (!string.IsNullOrEmpty(a_address))
                                 {
                                     //Check for match and return.
-                                    if (email.CompareIgnoreCase(a_pstPath))
+                                    if (email.CompareIgnoreCase(a_address))
                                         return true;
                                 }
                             }
@@ -653,8 +653,8 @@ namespace OutlookAgentLib
                             value = key.GetValue("001f6620");
                             if (value != null)
                             {
-                                var a_pstPath = ((byte[])value).ArrayToString();
-                                string tPath = StripSMTPPrefix(a_pstPath);
+                                var a_address = ((byte[])value).ArrayToString();
+                                string tPath = StripSMTPPrefix(a_address);
 
                                 if (!string.IsNullOrEmpty(tPath))
                                 {
@@ -668,8 +668,8 @@ namespace OutlookAgentLib
                             value = key.GetValue("001f663d");
                             if (value != null)
                             {
-                                var a_pstPath = ((byte[])value).ArrayToString();
-                                string tPath = StripSMTPPrefix(a_pstPath);
+                                var a_address = ((byte[])value).ArrayToString();
+                                string tPath = StripSMTPPrefix(a_address);
 
                                 if (!string.IsNullOrEmpty(tPath))
                                 {
@@ -814,13 +814,13 @@ namespace OutlookAgentLib
                 using (var key = GetOutlookProfilePathRegistryKey(false))
                 {
                     // The null checks keep a missing key or profile empty instead of throwing.
-                    foreach (var p in key?.GetSubKeyNames() ?? Enumerable.Empty<string>())
+                    foreach (var profileName in key?.GetSubKeyNames() ?? Enumerable.Empty<string>())
                     {
-                        using (var profileKey = key?.OpenSubKey(p + "\\" + Constants.ServicesKey))
+                        using (var profileKey = key?.OpenSubKey(profileName + "\\" + Constants.ServicesKey))
                         {
-                            foreach (var i in profileKey?.GetSubKeyNames() ?? Enumerable.Empty<string>())
+                            foreach (var accountKeyName in profileKey?.GetSubKeyNames() ?? Enumerable.Empty<string>())
                             {
-                                using (var accountKey = profileKey?.OpenSubKey(i))
+                                using (var accountKey = profileKey?.OpenSubKey(accountKeyName))
                                 {
                                     if (accountKey?.GetValue("Service Name") as string == "MSEMS")
                                     {
@@ -828,7 +828,7 @@ namespace OutlookAgentLib
 
                                         if (!string.IsNullOrWhiteSpace(accountName))
                                         {
-                                            handler(p, accountName);
+                                            handler(profileName, accountName);
                                         }
                                     }
                                 }
