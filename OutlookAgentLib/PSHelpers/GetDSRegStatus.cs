@@ -15,7 +15,7 @@ namespace OutlookAgentLib.PSHelpers
         /// Status stays null when the script is missing, fails, or throws; scripting-enabled stays
         /// null only when no output was returned.
         /// </summary>
-        public static (DsregStatus _status, bool? _isPSScriptingEnabled) GetStatus( )
+        public static (DsregStatus status, bool? isPSScriptingEnabled) GetStatus( )
         {
             DsregStatus status = null;
             bool? isPSScriptingEnabled=null;
