@@ -138,8 +138,6 @@ namespace OutlookAgentLib.PSHelpers
                     {
                         if (ps != null)
                         {
-                            string s = ps.ToString();
-
                             // A script may return a PSOutput object to set its own result code and
                             // properties. If it emits several, the last one wins.
                             if (ps.BaseObject is PSOutput)
