@@ -106,14 +106,14 @@ namespace OutlookAgentLib
         /// </summary>
         public static bool SpawnProcess( string filePath, string arguments = "", string workingDirectory = "" )
         {
-            bool orc = false;
+            bool succeeded = false;
 
             try
             {
                 if ( !File.Exists( filePath ) )
                 {
                     Log.Error( "SpawnProcess called with invalid executable target. Nothing will be started" );
-                    return orc;
+                    return succeeded;
                 }
 
                 var info = new ProcessStartInfo
@@ -129,14 +129,14 @@ namespace OutlookAgentLib
                     // Waits at most 10 s (10000 ms), then returns without stopping the child.
                     proc.WaitForExit( Convert.ToInt32( TimeSpan.FromSeconds( 10 ).TotalMilliseconds ) );
                 }
-                orc = true;                
+                succeeded = true;                
             }
             catch ( Exception exc )
             {
                 Log.Error( exc, "Exception in SpawnProcess" );
             }
 
-            return orc;
+            return succeeded;
         }
 
         /// <summary>
@@ -150,7 +150,7 @@ namespace OutlookAgentLib
         /// <returns></returns>
         public bool RunInCommandPrompt( string arguments = "", string workingDirectory = "" )
         {
-            bool orc = false;
+            bool succeeded = false;
 
             string savedCurrentDirectory = string.Empty;
             try
@@ -194,7 +194,7 @@ namespace OutlookAgentLib
                     // not consulted.
                     if ( proc.WaitForExit( Convert.ToInt32( CmdWaitTimeout.TotalMilliseconds ) ) == true )
                     {
-                        orc = true;
+                        succeeded = true;
                     }
                     else
                     {
@@ -215,7 +215,7 @@ namespace OutlookAgentLib
                     Environment.CurrentDirectory = savedCurrentDirectory;
                 }
             }
-            return orc;
+            return succeeded;
         }
         /// <summary>
         /// Upper bound on how long RunInCommandPrompt blocks for cmd.exe to exit.
