@@ -118,8 +118,8 @@ namespace OutlookAgentLib
             int valueCount1 = 0;
             int valueCount2 = 0;
             long sleepTime;
-            long? s = DuaAppRegistry.GetQwordValue( "ProfileReadinessTimeoutSeconds" );
-            sleepTime = s ?? 20;
+            long? configuredSeconds = DuaAppRegistry.GetQwordValue( "ProfileReadinessTimeoutSeconds" );
+            sleepTime = configuredSeconds ?? 20;
             try
             { 
                 OutlookRegistry otlReg = new OutlookRegistry();
@@ -269,9 +269,9 @@ namespace OutlookAgentLib
                         // Reopened writable because the scan above opened the subkeys read-only.
                         using ( RegistryKey msEmsKey = pkitEntryKey.OpenSubKey( exchangeSubkeyName, true ) )
                         {
-                            foreach ( var valName in i_CacheValues )
+                            foreach ( var cacheValue in i_CacheValues )
                             {
-                                msEmsKey.SetValue( valName.Key, valName.Value, RegistryValueKind.Binary );
+                                msEmsKey.SetValue( cacheValue.Key, cacheValue.Value, RegistryValueKind.Binary );
                             }
                         }
                     }
@@ -445,17 +445,17 @@ namespace OutlookAgentLib
         {
             // Returns an open key that the caller must dispose, or null. A blank address falls
             // back to the address in the program arguments.
-            RegistryKey orc = null;
+            RegistryKey msemsKey = null;
             if ( null == otlReg )
             {
-                return orc;
+                return msemsKey;
             }
             try
             {
                 string path = otlReg.GetProfileRegistryPath( i_OverrideProfileName );
                 if ( string.IsNullOrWhiteSpace( path ) )
                 {
-                    return orc;
+                    return msemsKey;
                 }
                 // Appends the section name with exactly one backslash, whether or not the path
                 // already ends in one.
@@ -482,13 +482,13 @@ namespace OutlookAgentLib
                         var subKeys = new List<string>( outlookPath.GetSubKeyNames() );
                         foreach ( var sk in subKeys )
                         {
-                            RegistryHoldValue jankyRegVal = SearchSubKeyForStringValue( outlookPath, sk, "Service Name" );
+                            RegistryHoldValue serviceName = SearchSubKeyForStringValue( outlookPath, sk, "Service Name" );
                             RegistryHoldValue accountName = SearchSubKeyForStringValue( outlookPath, sk, "Account Name" );
 
                              // "Service Name" must equal "MSEMS" exactly, case included, while
                              // "Account Name" is compared ignoring case against the address or
                              // "Microsoft Exchange". The first subkey that matches wins.
-                             if ( jankyRegVal.Value.CompareTo( "MSEMS" ) == 0 )
+                             if ( serviceName.Value.CompareTo( "MSEMS" ) == 0 )
                             {
                                 if ( accountName.Value.ToLower().CompareTo( emailAddress.ToLower() ) == 0 || accountName.Value.ToLower().CompareTo( "microsoft exchange" ) == 0 )
                                 {
@@ -503,7 +503,7 @@ namespace OutlookAgentLib
                                     // Opened by full path, separately from outlookPath, so the
                                     // returned key stays valid after the using block disposes the
                                     // parent.
-                                    return orc = Registry.CurrentUser.OpenSubKey( path, bWritable );
+                                    return msemsKey = Registry.CurrentUser.OpenSubKey( path, bWritable );
                                 }
                             }
                         }
@@ -514,7 +514,7 @@ namespace OutlookAgentLib
             {
                 Log.Information( "{0} FindMSEMSSection: {1}", Resource.ExceptionIn, exc.Message );
             }
-            return orc;
+            return msemsKey;
         }
 
         /// <summary>
