@@ -461,11 +461,11 @@ namespace OutlookAgentLib
                 // already ends in one.
                 if ( !path.EndsWith( "\\" ) )
                 {
-                    path += "\\9375cff0413111d3B88a00104b2a6676";
+                    path += "\\" + Constants.ProfileAccountSection;
                 }
                 else
                 {
-                    path += "9375cff0413111d3B88a00104b2a6676";
+                    path += Constants.ProfileAccountSection;
                 }
 
                 if ( string.IsNullOrWhiteSpace( emailAddress ) )
