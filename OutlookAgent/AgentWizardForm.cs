@@ -164,7 +164,7 @@ namespace OutlookAgent
         /// <summary>
         /// A flag that is set if Classic Outlook is going to be reconfigured.
         /// </summary>
-        private bool ClasssicOutlookIsActive { get; set; }
+        private bool ClassicOutlookIsActive { get; set; }
 
         /// <summary>
         /// An instance of the New Outlook Ops injectable class
@@ -400,7 +400,7 @@ namespace OutlookAgent
         private void DetectOutlookVersionActivity()
         {
             NewOutlookIsActive = false;
-            ClasssicOutlookIsActive = false;
+            ClassicOutlookIsActive = false;
             var newOutlookOps = new NewOutlookOps();
             var hasNOutlookAccounts = newOutlookOps.FindAccounts().Any();
 
@@ -417,9 +417,9 @@ namespace OutlookAgent
             if (outlookOps.IsOutlookRunning() & hasCOutlookAccounts)
             {
                 Log.Information("Classic Outlook is running and has accounts configured.");
-                ClasssicOutlookIsActive = true;
+                ClassicOutlookIsActive = true;
             }
-            if (NewOutlookIsActive || ClasssicOutlookIsActive)
+            if (NewOutlookIsActive || ClassicOutlookIsActive)
             {
                 return;
             }
@@ -435,10 +435,10 @@ namespace OutlookAgent
                 else
                 {
                     Log.Information("Use New Outlook registry value is not set.");
-                    ClasssicOutlookIsActive = true;
+                    ClassicOutlookIsActive = true;
                 }
             }
-            if (NewOutlookIsActive || ClasssicOutlookIsActive)
+            if (NewOutlookIsActive || ClassicOutlookIsActive)
             {
                 return;
             }
@@ -451,7 +451,7 @@ namespace OutlookAgent
             if (outlookOps.IsOutlookInstalled() & hasCOutlookAccounts)
             {
                 Log.Information("Classic Outlook is installed and has accounts configured.");
-                ClasssicOutlookIsActive = true;
+                ClassicOutlookIsActive = true;
             }
         }
 
@@ -810,7 +810,7 @@ namespace OutlookAgent
                 return OperationResult.Success();
             }
 
-            ODBConfiguration.ClearCredentailsCache();
+            ODBConfiguration.ClearCredentialsCache();
             OperationResult result = ODBConfiguration.ReconfigureODBForNewUser(m_ProgramArgs, CancelTokenSource.Token);
             // StageCompleted is set for every outcome, including errors, so nothing waiting on it
             // hangs.
@@ -1832,7 +1832,7 @@ namespace OutlookAgent
                         ProcessReturnedSuccess = result.Value.Result == OperationOutcome.Success;
                     }
 
-                    if (ClasssicOutlookIsActive)
+                    if (ClassicOutlookIsActive)
                     {
                         StartBitAgentWithArgs(true, ConfigurationStages.ParseArgs);
                         WaitForBitAgentToExit();
@@ -2889,7 +2889,7 @@ namespace OutlookAgent
                 m_ConfigStage = ConfigurationStages.Completed;
                 // The Teams variant comes from the type chosen at startup.
                 var tMsg = $"{TeamsMessage} {(TeamsConfiguration is NewTeamsConfiguration ? "[New Teams]" : "[Classic Teams]")}";
-                var oMsg = $"{OutlookMessage} {(this.ClasssicOutlookIsActive ? "[Classic Outlook]" : "")}{(this.NewOutlookIsActive ? "[New Outlook]" : "")}";
+                var oMsg = $"{OutlookMessage} {(this.ClassicOutlookIsActive ? "[Classic Outlook]" : "")}{(this.NewOutlookIsActive ? "[New Outlook]" : "")}";
 
                 var sar = new SwitchAppsResults()
                     {
@@ -2953,7 +2953,7 @@ namespace OutlookAgent
         /// </summary>
         private bool DoOutlookPostProcessing()
         {
-            bool profileProcessingEncountedAnError = false;
+            bool profileProcessingEncounteredAnError = false;
             try
             {
                 if (OutlookPostProcessingRequired)
@@ -2969,7 +2969,7 @@ namespace OutlookAgent
                             ProfileResults signatureMigration = ProfileRoutines.PostProcessProfileSignatures(m_ProgramArgs.SourceProfileName);
                             if (signatureMigration == ProfileResults.Fail)
                             {
-                                profileProcessingEncountedAnError = true;
+                                profileProcessingEncounteredAnError = true;
                             }
                         }
                         StartBitAgentWithArgs(true, ConfigurationStages.OutlookPostProcessing);
@@ -2979,7 +2979,7 @@ namespace OutlookAgent
                     if (!msemsSectionReady)
                     {
                         ProfileProcessExitCode = (int)ExitCodes.Fail; // general error
-                        profileProcessingEncountedAnError = true;
+                        profileProcessingEncounteredAnError = true;
                         Log.Information(Resources.SignatureFail);
                     } 
                 }
@@ -2993,7 +2993,7 @@ namespace OutlookAgent
                     {
                         Log.Information("Removing profile with email address: '" + m_ProgramArgs.PreviousAddress + "'");
                         // The returned value is stored as the error flag.
-                        profileProcessingEncountedAnError = new OutlookRegistry().DeleteProfileAndOST(m_ProgramArgs.SourceProfileName);
+                        profileProcessingEncounteredAnError = new OutlookRegistry().DeleteProfileAndOST(m_ProgramArgs.SourceProfileName);
                     }
                 }
             }
@@ -3001,7 +3001,7 @@ namespace OutlookAgent
             {
                 Log.Error(exa.ToString());
             }
-            return profileProcessingEncountedAnError;
+            return profileProcessingEncounteredAnError;
         }
 
         #region Nice RunWorkflow with Exception Handling And After Work
@@ -3054,7 +3054,7 @@ namespace OutlookAgent
             bool canIproceed = true;
             if (PSTAgentProcess != null)
             {
-                if (!PSTAgentProcess.WaitFor(1000 * ThreadExitTimeout * 2) || !PSTAgentProcess.IsTerminatedSucess())
+                if (!PSTAgentProcess.WaitFor(1000 * ThreadExitTimeout * 2) || !PSTAgentProcess.IsTerminatedSuccess())
                 {
                     canIproceed = false;
                 }

@@ -71,7 +71,7 @@ namespace OutlookAgentLib
         /// <summary>
         /// True when the helper has ended with a success exit code.
         /// </summary>
-        public bool IsTerminatedSucess()
+        public bool IsTerminatedSuccess()
         {
             return m_Process.HasExited && AgentLibUtils.IsExitCodeSuccess((ExitCodes)m_Process.ExitCode);
         }

@@ -42,6 +42,6 @@ namespace OutlookAgentLib
 
         void EnableUserFolderChoice(string targetTenantId);
         IEnumerable<string> FindAccounts();
-        void ClearCredentailsCache();
+        void ClearCredentialsCache();
     }
 }

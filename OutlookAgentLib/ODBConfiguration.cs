@@ -151,27 +151,27 @@ namespace OutlookAgentLib
                     // blocked.
                     return OperationResult.Success();
                 }
-                var accountKeyNamme = OneDriveRegistry.FindOneDriveBusinessAccount("UserEmail", programArgs.PreviousAddress);
-                Log.Information($"ReconfigureODBForNewUser OneDrive account registry search result: '{programArgs.PreviousAddress}', '{accountKeyNamme}'");
+                var accountKeyName = OneDriveRegistry.FindOneDriveBusinessAccount("UserEmail", programArgs.PreviousAddress);
+                Log.Information($"ReconfigureODBForNewUser OneDrive account registry search result: '{programArgs.PreviousAddress}', '{accountKeyName}'");
 
-                if (string.IsNullOrWhiteSpace(accountKeyNamme))
+                if (string.IsNullOrWhiteSpace(accountKeyName))
                 {
-                    accountKeyNamme = OneDriveRegistry.FindOneDriveBusinessAccount("UserEmail", programArgs.PreviousUserName);
-                    Log.Information($"ReconfigureODBForNewUser OneDrive account registry search result: '{programArgs.PreviousUserName}', '{accountKeyNamme}'");
+                    accountKeyName = OneDriveRegistry.FindOneDriveBusinessAccount("UserEmail", programArgs.PreviousUserName);
+                    Log.Information($"ReconfigureODBForNewUser OneDrive account registry search result: '{programArgs.PreviousUserName}', '{accountKeyName}'");
                 }
 
-                if (string.IsNullOrWhiteSpace(accountKeyNamme))
+                if (string.IsNullOrWhiteSpace(accountKeyName))
                 {
-                    accountKeyNamme = OneDriveRegistry.FindOneDriveBusinessAccount("cid", programArgs.SourceUserObjectId);
-                    Log.Information($"ReconfigureODBForNewUser OneDrive account registry search result: '{programArgs.SourceUserObjectId}', '{accountKeyNamme}'");
+                    accountKeyName = OneDriveRegistry.FindOneDriveBusinessAccount("cid", programArgs.SourceUserObjectId);
+                    Log.Information($"ReconfigureODBForNewUser OneDrive account registry search result: '{programArgs.SourceUserObjectId}', '{accountKeyName}'");
                 }
 
-                if (string.IsNullOrWhiteSpace(accountKeyNamme))
+                if (string.IsNullOrWhiteSpace(accountKeyName))
                 {
                     return OperationResult.Failure(ODBConfigurationErrors.ErrorRegistryAccountNotFound);
                 }
 
-                var userFolder = OneDriveRegistry.GetUserFolderValue(accountKeyNamme);
+                var userFolder = OneDriveRegistry.GetUserFolderValue(accountKeyName);
                 // Falls back to the environment variables only when the account key has no folder
                 // value.
                 if (string.IsNullOrEmpty(userFolder))
@@ -189,7 +189,7 @@ namespace OutlookAgentLib
                 if (programArgs.OneDriveLocalFolderLocation == OneDriveLocalFolderLocation.PreserveExisting)
                 {
                     Log.Information("The 'PreserveExisting' option is set, retaining OneDrive folder location.");
-                    var result = RetainOneDriveFolder(programArgs, accountKeyNamme, userFolder, cancellationToken);
+                    var result = RetainOneDriveFolder(programArgs, accountKeyName, userFolder, cancellationToken);
                     if (result.Result == OperationOutcome.Failure)
                     {
                         return result;
@@ -200,7 +200,7 @@ namespace OutlookAgentLib
                     Log.Information("The UnlinkSourceOneDrive flag is set, unlinking source OneDrive account.");
                     // A failed unlink here is rolled back but not fatal; the new account is still
                     // opened below.
-                    if (!OneDriveRegistry.UnlinkAccount(accountKeyNamme, userFolder))
+                    if (!OneDriveRegistry.UnlinkAccount(accountKeyName, userFolder))
                     {
                         Log.Warning("Failed to unlink source OneDrive account.");
                         OneDriveRegistry.UndoUnlinkAccount();
@@ -231,7 +231,7 @@ namespace OutlookAgentLib
         /// after the unlink restores the account with UndoUnlinkAccount, so the client never stays
         /// unlinked without a renamed folder.
         /// </summary>
-        private OperationResult RetainOneDriveFolder(ProgramArguments programArgs, string accountKeyNamme, string userFolderPath, CancellationToken cancellationToken)
+        private OperationResult RetainOneDriveFolder(ProgramArguments programArgs, string accountKeyName, string userFolderPath, CancellationToken cancellationToken)
         {
             var ipcResult = IpcWrapper.IsValid();
             if (ipcResult.Result == OperationOutcome.Failure)
@@ -240,7 +240,7 @@ namespace OutlookAgentLib
                 return ipcResult;
             }
 
-            if (!OneDriveRegistry.UnlinkAccount(accountKeyNamme, userFolderPath))
+            if (!OneDriveRegistry.UnlinkAccount(accountKeyName, userFolderPath))
             {
                 OneDriveRegistry.UndoUnlinkAccount();
                 Log.Warning($"Failed to unlink source OneDrive account.");
@@ -640,7 +640,7 @@ namespace OutlookAgentLib
         /// Errors are logged, not thrown; a locked file can leave the first directory deleted and
         /// the second untouched.
         /// </summary>
-        public void ClearCredentailsCache()
+        public void ClearCredentialsCache()
         {
             try
             {

@@ -536,7 +536,7 @@ namespace OutlookAgentLib
             return result;
         }
 
-        public List<string> FindProfilePTSPaths(string i_ProfileName)
+        public List<string> FindProfilePSTPaths(string i_ProfileName)
         {
             return FindProfileKeyValues(i_ProfileName, "001f6700");
         }
@@ -572,12 +572,12 @@ namespace OutlookAgentLib
                         {
                             if (curKey != null)
                             {
-                                var ptsBytes = curKey.GetValue(key);
-                                if (ptsBytes != null)
+                                var pstBytes = curKey.GetValue(key);
+                                if (pstBytes != null)
                                 {
                                     // A value of another kind than binary makes this cast throw,
                                     // ending the scan with the paths collected so far.
-                                    string pstPath = ((byte[])ptsBytes).ArrayToString();
+                                    string pstPath = ((byte[])pstBytes).ArrayToString();
                                     paths.Add(pstPath);
                                 }
                             }

@@ -77,7 +77,7 @@ namespace OutlookAgentLib
 
                 Log.Information( "{0} '{1}' {2}", Resource.SearchPreviousProfile, srcProfileName, Resource.ForAttachedPST );
                 // The value data from the key we found in FindProfileRegKey is the path of the srcProfile (.pst file); Note there can be more than 1 pst path                
-                srcProfilePstPaths = otlReg.FindProfilePTSPaths( srcProfileName );
+                srcProfilePstPaths = otlReg.FindProfilePSTPaths( srcProfileName );
 
                 // This replaces the signature result, even Success, so the signature result
                 // survives only when no PST path is found.

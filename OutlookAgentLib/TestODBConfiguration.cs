@@ -43,7 +43,7 @@ namespace OutlookAgentLib
             yield return "john.doe@source.example";
         }
 
-        public void ClearCredentailsCache()
+        public void ClearCredentialsCache()
         {
         }
 

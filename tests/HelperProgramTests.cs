@@ -78,7 +78,7 @@ namespace Tests
             var (exitCode, _) = RunHelper("OutlookAgent32.exe", ProfileArgs("pstnew" + Suffix, "pst@target.example", ConfigurationStages.OutlookPostProcessing) + $" -pa pst@source.example -sourceprofilename pstold{Suffix}");
 
             Assert.Equal(0, exitCode);
-            Assert.Equal(new[] { "/tmp/Old.pst" }, new OutlookRegistry().FindProfilePTSPaths("pstnew" + Suffix).ToArray());
+            Assert.Equal(new[] { "/tmp/Old.pst" }, new OutlookRegistry().FindProfilePSTPaths("pstnew" + Suffix).ToArray());
         }
     }
 }

@@ -426,7 +426,7 @@ namespace RedemptionCommon
                     return fRetVal = OutlookAgentLib.ProfileResults.InvalidProgramArgs;
                 }
 
-                foundPSTPaths = otlReg.FindProfilePTSPaths(pa.SourceProfileName);
+                foundPSTPaths = otlReg.FindProfilePSTPaths(pa.SourceProfileName);
                 OutlookAgentLib.Log.Verbose("Found {0} PST paths", foundPSTPaths.Count);
 
                 // With zero paths found, no session is opened and the result stays Success.
