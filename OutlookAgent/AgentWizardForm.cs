@@ -424,10 +424,10 @@ namespace OutlookAgent
                 return;
             }
 
-            var switchRef = newOutlookOps.IsActive();
-            if (switchRef != null)
+            var useNewOutlook = newOutlookOps.IsActive();
+            if (useNewOutlook != null)
             {
-                if (switchRef == true)
+                if (useNewOutlook == true)
                 {
                     Log.Information("Use New Outlook registry value is set.");
                     NewOutlookIsActive = true;
