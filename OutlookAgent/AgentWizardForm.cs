@@ -818,7 +818,7 @@ namespace OutlookAgent
             ProcessReturnedSuccess = result.Result == OperationOutcome.Success;
             // "RebootRequired" is matched exactly against the error text. It leaves the step as a
             // Warning and skips ProcessODBComplete, so OneDriveSuccess is not changed.
-            if (result.Result == OperationOutcome.Failure && result.ErrorMessage == "RebootRequired")
+            if (result.Result == OperationOutcome.Failure && result.ErrorMessage == ODBConfigurationErrors.ErrorRebootRequired)
             {
                 RebootRequired = true;
                 SetTopPanelText(OutlookState.Warning, Resources.RebootRequiredForOneDrive);
@@ -1882,7 +1882,7 @@ namespace OutlookAgent
                     }
                     // A pending reboot ends the workflow as a success. The finally block then
                     // offers the restart, and later steps run after reboot via autostart.
-                    if (result.Result == OperationOutcome.Failure && result.ErrorMessage == "RebootRequired")
+                    if (result.Result == OperationOutcome.Failure && result.ErrorMessage == ODBConfigurationErrors.ErrorRebootRequired)
                     {
                         success = true;
                         return;
