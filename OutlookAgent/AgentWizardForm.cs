@@ -1906,7 +1906,7 @@ namespace OutlookAgent
                         {
                             this.SetTeamsStatus(OutlookState.Skipped, Resources.ReconfigurationSkipped);
                             this.TeamSuccess = OutlookState.Skipped;
-                            this.TeamsMessage = "WorkPlaceJoinedCleanupFailed";
+                            this.TeamsMessage = TeamsConfigurationErrors.ErrorWpjCleanupFailed;
                         }
                     }
 
@@ -2517,7 +2517,7 @@ namespace OutlookAgent
                 {
                     DoTeamsApp = false;
                     TeamSuccess = OutlookState.NotInstalled;
-                    TeamsMessage = "NotInstalled";
+                    TeamsMessage = TeamsConfigurationErrors.ErrorNotInstalled;
                 } else
                 {
                     // Classic Teams is not reconfigured on an Azure AD joined device. Only New
@@ -2527,7 +2527,7 @@ namespace OutlookAgent
                         Log.Information($"Teams reconfiguration will be skipped because of {nameof(JoinStatus.AzureAdJoined)} == {JoinStatus.AzureAdJoined} and " +
                             "the New Teams client isn't installed");
                         DoTeamsApp = false;
-                        TeamsMessage = "LegacyTeamsAzureAdJoinedDevice";
+                        TeamsMessage = TeamsConfigurationErrors.ErrorAzureAdJoinedDevice;
                         TeamSuccess = OutlookState.Skipped;
                     }
                     else
@@ -2535,7 +2535,7 @@ namespace OutlookAgent
                         if (String.IsNullOrWhiteSpace(m_ProgramArgs.TargetUserObjectId))
                         {
                             DoTeamsApp = false;
-                            TeamsMessage = "TargetUserObjectIdNotSet";
+                            TeamsMessage = TeamsConfigurationErrors.ErrorTargetUserObjectIdNotSet;
                             TeamSuccess = OutlookState.Skipped;
                             Log.Information("TargetUserObjectId is not set");
                         }
@@ -2554,7 +2554,7 @@ namespace OutlookAgent
                 {
                     OneDriveSuccess = OutlookState.NotInstalled;
                     DoODBApp = false;
-                    OneDriveMessage = "NotInstalled";
+                    OneDriveMessage = ODBConfigurationErrors.ErrorNotInstalled;
                     Log.Information("ODB reconfiguration will be skipped because no ODB client has been found");
                 }
                 // At least one of these identities most match the OneDrive configuration for the source email address to reconfigure.
@@ -2564,7 +2564,7 @@ namespace OutlookAgent
                 {
                     OneDriveSuccess = OutlookState.Skipped;
                     DoODBApp = false;
-                    OneDriveMessage = "NotConfigured";
+                    OneDriveMessage = ODBConfigurationErrors.ErrorNotConfigured;
                     Log.Verbose($"{Resources.ODBAccountConflictFormat}",$"({m_ProgramArgs.PreviousAddress}, {m_ProgramArgs.PreviousUserName}, {m_ProgramArgs.SourceUserObjectId})");
                 }
 
@@ -2574,7 +2574,7 @@ namespace OutlookAgent
                 {
                     DoODBApp = false;
                     OneDriveSuccess = OutlookState.Skipped;
-                    OneDriveMessage = "TargetInfoIncomplete";
+                    OneDriveMessage = ODBConfigurationErrors.ErrorTargetInfoIncomplete;
                     Log.Information("TargetTenantId is not set");
                 }
 
@@ -2582,7 +2582,7 @@ namespace OutlookAgent
                 {
                     DoODBApp = false;
                     OneDriveSuccess = OutlookState.Skipped;
-                    OneDriveMessage = "TargetInfoIncomplete";
+                    OneDriveMessage = ODBConfigurationErrors.ErrorTargetInfoIncomplete;
                     Log.Information("TargetTenantName is not set");
                 }
             }
