@@ -2220,11 +2220,11 @@ namespace OutlookAgent
                 // not the UI thread.
                 SwitchAppsOptions = RequestUserPropertiesAsync(DiscoveredEmailAddresses).GetAwaiter().GetResult();
 
-                (DsregStatus jStatus, bool? pslang) = GetDSRegStatus.GetStatus();
+                (DsregStatus jStatus, bool? isPSScriptingEnabled) = GetDSRegStatus.GetStatus();
                 JoinStatus = jStatus;
                 // The second value from the status call decides whether scripts may run. Null
                 // means unknown.
-                IsPSScriptingEnabled = pslang;
+                IsPSScriptingEnabled = isPSScriptingEnabled;
 
                 if (JoinStatus != null)
                 {
