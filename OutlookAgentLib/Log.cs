@@ -42,8 +42,7 @@ namespace OutlookAgentLib
         {
             // An empty message with no args formats to an empty string, so the line then holds
             // only the exception text.
-            var tmpMsg = string.Format(message, args);
-            Error(string.Format("{0}\n{1}", tmpMsg, ex));
+            Error(string.Format("{0}\n{1}", string.Format(message, args), ex));
             return true;
         }
 
@@ -182,11 +181,11 @@ namespace OutlookAgentLib
         /// </summary>
         public static void Init(string filename = null)
         {
-            string logFilePath = Application.UserAppDataPath;
+            string logFolder = Application.UserAppDataPath;
 
             if (!string.IsNullOrEmpty(Log.LogFilePath))
             {
-                logFilePath = Path.GetDirectoryName(Log.LogFilePath);
+                logFolder = Path.GetDirectoryName(Log.LogFilePath);
             }
 
             if (string.IsNullOrEmpty(filename))
@@ -196,7 +195,7 @@ namespace OutlookAgentLib
                 // Example: host PC01 at 2024-03-05 14:07:09 gives DUA_PC01-20240305140709.txt.
                 filename = $"DUA_{hostName}-{dateAndTime}.txt";
             }
-            Log.LogFilePath = Path.Combine(logFilePath, filename);
+            Log.LogFilePath = Path.Combine(logFolder, filename);
         }
     }
 }
