@@ -17,10 +17,9 @@ namespace OutlookAgentLib
             if (strA != strU)
                strU = StringExtensions.GetUnicodeBytesStr(strA);
          }
-         catch (Exception ex)
+         catch (Exception)
          {
             // Errors are swallowed, and whatever was decoded so far is returned.
-            var eid = ex.HResult;
          }
 
          return strU;

@@ -20,7 +20,7 @@ namespace OutlookAgentLib
         /// Serves one request per connection until cancelled; each loop pass builds a fresh
         /// single-instance pipe, so clients are handled one at a time.
         /// </summary>
-        public static void RunServer(Func<IpcOperationRequest, OperationResult> func, CancellationToken cancelToken)
+        public static void RunServer(Func<IpcOperationRequest, OperationResult> handleRequest, CancellationToken cancelToken)
         {
             // Allow the client to connect to this pipe
             var security = new System.IO.Pipes.PipeSecurity();
@@ -56,7 +56,7 @@ namespace OutlookAgentLib
                             // The protocol is one JSON object per line in each direction, so the
                             // payload must not contain a raw newline.
                             var request = JsonConvert.DeserializeObject<IpcOperationRequest>(reader.ReadLine());
-                            var response = func(request);
+                            var response = handleRequest(request);
                             var jsonResponse = JsonConvert.SerializeObject(response);
                             writer.WriteLine(jsonResponse);
                             writer.Flush();

@@ -60,7 +60,7 @@ namespace OutlookAgentLib
         {
             var accounts = FindAllAccounts(clientId);
 
-            foreach (var a in accounts)
+            foreach (var account in accounts)
             {
                 try
                 {
@@ -68,10 +68,10 @@ namespace OutlookAgentLib
                     {
                         // User names are compared case-insensitively; each account signs out at
                         // most once.
-                        if (userToDelete.ToUpper().Equals(a.UserName.ToUpper()))
+                        if (userToDelete.ToUpper().Equals(account.UserName.ToUpper()))
                         {
-                            Log.Information($"Signing out - user name: '{a.UserName}' client id: '{clientId}'.");
-                            a.SignOutAsync(clientId).GetAwaiter().GetResult();
+                            Log.Information($"Signing out - user name: '{account.UserName}' client id: '{clientId}'.");
+                            account.SignOutAsync(clientId).GetAwaiter().GetResult();
                             break;
                         }
                     }
