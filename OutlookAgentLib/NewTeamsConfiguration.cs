@@ -164,7 +164,7 @@ namespace OutlookAgentLib
 
         public bool IsTeamsInstalledAndConfigured()
         {
-            return WinPackages.IsPackageInstalled("MSTeams", "8wekyb3d8bbwe");
+            return WinPackages.IsPackageInstalled(PackageNameId.NewTeams, PackagePublisherId.Microsoft);
         }
 
         public IEnumerable<string> FindAccounts()
