@@ -312,13 +312,11 @@ namespace OutlookAgentLib
 
         private string GetKnownFolder(Guid guid)
         {
-            const string subKeyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
-
             // A non-empty registry value takes precedence over the known folder API for the mapped
             // folders.
             if (KnownFolderGuidsMatch.TryGetValue(guid.ToString(), out var valueName))
             {
-                using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyName))
+                using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UserShellFoldersKeyName))
                 {
                     var path = subKey?.GetValue(valueName) as string;
                     if (!string.IsNullOrWhiteSpace(path))
@@ -347,8 +345,6 @@ namespace OutlookAgentLib
         /// </summary>
         private void SetKnownFolder(Guid guid, string oldPath, string oneDriveFolder, string newOneDriveFolder)
         {
-            const string subKeyName = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Explorer\User Shell Folders";
-
             if (string.IsNullOrWhiteSpace(oldPath))
             {
                 Log.Warning($"{nameof(SetKnownFolder)} {nameof(guid)}: {guid} {nameof(oldPath)}: {oldPath} ");
@@ -368,13 +364,13 @@ namespace OutlookAgentLib
                 
                 if (KnownFolderGuidsMatch.TryGetValue(guid.ToString(), out var valueName))
                 {
-                    using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(subKeyName, writable:true))
+                    using (var subKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(UserShellFoldersKeyName, writable:true))
                     {
                         // The mirrored registry value is overwritten only if it already holds a
                         // path, so no new value is created.
                         if (!string.IsNullOrWhiteSpace(subKey?.GetValue(valueName) as string))
                         {
-                            Log.Information($"Setting {subKeyName}\\{valueName} to '{newPath}'");
+                            Log.Information($"Setting {UserShellFoldersKeyName}\\{valueName} to '{newPath}'");
                             subKey.SetValue(valueName, newPath);
                         }
                     }
