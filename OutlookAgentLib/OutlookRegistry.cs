@@ -550,7 +550,7 @@ namespace OutlookAgentLib
         /// Looks for the given binary value under every direct subkey of the profile and returns
         /// one decoded string per subkey holding it; empty list for an empty or unknown profile.
         /// </summary>
-        private List<string> FindProfileKeyValues(string i_ProfileName, string key)
+        private List<string> FindProfileKeyValues(string i_ProfileName, string valueName)
         {
             List<string> paths = new List<string>();
 
@@ -572,7 +572,7 @@ namespace OutlookAgentLib
                         {
                             if (curKey != null)
                             {
-                                var pstBytes = curKey.GetValue(key);
+                                var pstBytes = curKey.GetValue(valueName);
                                 if (pstBytes != null)
                                 {
                                     // A value of another kind than binary makes this cast throw,
@@ -654,12 +654,12 @@ namespace OutlookAgentLib
                             if (value != null)
                             {
                                 var a_address = ((byte[])value).ArrayToString();
-                                string tPath = StripSMTPPrefix(a_address);
+                                string strippedAddress = StripSMTPPrefix(a_address);
 
-                                if (!string.IsNullOrEmpty(tPath))
+                                if (!string.IsNullOrEmpty(strippedAddress))
                                 {
                                     //Check for match and return.
-                                    if (email.CompareIgnoreCase(tPath))
+                                    if (email.CompareIgnoreCase(strippedAddress))
                                         return true;
                                 }
                             }
@@ -669,12 +669,12 @@ namespace OutlookAgentLib
                             if (value != null)
                             {
                                 var a_address = ((byte[])value).ArrayToString();
-                                string tPath = StripSMTPPrefix(a_address);
+                                string strippedAddress = StripSMTPPrefix(a_address);
 
-                                if (!string.IsNullOrEmpty(tPath))
+                                if (!string.IsNullOrEmpty(strippedAddress))
                                 {
                                     //Check for match and return.
-                                    if (email.CompareIgnoreCase(tPath))
+                                    if (email.CompareIgnoreCase(strippedAddress))
                                         return true;
                                 }
                             }
@@ -766,12 +766,12 @@ namespace OutlookAgentLib
         /// </summary>
         internal string StripSMTPPrefix(string instr)
         {
-            string tPath = instr;
+            string address = instr;
 
-            if (tPath.StartsWith("SMTP:"))
-                tPath = tPath.Substring(5);
+            if (address.StartsWith("SMTP:"))
+                address = address.Substring(5);
 
-            return tPath;
+            return address;
         }
 
         /// <summary>
