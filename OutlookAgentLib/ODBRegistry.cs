@@ -122,9 +122,9 @@ namespace OutlookAgentLib
                     return true;
                 }
 
-                foreach (var kn in cuRK.GetSubKeyNames())
+                foreach (var subKeyName in cuRK.GetSubKeyNames())
                 {
-                    using (var curSubKey = cuRK.OpenSubKey(kn))
+                    using (var curSubKey = cuRK.OpenSubKey(subKeyName))
                     {
                         // Matches on the key's default value, compared case-insensitively. Only
                         // the first matching subkey is backed up and deleted.
@@ -132,9 +132,9 @@ namespace OutlookAgentLib
                         {
                             // RegistryKey.ToString() yields the full key name including the hive,
                             // which is the form reg.exe export expects.
-                            NameSpaceBackupFilePath = BackupRegistryKey(cuRK + "\\" + kn);
+                            NameSpaceBackupFilePath = BackupRegistryKey(cuRK + "\\" + subKeyName);
                             Log.Information("Deleting registry key " + curSubKey.Name);
-                            cuRK.DeleteSubKey(kn);
+                            cuRK.DeleteSubKey(subKeyName);
                             return true;
                         }
                     }
