@@ -669,8 +669,7 @@ namespace OutlookAgentLib
         /// <returns>emails they represent</returns>
         public IEnumerable<string> FindAccounts()
         {
-            var hkcu = new TeamsRegistry();
-            return hkcu.FindAccounts();
+            return new TeamsRegistry().FindAccounts();
         }
 
         /// <summary>
