@@ -196,12 +196,12 @@ namespace OutlookAgentLib
             //This regestry is there only in case os exchange mail box . Hence for O365 mailbox this code does not produce any non-zero result
             try
             {
-                using ( RegistryKey pkitEntryKey = otlReg.GetProfileRegistryKey( i_ProfileName, false ) )
+                using ( RegistryKey profileKey = otlReg.GetProfileRegistryKey( i_ProfileName, false ) )
                 {
-                    List<string> SubKeyNames = new List<string>( pkitEntryKey.GetSubKeyNames() );
+                    List<string> SubKeyNames = new List<string>( profileKey.GetSubKeyNames() );
                     foreach ( var keyName in SubKeyNames )
                     {
-                        using ( RegistryKey anchorMailboxKey = pkitEntryKey.OpenSubKey( keyName ) )
+                        using ( RegistryKey anchorMailboxKey = profileKey.OpenSubKey( keyName ) )
                         {
                             var value = anchorMailboxKey.GetValue( "00036601" );
                             if ( value != null )
@@ -248,12 +248,12 @@ namespace OutlookAgentLib
 
             try
             {
-                using ( RegistryKey pkitEntryKey = otlReg.GetProfileRegistryKey( i_ProfileName, false ) )
+                using ( RegistryKey profileKey = otlReg.GetProfileRegistryKey( i_ProfileName, false ) )
                 {
-                    List<string> SubKeyNames = new List<string>( pkitEntryKey.GetSubKeyNames() );
+                    List<string> SubKeyNames = new List<string>( profileKey.GetSubKeyNames() );
                     foreach ( var keyName in SubKeyNames )
                     {
-                        using ( RegistryKey anchorMailboxKey = pkitEntryKey.OpenSubKey( keyName ) )
+                        using ( RegistryKey anchorMailboxKey = profileKey.OpenSubKey( keyName ) )
                         {
                             var value = anchorMailboxKey.GetValue( "00036601" );
                             if ( value != null )
@@ -267,7 +267,7 @@ namespace OutlookAgentLib
                     if ( !string.IsNullOrEmpty( exchangeSubkeyName ) )
                     {
                         // Reopened writable because the scan above opened the subkeys read-only.
-                        using ( RegistryKey msEmsKey = pkitEntryKey.OpenSubKey( exchangeSubkeyName, true ) )
+                        using ( RegistryKey msEmsKey = profileKey.OpenSubKey( exchangeSubkeyName, true ) )
                         {
                             foreach ( var cacheValue in i_CacheValues )
                             {
@@ -296,12 +296,12 @@ namespace OutlookAgentLib
 
             try
             {
-                using ( RegistryKey pkitEntryKey = otlReg.GetProfileRegistryKey( profileName, false ) )
+                using ( RegistryKey profileKey = otlReg.GetProfileRegistryKey( profileName, false ) )
                 {
-                    List<string> SubKeyNames = new List<string>( pkitEntryKey.GetSubKeyNames() );
+                    List<string> SubKeyNames = new List<string>( profileKey.GetSubKeyNames() );
                     foreach ( var keyName in SubKeyNames )
                     {
-                        using ( RegistryKey anchorMailboxKey = pkitEntryKey.OpenSubKey( keyName ) )
+                        using ( RegistryKey anchorMailboxKey = profileKey.OpenSubKey( keyName ) )
                         {
                             var value = anchorMailboxKey.GetValue( "00036601" );
                             if ( value != null )
@@ -319,7 +319,7 @@ namespace OutlookAgentLib
                         // left unchanged.
                         if ( currentValue[ 0 ] != moveToValue[ 0 ] || currentValue[ 1 ] != moveToValue[ 1 ] )
                         {
-                            using ( RegistryKey msEmsKey = pkitEntryKey.OpenSubKey( exchangeSubkeyName, true ) )
+                            using ( RegistryKey msEmsKey = profileKey.OpenSubKey( exchangeSubkeyName, true ) )
                             {
                                 msEmsKey.SetValue( "00036601", moveToValue, RegistryValueKind.Binary );
                             }
