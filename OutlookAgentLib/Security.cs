@@ -28,21 +28,21 @@ namespace OutlookAgentLib
 
         public static string ConvertToInsecureString(SecureString secure)
         {
-            string myString = string.Empty;
+            string insecure = string.Empty;
             // The BSTR holds the plain text in unmanaged memory, so the finally block zeroes it
             // before freeing, even if the copy fails.
-            IntPtr myIntPtr = Marshal.SecureStringToBSTR(secure);
+            IntPtr bstr = Marshal.SecureStringToBSTR(secure);
             try
             {
-                myString = Marshal.PtrToStringBSTR(myIntPtr);
+                insecure = Marshal.PtrToStringBSTR(bstr);
 
             }
             finally
             {
-                Marshal.ZeroFreeBSTR(myIntPtr);
+                Marshal.ZeroFreeBSTR(bstr);
             }
 
-            return myString;
+            return insecure;
         }
     }
 
