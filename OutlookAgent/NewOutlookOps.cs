@@ -119,7 +119,7 @@ namespace OutlookAgent
 
     public bool IsOutlookInstalled()
     {
-        return WinPackages.IsPackageInstalled("Microsoft.OutlookForWindows", "8wekyb3d8bbwe");
+        return WinPackages.IsPackageInstalled(PackageNameId.NewOutlook, PackagePublisherId.Microsoft);
     }
 
     public bool IsOutlookRunning()
