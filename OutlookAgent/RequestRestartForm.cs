@@ -137,7 +137,7 @@ namespace OutlookAgent
     /// Field initializers run before the constructor body, so this color is set when
     /// InitializeComponent reads it.
     /// </summary>
-    internal Color reserveBlueColor = Color.FromArgb(1, 106, 156);
+    internal Color reserveBlueColor = QColor.ReserveBlueColor;
     private Button btnCancel;
   }
 }
