@@ -8,7 +8,7 @@ namespace OutlookAgent
     public interface IApiRequest
     {
         /// <summary>
-        /// TestApiRequest accepts only a HasSwitchJobRequest here and returns one entry per email.
+        /// TestApiRequest returns one entry per email of the request.
         /// </summary>
         Task<List<SwitchAppsOptionsWithPreviousRunsProxy>> GetSwitchAppsOptionsListAsync(string orgId, GetSwitchAppsOptionsRequest requestBody, string duaTokenId);
         Task SetSwitchAppsResultsAsync(string orgId, SwitchAppsResults switchAppsResults, string duaTokenId);

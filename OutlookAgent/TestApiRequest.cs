@@ -19,9 +19,8 @@ namespace OutlookAgent
             // awaiting this never yields.
             Thread.Sleep(500);
             List<SwitchAppsOptionsWithPreviousRunsProxy> result = new List<SwitchAppsOptionsWithPreviousRunsProxy>();
-            // Throws InvalidCastException unless requestBody is a HasSwitchJobRequest; an empty
-            // email list gives an empty result.
-            foreach (string email in ((HasSwitchJobRequest)requestBody).UserEmails)
+            // An empty email list gives an empty result.
+            foreach (string email in requestBody.UserEmails)
             {
                 result.Add(new SwitchAppsOptionsWithPreviousRunsProxy()
                 {
